@@ -1,0 +1,17 @@
+namespace IS
+{
+    /// <summary>
+    /// Numero da versao do plugin.
+    /// </summary>
+    internal static class InfoDaVersao
+    {
+        /// <summary>
+        /// Numero and NumeroCompleto are two separate literals and must be edited together.
+        /// </summary>
+        public const string Numero = "1.0.4";
+        public const string NumeroCompleto = "1.0.4.0";
+        public const int Ano = 2026;
+        public const int Mes = 11;
+        public const int Dia = 16;
+    }
+}

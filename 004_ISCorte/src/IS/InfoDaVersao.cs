@@ -1,0 +1,15 @@
+namespace IS
+{
+    // Data da publicação.
+    internal static class InfoDaVersao
+    {
+        /// <summary>
+        /// Numero matches the first three parts of NumeroCompleto.
+        /// </summary>
+        public const string Numero = "1.0.4";
+        public const string NumeroCompleto = "1.0.4.0";
+        public const int Ano = 2026;
+        public const int Mes = 11;
+        public const int Dia = 16;
+    }
+}

@@ -1,0 +1,14 @@
+namespace IS
+{
+internal static class InfoDaVersao
+{
+/// <summary>
+/// Keep this equal to the first three parts of NumeroCompleto.
+/// </summary>
+public const string Numero = "1.0.4";
+public const string NumeroCompleto = "1.0.4.0";
+public const int Ano = 2026;
+public const int Mes = 11;
+public const int Dia = 16;
+}
+}
