@@ -79,6 +79,8 @@ namespace QuanoLia
                     ConfiguracaoLicenciamento.DataDaVersao,
                     "AkW/vaOWrhfF/d0RkYzVD7QG01GjxG74t70icTijHDo=",
                     "PDQntq+bvmHYM0/VhT/iJR7lVT3lcy8VqFs2474soos=");
+                // The last server answer's newer version is shown by the panel whatever the situation.
+                avaliacao.VersaoMaisNova = estado.VersaoMaisNova;
 
                 // Guarda o "agora" mais novo visto, só quando avançou mais de uma hora, para não regravar a cada
                 // consulta. Também não regrava se o relógio acabou de voltar.
