@@ -105,10 +105,10 @@ namespace BrineZo.Application
 
             medicao.PontosMovelComEspacamento = movelAuditada.Pontos.Count;
 
-            Clipper2Lib.Path64 caminhoEstacionaria = ClipperConversao.ParaPath64(estacionariaAuditada, corTraz: false);
-            // The moving ring is converted with corTraz true, unlike the stationary one, so the
+            Clipper2Lib.Path64 caminhoEstacionaria = ClipperConversao.ParaPath64(estacionariaAuditada, refletir: false);
+            // The moving ring is converted with refletir true, unlike the stationary one, so the
             // sum sweeps the moving part's reflection.
-            Clipper2Lib.Path64 caminhoMovelAuditado = ClipperConversao.ParaPath64(movelAuditada, corTraz: true);
+            Clipper2Lib.Path64 caminhoMovelAuditado = ClipperConversao.ParaPath64(movelAuditada, refletir: true);
 
             cronometroInterno.Restart();
             Clipper2Lib.Paths64 fragmentos = Clipper2Lib.Clipper.MinkowskiSum(caminhoMovelAuditado, caminhoEstacionaria, isClosed: true);
@@ -246,7 +246,7 @@ namespace BrineZo.Application
             BrineZo.Domain.Geometria.AnelPoligonal container,
             BrineZo.Domain.Geometria.AnelPoligonal peca)
         {
-            Clipper2Lib.Path64 caminhoContainer = ClipperConversao.ParaPath64(container, corTraz: false);
+            Clipper2Lib.Path64 caminhoContainer = ClipperConversao.ParaPath64(container, refletir: false);
 
             // An empty part returns the container unchanged.
             if (peca.Pontos.Count == 0)
@@ -316,7 +316,7 @@ namespace BrineZo.Application
 
                 foreach (BrineZo.Domain.Geometria.AnelPoligonal anelBruto in subtraendo.Aneis)
                 {
-                    Clipper2Lib.Path64 caminho = ClipperConversao.ParaPath64(anelBruto, corTraz: false);
+                    Clipper2Lib.Path64 caminho = ClipperConversao.ParaPath64(anelBruto, refletir: false);
                     if (caminho.Count < 3)
                         continue;
 
@@ -452,7 +452,7 @@ namespace BrineZo.Application
 
             foreach (BrineZo.Domain.Geometria.AnelPoligonal anelDoSubtraendo in subtraendo.Aneis)
             {
-                Clipper2Lib.Path64 caminhoDoSubtraendo = ClipperConversao.ParaPath64(anelDoSubtraendo, corTraz: false);
+                Clipper2Lib.Path64 caminhoDoSubtraendo = ClipperConversao.ParaPath64(anelDoSubtraendo, refletir: false);
                 Clipper2Lib.Paths64 caminhosDoSubtraendo = new Clipper2Lib.Paths64();
                 caminhosDoSubtraendo.Add(caminhoDoSubtraendo);
 

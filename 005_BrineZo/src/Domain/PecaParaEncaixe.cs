@@ -19,6 +19,11 @@ namespace BrineZo.Domain
         public string NomeParaLog { get; }
 
         /// <summary>
+        /// Área do contorno em mm², sem sinal.
+        /// </summary>
+        public double AreaMilimetrosQuadrados => Contorno.AreaAbsoluta();
+
+        /// <summary>
         /// A value of -1 marks a count that has not been filled in yet.
         /// </summary>
         public int NosNaCurvaDoCorel { get; set; } = -1;

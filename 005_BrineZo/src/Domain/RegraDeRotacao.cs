@@ -74,9 +74,9 @@ namespace BrineZo.Domain
         /// </summary>
         public static List<double> AngulosDaPeca(RegraDeRotacao regra, ConfiguracaoDeNesting config, IReadOnlyList<double> rotacoesGerais)
         {
-            // Without a rule, or in Indiferente mode, returns a copy of the general rotations. A
+            // Without a rule, or in ConfiguracaoGeral mode, returns a copy of the general rotations. A
             // null rotacoesGerais throws here.
-            if (regra == null || regra.Modo == ModoDeRotacao.Indiferente)
+            if (regra == null || regra.Modo == ModoDeRotacao.ConfiguracaoGeral)
             {
                 return rotacoesGerais.ToList();
             }

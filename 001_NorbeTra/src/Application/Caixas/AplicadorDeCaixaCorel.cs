@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Corel.Interop.VGCore;
 using TelveLin;
 using NorbeTra.Domain.Caixas;
@@ -60,10 +61,15 @@ namespace NorbeTra.Application.Caixas
 
             foreach (PainelDaCaixa painel in corpo.Paineis)
             {
+                // Os dentes macho saem da largura nominal (ex.: as Laterais ocupam -espessura até
+                // largura + espessura), então o painel é posto e avança pela extensão real do contorno.
+                bool temContorno = painel.Contorno != null && painel.Contorno.Count > 0;
+                double minXMm = temContorno ? painel.Contorno.Min(p => p.X) : 0;
+                double maxXMm = temContorno ? painel.Contorno.Max(p => p.X) : painel.LarguraNominalMm;
                 try
                 {
                     // Every panel shares Y = 0, so the row grows only along X.
-                    DesenharPainel(doc, camada, painel, offsetXMm: offsetXMm, offsetYMm: 0);
+                    DesenharPainel(doc, camada, painel, offsetXMm: offsetXMm - minXMm, offsetYMm: 0);
                     resultado.Aplicados++;
                 }
                 catch (System.Exception ex)
@@ -74,9 +80,9 @@ namespace NorbeTra.Application.Caixas
                 }
 
                 // The offset advances even when drawing failed, so the failed panel leaves its gap
-                // and the others keep their positions. With a 100 mm panel and a 5 mm gap, the
+                // and the others keep their positions. With a panel 100 mm wide and a 5 mm gap, the
                 // next panel starts at X = 105.
-                offsetXMm += painel.LarguraNominalMm + espacamentoMm;
+                offsetXMm += (maxXMm - minXMm) + espacamentoMm;
             }
 
             return resultado;

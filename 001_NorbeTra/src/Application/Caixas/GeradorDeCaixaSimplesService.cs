@@ -893,7 +893,7 @@ namespace NorbeTra.Application.Caixas
         /// <summary>
         /// Adiciona o perfil dentado de uma aresta vertical (linha x=xNominal, de yInicio até yFim) com
         /// encaixe por finger joint - dentes macho projetam na direção de sinalDeProjecao, fêmeas são
-        /// recortadas no sentido oposto. Reta quando polaridade == Nenhuma.
+        /// recortadas no sentido oposto. Reta quando polaridade == Reta.
         /// </summary>
         private static void AdicionarArestaVerticalComDentes(
             List<Ponto2D> pontos,
@@ -908,7 +908,7 @@ namespace NorbeTra.Application.Caixas
         {
             // A straight edge adds only the end point, so the calling code still sees the outline
             // continue from there.
-            if (polaridade == PolaridadeDaAresta.Nenhuma || quantidadeDeDentes <= 0)
+            if (polaridade == PolaridadeDaAresta.Reta || quantidadeDeDentes <= 0)
             {
                 pontos.Add(new Ponto2D(xNominal, yFim));
                 return;
@@ -958,7 +958,7 @@ namespace NorbeTra.Application.Caixas
         /// <summary>
         /// Adiciona o perfil dentado de uma aresta horizontal (linha y=yNominal, de xInicio até xFim) com
         /// encaixe por finger joint - dentes macho projetam na direção de sinalDeProjecao, fêmeas são
-        /// recortadas no sentido oposto. Reta quando polaridade == Nenhuma.
+        /// recortadas no sentido oposto. Reta quando polaridade == Reta.
         /// </summary>
         private static void AdicionarArestaHorizontalComDentes(
             List<Ponto2D> pontos,
@@ -971,7 +971,7 @@ namespace NorbeTra.Application.Caixas
             PolaridadeDaAresta polaridade,
             int sinalDeProjecao)
         {
-            if (polaridade == PolaridadeDaAresta.Nenhuma || quantidadeDeDentes <= 0)
+            if (polaridade == PolaridadeDaAresta.Reta || quantidadeDeDentes <= 0)
             {
                 pontos.Add(new Ponto2D(xFim, yNominal));
                 return;

@@ -1,0 +1,41 @@
+using System;
+using System.IO;
+using TelveLin;
+using Xunit;
+
+namespace TelveLin.Tests
+{
+    public class PastaDeDadosDoAddonTests
+    {
+        [Fact]
+        public void Preparar_copia_da_pasta_antiga_so_o_que_falta()
+        {
+            string casa = Path.Combine(Path.GetTempPath(), "telvelin-casa-" + Guid.NewGuid().ToString("N"));
+            // mono lê ApplicationData de XDG_CONFIG_HOME (o HOME ele guarda ao iniciar)
+            string xdgAntes = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(casa, ".config"));
+            try
+            {
+                string assets = Path.Combine(casa, "addin", "Assets");
+                Directory.CreateDirectory(Path.Combine(assets, "Modelos"));
+                File.WriteAllText(Path.Combine(assets, "config.json"), "antigo");
+                File.WriteAllText(Path.Combine(assets, "Modelos", "caixa.json"), "modelo");
+                string pasta = PastaDeDadosDoAddon.Caminho("Caixas");
+                Assert.StartsWith(casa, pasta);
+                Assert.False(Directory.Exists(pasta));
+                Directory.CreateDirectory(pasta);
+                File.WriteAllText(Path.Combine(pasta, "config.json"), "do usuário");
+
+                Assert.Equal(pasta, PastaDeDadosDoAddon.Preparar("Caixas", assets));
+
+                Assert.Equal("do usuário", File.ReadAllText(Path.Combine(pasta, "config.json")));
+                Assert.Equal("modelo", File.ReadAllText(Path.Combine(pasta, "Modelos", "caixa.json")));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", xdgAntes);
+                if (Directory.Exists(casa)) Directory.Delete(casa, true);
+            }
+        }
+    }
+}
