@@ -3,6 +3,7 @@ using TelroDor.Application.Nesting;
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using Window = System.Windows.Window;
 using Corel.Interop.VGCore;
 
 namespace TelroDor

@@ -10,8 +10,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using Window = System.Windows.Window;
 
 namespace TelroDor
 {
@@ -166,7 +168,7 @@ namespace TelroDor
 		private void AtualizarProgresso( ProgressoNesting progresso )
 		{
 			// Other stages leave the bar and the text unchanged.
-			if( progresso.Etapa != EtapaDoNesting.Encaixando ) return;
+			if( progresso.Etapa != EtapaDoNesting.Calculando ) return;
 
 			// Maximum is reset on every report, so the bar follows the stage's own total rather
 			// than the one set when processing started.
@@ -255,6 +257,135 @@ namespace TelroDor
 			}//if
 			this.MostrarTextoCopiavel( "IS Montagens — Relatório técnico", this._ultimoRelatorioCompleto );
 		}//fim de btnVerRelatorio_Click
+
+		/// <summary>
+		/// Botão "Iniciar": extrai as peças selecionadas, encaixa em chapas (em segundo plano, com prévia ao vivo
+		/// e cancelamento) e aplica o resultado no desenho. O relatório completo fica no botão "Ver relatório completo".
+		/// </summary>
+		private async void btnIniciar_Click( object sender, RoutedEventArgs e )
+		{
+			try
+			{
+				Corel.Interop.VGCore.Application app = DockerUI.CorelApp;
+				if( app == null )
+				{
+					MessageBox.Show( "Não foi possível conectar ao CorelDRAW.", "IS Montagens", MessageBoxButton.OK, MessageBoxImage.Error );
+					return;
+				}//if
+				if( !QuanoLia.GerenciadorDeLicenca.Conferir( "Montagens" ) ) return;
+
+				Document doc = app.ActiveDocument;
+				if( doc == null )
+				{
+					MessageBox.Show( "Nenhum documento aberto.", "IS Montagens", MessageBoxButton.OK, MessageBoxImage.Warning );
+					return;
+				}//if
+
+				//Chapa: o combo de tamanhos predefinidos preenche as caixas, então vale o que está nelas.
+				if( !LerNumero( this.txtChapaLargura.Text, out double largura ) || largura <= 0
+					|| !LerNumero( this.txtChapaAltura.Text, out double altura ) || altura <= 0 )
+				{
+					MessageBox.Show( "Informe dimensões de chapa válidas (maiores que zero).", "IS Montagens", MessageBoxButton.OK, MessageBoxImage.Warning );
+					return;
+				}//if
+				RetanguloChapa chapaBase = new RetanguloChapa( largura, altura );
+				ConfiguracaoDeNesting config = CarregarConfiguracaoNesting();
+
+				ShapeRange selecao = app.ActiveSelectionRange;
+				if( selecao == null || selecao.Count == 0 )
+				{
+					MessageBox.Show( "Selecione as peças a encaixar.", "IS Montagens", MessageBoxButton.OK, MessageBoxImage.Warning );
+					return;
+				}//if
+
+				//Extração (lê as curvas no Corel, na thread da interface) - cronometrada pro relatório.
+				//O motor lê e aplica em polegadas (como o EncaixeNoCorelService do 006); a unidade do documento volta depois.
+				cdrUnit unidadeAntes = doc.Unit;
+				Stopwatch cronometroExtracao = Stopwatch.StartNew();
+				ResultadoExtracao extracao;
+				try
+				{
+					doc.Unit = cdrUnit.cdrInch;
+					extracao = new ExtracaoDePecaService().ExtrairPecas( selecao, config.ToleranciaSimplificacaoMm );
+				}
+				finally
+				{
+					doc.Unit = unidadeAntes;
+				}//try-finally
+				cronometroExtracao.Stop();
+				List<PecaParaEncaixe> pecas = extracao.Pecas;
+				if( pecas.Count == 0 )
+				{
+					string avisos = extracao.Avisos.Count > 0 ? "\n\n" + string.Join( "\n", extracao.Avisos ) : string.Empty;
+					MessageBox.Show( "Nenhuma peça encontrada na seleção." + avisos, "IS Montagens", MessageBoxButton.OK, MessageBoxImage.Warning );
+					return;
+				}//if
+
+				//Encaixe em segundo plano: a prévia e a barra recebem o progresso na thread da interface.
+				this._cts = new CancellationTokenSource();
+				CancellationToken cancelamento = this._cts.Token;
+				this.DefinirEstadoProcessando( true, pecas.Count );
+				this.previa.Limpar();
+				IProgress<ProgressoNesting> progressoDaPrevia = this.previa.CriarProgresso();
+				IProgress<ProgressoNesting> progresso = new Progress<ProgressoNesting>( p => { progressoDaPrevia.Report( p ); this.AtualizarProgresso( p ); } );
+				this._cronometro = Stopwatch.StartNew();
+				//O serviço de NFP guarda os contadores de desempenho que entram no relatório completo.
+				ServicoDeNfp servicoNfp = new ServicoDeNfp();
+				ResultadoNestingMultiplasChapas resultado;
+				try
+				{
+					IOrquestradorDeMultiplasChapas orquestrador = new OrquestradorDeMultiplasChapas( new OtimizadorDeNestingFfd( servicoNfp ) );
+					resultado = await Task.Run( () => orquestrador.Encaixar( pecas, chapaBase, config, progresso, cancelamento ) );
+				}
+				finally
+				{
+					this._cronometro.Stop();
+					this._cts = null;
+					this.DefinirEstadoProcessando( false, 0 );
+					this.previa.Concluir();
+				}//try-finally
+				TimeSpan duracao = this._cronometro.Elapsed;
+
+				ResultadoAplicacao aplicacao;
+				try
+				{
+					doc.Unit = cdrUnit.cdrInch;
+					aplicacao = AplicarResultado( resultado );
+				}
+				finally
+				{
+					doc.Unit = unidadeAntes;
+				}//try-finally
+
+				StringBuilder relatorio = new StringBuilder();
+				relatorio.Append( MontarConfiguracaoDaRodada( config, chapaBase, pecas.Count, cronometroExtracao.Elapsed ) );
+				relatorio.Append( MontarResumoDoCalculo( resultado, pecas.Count, chapaBase, duracao ) );
+				if( extracao.Avisos.Count > 0 )
+				{
+					relatorio.AppendLine();
+					relatorio.AppendLine( $"Avisos da leitura das peças ({extracao.Avisos.Count}):" );
+					foreach( string aviso in extracao.Avisos ) relatorio.AppendLine( $"  - {aviso}" );
+				}//if
+				if( aplicacao.Erros.Count > 0 )
+				{
+					relatorio.AppendLine();
+					relatorio.AppendLine( $"Erros ao aplicar ({aplicacao.Erros.Count}):" );
+					foreach( string erro in aplicacao.Erros ) relatorio.AppendLine( $"  - {erro}" );
+				}//if
+				relatorio.AppendLine();
+				relatorio.Append( servicoNfp.Diagnostico.GerarRelatorio() );
+				this._ultimoRelatorioCompleto = relatorio.ToString();
+				SalvarRelatorioEmLog( this._ultimoRelatorioCompleto );
+
+				string resumoCurto = MontarResumoCurto( resultado, aplicacao, pecas.Count );
+				this.txtResumoResultado.Text = resumoCurto;
+				MessageBox.Show( resumoCurto, "IS Montagens", MessageBoxButton.OK, MessageBoxImage.Information );
+			}
+			catch( Exception erro )
+			{
+				MessageBox.Show( "Erro ao encaixar as peças:\n" + erro.Message, "IS Montagens", MessageBoxButton.OK, MessageBoxImage.Error );
+			}//try-catch
+		}//fim de btnIniciar_Click
 
 		private void btnCancelar_Click( object sender, RoutedEventArgs e )
 		{

@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using IS;
 
 namespace TelroDor
 {
@@ -15,11 +16,20 @@ namespace TelroDor
             try
             {
                 InitializeComponent();
+                PreencherVersao();
             }
             catch (Exception ex)
             {
                 MessageBox.Show("Erro ao inicializar a aba Sobre:\n" + ex.Message, "IS Montagens", MessageBoxButton.OK, MessageBoxImage.Error);
             }
+        }
+
+        private void PreencherVersao()
+        {
+            // Versão e data vêm de IS.InfoDaVersao; dia e mês com dois dígitos, ex.: 16/11/2026.
+            txtCabecalho.Text = string.Format("IS Montagens  ·  Versão {0}  ·  {1:00}/{2:00}/{3}",
+                InfoDaVersao.Numero, InfoDaVersao.Dia, InfoDaVersao.Mes, InfoDaVersao.Ano);
+            txtRodape.Text = string.Format("© {0} JalraRel. Todos os direitos reservados.", InfoDaVersao.Ano);
         }
     }
 

@@ -5,8 +5,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using BridaRix.Domain.Dados;
-using BridaRix.Repositories;
-using BridaRix.Services;
 
 namespace BridaRix
 {

@@ -84,8 +84,8 @@ namespace BridaRix
                 var temConfig = File.Exists(CaminhoDoArquivoDeConfiguracao(caminho));
                 var temProjetos = Directory.Exists(Path.Combine(caminho, "Projetos"));
                 // Ready only when both _IS\config.json and the Projetos folder exist; a reachable
-                // folder missing either is Incompleto.
-                return (temConfig && temProjetos) ? SituacaoDoDiretorioDeTrabalho.Pronto : SituacaoDoDiretorioDeTrabalho.Incompleto;
+                // folder missing either is NaoInicializado.
+                return (temConfig && temProjetos) ? SituacaoDoDiretorioDeTrabalho.Pronto : SituacaoDoDiretorioDeTrabalho.NaoInicializado;
             }
             catch (Exception)
             {

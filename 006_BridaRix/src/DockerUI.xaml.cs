@@ -12,7 +12,7 @@ namespace BridaRix
     public partial class DockerUI : UserControl
     {
         private const string Modulo = "Modelagem";
-        public static Corel.Interop.VGCore.Application CorelApp { get; private set; }
+        public static Corel.Interop.VGCore.Application CorelApp { get => CorelApplicationProvider.Instance; private set => CorelApplicationProvider.Instance = value; }
         private Corel.Interop.VGCore.Application corelApp;
 
         public DockerUI(object app)

@@ -8,7 +8,6 @@ using BrineZo.Domain;
 using BridaRix.Application.Interfaces;
 using BridaRix.Domain.Consumo;
 using BridaRix.Domain.Projetos;
-using BridaRix.Infrastructure;
 
 namespace BridaRix
 {

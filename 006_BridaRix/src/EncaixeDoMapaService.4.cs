@@ -421,7 +421,7 @@ namespace BridaRix
                 progresso != null || previa != null
                     ? new ProgressoSincrono<ProgressoNesting>(p =>
                     {
-                        if (progresso != null && p.Etapa == EtapaDoNesting.Encaixando)
+                        if (progresso != null && p.Etapa == EtapaDoNesting.Calculando)
                         {
                             progresso.Report(string.Format("{0}: peça {1} de {2}", r, p.PecaAtual, p.Total));
                         }

@@ -129,7 +129,7 @@ namespace BridaRix
 
             // When the named attempt is not part of the plan, this returns null, and the search
             // then runs the best of N before searching.
-            System.Collections.Generic.List<BrineZo.Domain.PecaParaEncaixe> doPlano = BrineZo.Application.EncaixeEmFaixa.OrdemDaTentativaPeloNome(pecas, partida.Tentativa, ref criterio);
+            System.Collections.Generic.List<BrineZo.Domain.PecaParaEncaixe> doPlano = BrineZo.Application.EncaixeEmFaixa.OrdemDaTentativaPeloNome(pecas, partida.Tentativa, out criterio);
             if (doPlano == null) motivo = $"a tentativa \"{partida.Tentativa}\" não é do melhor de N";
             return doPlano;
         }

@@ -630,6 +630,36 @@ namespace BridaRix
         #region Extração de peças para o encaixe
 
         /// <summary>
+        /// Contornos das formas selecionadas no documento ativo (com a <c>ExtracaoDePecaService</c>
+        /// do BrineZo).
+        /// </summary>
+        public ResultadoExtracao ExtrairSelecao(double toleranciaSimplificacaoMm)
+        {
+            if (_corel.Documents.Count == 0 || _corel.ActiveDocument == null)
+            {
+                var vazio = new ResultadoExtracao();
+                vazio.Avisos.Add("Nenhum documento aberto no CorelDRAW.");
+                return vazio;
+            }
+            return new ExtracaoDePecaService().ExtrairPecas(_corel.ActiveSelectionRange, toleranciaSimplificacaoMm);
+        }
+
+        /// <summary>
+        /// Reposiciona as peças conforme o encaixe (com o <c>AplicadorDeNestingCorel</c> do BrineZo),
+        /// dentro de um grupo de comandos: um desfazer volta tudo.
+        /// </summary>
+        public ResultadoAplicacao Aplicar(IReadOnlyList<PosicionamentoDePeca> posicionamentos, RetanguloChapa faixa)
+        {
+            var doc = _corel.ActiveDocument;
+            doc?.BeginCommandGroup("Aplicar encaixe");
+            try
+            {
+                return new AplicadorDeNestingCorel().Aplicar(posicionamentos, faixa);
+            }
+            finally { doc?.EndCommandGroup(); }
+        }
+
+        /// <summary>
         /// Extrai do documento ativo, pelo nome de cada peça, as peças para o encaixe
         /// (com a <c>ExtracaoDePecaService</c> do BrineZo).
         /// </summary>

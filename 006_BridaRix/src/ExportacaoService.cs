@@ -31,6 +31,16 @@ namespace BridaRix
         private readonly Corel.Interop.VGCore.Application _corel;
         private readonly IConfiguracoesDeNomeacaoService _configuracoesNomeacao;
         private readonly INomeacaoService _nomeacao;
+        private readonly TelveLin.ICorelAutomationService _corelAutomation;
+
+        public ExportacaoService(Corel.Interop.VGCore.Application corel, IConfiguracoesDeNomeacaoService configuracoesNomeacao,
+            INomeacaoService nomeacao, TelveLin.ICorelAutomationService corelAutomation)
+        {
+            _corel = corel ?? throw new ArgumentNullException(nameof(corel));
+            _configuracoesNomeacao = configuracoesNomeacao ?? throw new ArgumentNullException(nameof(configuracoesNomeacao));
+            _nomeacao = nomeacao ?? throw new ArgumentNullException(nameof(nomeacao));
+            _corelAutomation = corelAutomation ?? throw new ArgumentNullException(nameof(corelAutomation));
+        }
 
         public bool HasDoc() => _corel.Documents.Count > 0;
 
@@ -63,6 +73,13 @@ namespace BridaRix
             }
             return itens;
         }
+
+        /// <summary>
+        /// Os itens que saem no arquivo de corte de uma peça: as formas dela classificadas pelo
+        /// filtro (as sem regra, ou com "Exportar" desligado, ficam de fora).
+        /// </summary>
+        public IList<ItemDeExportacao> ItensParaExportar(IList<Shape> formas, FiltroDeExportacao filtro)
+            => ClassificarFormas(formas, filtro);
 
         /// <summary>
         /// Opcional: recebe o andamento de cada etapa da exportação.

@@ -16,7 +16,10 @@ namespace BridaRix
     {
         public string Nome { get; set; }
 
-        public List<PecaDoDesenho> Pecas { get; }
+        public List<PecaDoDesenho> Pecas { get; } = new List<PecaDoDesenho>();
+
+        /// <summary>A geometria de cada peça, pelo nome (os mestres do encaixe).</summary>
+        public Dictionary<string, BrineZo.Domain.PecaParaEncaixe> Mestres { get; } = new Dictionary<string, BrineZo.Domain.PecaParaEncaixe>(StringComparer.OrdinalIgnoreCase);
 
         // Qual modelo e qual agrupamento de numeração valem para cada item.
         public Func<ItemDoMapa, string> ModeloDe { get; set; }

@@ -712,7 +712,7 @@ namespace BridaRix
             // though the nesting runs in Task.Run.
             var progresso = new Progress<ProgressoNesting>(p =>
             {
-                if (p.Etapa == EtapaDoNesting.Validacao)
+                if (p.Etapa == EtapaDoNesting.Calculando)
                     txtRodape.Text = "Encaixando peça " + p.PecaAtual + " de " + p.Total + "...";
             });
             var cronometro = Stopwatch.StartNew();

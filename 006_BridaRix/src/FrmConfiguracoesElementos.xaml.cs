@@ -20,6 +20,18 @@ namespace BridaRix
         /// of punch diameters.
         /// </summary>
         private readonly IConfiguracoesDeElementosService _configuracoes;
+        private readonly ICorelAutomationService _corelAutomation;
+
+        public FrmConfiguracoesElementos(Corel.Interop.VGCore.Application app, IConfiguracoesDeElementosService configuracoes)
+        {
+            InitializeComponent();
+            LimitadorDeJanela.PrenderNaAreaDoCorel(this);
+            _configuracoes = configuracoes ?? throw new ArgumentNullException(nameof(configuracoes));
+            // O diálogo de cor nativo do Corel é aberto pela automação do mesmo Corel.
+            _corelAutomation = new CorelAutomationService(app);
+
+            CarregarConfiguracaoAtual();
+        }
 
         /// <summary>Working copies of the CMYK colors ("c:m:y:k") picked by the user,
         /// persisted as they are when the configuration is saved.</summary>

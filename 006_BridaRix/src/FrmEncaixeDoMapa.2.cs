@@ -2,7 +2,6 @@ using Corel.Interop.VGCore;
 using BridaRix.Application;
 using BridaRix.Application.Interfaces;
 using BridaRix.Domain.Consumo;
-using BridaRix.Domain.ValueObjects;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -17,7 +16,7 @@ using System.Windows.Input;
 
 namespace BridaRix
 {
-    public partial class FrmEncaixeDoMapa : Window
+    public partial class FrmEncaixeDoMapa : System.Windows.Window
     {
         /// <summary>
         /// O layout do encaixe nesta sessão: o que já está carregado ou o que reabriu o arquivo no disco.
@@ -139,7 +138,7 @@ namespace BridaRix
                 return 0;
             }
 
-            Filtro filtro = opcao.Filtro;
+            Domain.FiltroDeExportacao filtro = opcao.Filtro;
             // An empty format in the filter is treated as DXF.
             string formato = string.IsNullOrEmpty(filtro.Formato) ? "DXF" : filtro.Formato;
             string maquina = MaquinaEscolhida(filtro, formato);
@@ -176,7 +175,7 @@ namespace BridaRix
                 + (layout.Paginas.Any(pg => pg.Alternativa) ? "\n\nEnfesto: " + string.Join(", ", layout.Paginas.Where(pg => pg.Alternativa).Select(pg => pg.Codigo)) + " - o arquivo tem as peças de UMA placa; a máquina corta todas de uma vez." : "")
                 + (layout.Paginas.Any(pg => pg.Complementar) ? "\n\nRetalhos do almoxarifado: " + string.Join(", ", layout.Paginas.Where(pg => pg.Complementar).Select(pg => pg.Codigo)) + " - separe os retalhos no almoxarifado e corte-os no tamanho das placas (o arquivo tem o tamanho da placa)." : "")
                 + (layout.Paginas.Any(pg => pg.Dobra != null) ? "\n\nDuas opções de corte: " + string.Join(", ", layout.Paginas.Where(pg => pg.Dobra != null).Select(pg => pg.Codigo).Distinct(StringComparer.OrdinalIgnoreCase)) + " - \"_completo\" = tudo no rolo; os outros = placas de retalho + rolo do restante. A mesa corta UMA opção." : "")
-                + (layout.Paginas.Any(pg => pg.Corte != null) ? "\n\nCorte complementar (1 camada, quantidade exata): " + string.Join(", ", layout.Paginas.Where(pg => pg.Corte != null).Select(pg => pg.Codigo)) + " - cortar DEPOIS do enfesto, com uma placa só." : "")
+                + (layout.Paginas.Any(pg => pg.Complementar) ? "\n\nCorte complementar (1 camada, quantidade exata): " + string.Join(", ", layout.Paginas.Where(pg => pg.Complementar).Select(pg => pg.Codigo)) + " - cortar DEPOIS do enfesto, com uma placa só." : "")
                 + "\n\nEncaixe calculado em " + layout.CalculadoEm + ". "
                 + (_agrupado != null
                     ? "As peças são lidas do desenho de cada modelo (o add-in abre os desenhos no Corel)."
@@ -204,7 +203,7 @@ namespace BridaRix
 
                 // Piece codes are taken from every copy on every page and deduplicated
                 // case-insensitively, so each piece shape is read once for all files.
-                List<string> codigosDoLayout = layout.Paginas.SelectMany(pg => pg.Copias).Select(c => c.Codigo)
+                List<string> codigosDoLayout = layout.Paginas.SelectMany(pg => pg.Copias).Select(c => c.P)
                     .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
                 Dictionary<string, GeometriaDaPeca> geometria = _agrupado != null
                     ? _agrupado.LerGeometria(codigosDoLayout, shapes => _saidas.Exportacao.ItensParaExportar(shapes, filtro), ToleranciaDoArquivoMm, avisos, Registro)

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using BridaRix.Domain.Consumo;
-using BridaRix.Servicos;
 using SysIO = System.IO;
 using Forms = System.Windows.Forms;
 

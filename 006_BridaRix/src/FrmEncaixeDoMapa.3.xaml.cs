@@ -175,7 +175,7 @@ namespace BridaRix
             // When the current result never went into the history, it is first stored as "Anterior
             // ao histórico" so it can still be recovered after being replaced.
             if (hist != null && mapaAtual != null && string.IsNullOrEmpty(mapaAtual.IdDoHistorico))
-                try { hist.Gravar(_mapa, mapaAtual, LayoutDoArquivo(mapaAtual.ArquivoDoEncaixe), null, salvarArquivos: true, observacao: "Anterior ao histórico"); } catch (Exception ex) { Registro.Erro("guardar o encaixe anterior no histórico", ex); }
+                try { hist.Gravar(_mapa, mapaAtual, LayoutDoArquivo(mapaAtual.ArquivoDoEncaixe), null, ativo: true, origem: "Anterior ao histórico"); } catch (Exception ex) { Registro.Erro("guardar o encaixe anterior no histórico", ex); }
             _layout = layout;
             // With no algorithm result and no generated pages, nothing from an earlier calculation
             // gets mixed with the copied layout.
@@ -195,7 +195,7 @@ namespace BridaRix
                     // Without the source's parameters, the parameters are rebuilt from this map's
                     // strategy and the copied result, always per material.
                     var parametros = pronto.RegistroDaOrigem?.Parametros ?? new ParametrosDoEncaixe { PorMaterial = true, Estrategia = _mapa.Estrategia, ToleranciaPercentual = resultado.ToleranciaPercentual, ModeloNoDesenho = resultado.ModeloNoDesenho, Agrupamento = resultado.NumeracaoAgrupada };
-                    hist.Gravar(_mapa, resultado, _layout, parametros, salvarArquivos: true, observacao: "Reaproveitado do mapa " + numero);
+                    hist.Gravar(_mapa, resultado, _layout, parametros, ativo: true, origem: "Reaproveitado do mapa " + numero);
                     // Clears the history after recording, keeping the entry with this result's id.
                     hist.Limpar(_mapa, resultado.IdDoHistorico);
                 }

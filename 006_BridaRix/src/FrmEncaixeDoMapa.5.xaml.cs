@@ -1,7 +1,5 @@
 using BridaRix.Application;
-using BridaRix.Application.Configuracoes;
 using BridaRix.Application.Interfaces;
-using BridaRix.Application.Processamento;
 using BridaRix.Domain;
 using BridaRix.Domain.Consumo;
 using System;

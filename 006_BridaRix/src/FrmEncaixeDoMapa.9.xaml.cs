@@ -20,7 +20,7 @@ namespace BridaRix
     {
         private enum EstadoDoPasso { Pendente, Atual, Feito }
 
-        private async void Calcular_Click(object sender, RoutedEventArgs e)
+        private async Task CalcularAsync()
         {
             // The same button doubles as Cancel while a run is in progress. A non-null
             // _cancelamento means a run is active. The button stays disabled until the finally
@@ -241,7 +241,7 @@ namespace BridaRix
             ResultadoDoEncaixeDoMapa r;
             // The engine runs off the UI thread so the Cancel click and progress can still be
             // processed.
-            try { r = await Task.Run(() => Encaixador.CalcularEncaixe(pedido, progresso, token)); }
+            try { r = await Task.Run(() => new EncaixeDoMapaService().Calcular(pedido, progresso, token)); }
             catch (Exception ex)
             {
                 Registro.Erro("encaixe", ex);

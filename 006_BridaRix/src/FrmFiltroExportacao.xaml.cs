@@ -30,6 +30,7 @@ namespace BridaRix
         // Diâmetro máximo aceito na tabela, em mm.
         private const double DiametroMaximo = 100.0;
         private readonly HashSet<string> _nomesOcupados;
+        private readonly ICorelAutomationService _corelAutomation;
         private readonly ObservableCollection<RegraDeElemento> _regras = new ObservableCollection<RegraDeElemento>();
         private readonly ObservableCollection<CorPorDiametro> _diametros;
         private readonly ObservableCollection<CorPorClasse> _classes;
@@ -90,8 +91,8 @@ namespace BridaRix
             cmbMaquina.SelectedItem = MaquinasDeCorte.Normalizar(filtro.Maquina) ?? PeloFormato;
             cmbTextosComo.ItemsSource = ModosDeTexto.Todos;
             // Any text mode other than ManterComoTexto is shown as ConverterEmCurvas.
-            cmbTextosComo.SelectedItem = filtro.TextosComo == ModosDeTexto.ManterComoTexto
-                ? ModosDeTexto.ManterComoTexto : ModosDeTexto.ConverterEmCurvas;
+            cmbTextosComo.SelectedItem = filtro.TextosComo == ModosDeTexto.Texto
+                ? ModosDeTexto.Texto : ModosDeTexto.Curvas;
             // A tolerance of zero or less shows 0.1 instead. It is written in the current culture,
             // and TentarLerNumero reads back either decimal mark.
             txtTolerancia.Text = (filtro.ToleranciaMm > 0 ? filtro.ToleranciaMm : 0.1).ToString("0.###", CultureInfo.CurrentCulture);
@@ -276,7 +277,7 @@ namespace BridaRix
             }
             // Only checked rules count. An unchecked "Por diâmetro" row does not require the
             // diameter table.
-            if (_regras.Any(r => r.Exportar && r.ModoCor == ModoDeCorDoElemento.PorDiametro) && _diametros.Count == 0)
+            if (_regras.Any(r => r.Exportar && r.ModoCor == "Por diâmetro") && _diametros.Count == 0)
             {
                 Avisar("Há elemento em \"Por diâmetro\", mas a tabela de cores por diâmetro está vazia.");
                 return;
@@ -290,7 +291,7 @@ namespace BridaRix
             Filtro.Formato         = cmbFormato.SelectedItem as string ?? "DXF";
             Filtro.Maquina         = MaquinasDeCorte.Normalizar(cmbMaquina.SelectedItem as string);
             Filtro.ToleranciaMm    = tolerancia;
-            Filtro.TextosComo      = cmbTextosComo.SelectedItem as string ?? ModosDeTexto.ConverterEmCurvas;
+            Filtro.TextosComo      = cmbTextosComo.SelectedItem as string ?? ModosDeTexto.Curvas;
             Filtro.Elementos       = _regras.ToList();
             // The diameter table is saved in ascending order even though inserts already keep it
             // sorted.

@@ -448,9 +448,12 @@ namespace BridaRix
                 txtRodape.Text = "Procurando mapas iguais já calculados...";
                 // The search runs off the UI thread with a fresh listing that already includes the
                 // new maps. The snapshot "antes" is what separates new from old.
-                ofertas = await Task.Run(() => ReaproveitamentoDeEncaixe.Buscar(
-                    _mapas.ListarMapasDaProducao(), antes, historico, materiais,
-                    ancoragemGeral));
+                ofertas = await Task.Run(() =>
+                {
+                    IList<MapaEncontrado> todos = _mapas.ListarMapasDaProducao();
+                    return ReaproveitamentoDeEncaixe.Procurar(todos.Where(m => !antes.Contains(ChaveDoArquivo(m.Arquivo))),
+                        todos, materiais?.Obter(out _), historico, ancoragemGeral);
+                });
             }
             catch (Exception)
             {
@@ -503,7 +506,7 @@ namespace BridaRix
                         ProjetoEncontrado projetoOferta = ProjetoDo(oferta.Novo);
                         string pastaOferta = projetoOferta == null ? null : projetoOferta.Pasta;
                         await Task.Run(() => ReaproveitamentoDeEncaixe.Aplicar(
-                            oferta, historico, pastaOferta));
+                            oferta, _mapas, pastaOferta, historico));
                         feitos++;
                     }
                     catch (Exception ex)

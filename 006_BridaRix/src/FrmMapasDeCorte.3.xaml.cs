@@ -1,10 +1,6 @@
-using BridaRix.Application.EncaixeEmLote;
 using BridaRix.Application.Interfaces;
-using BridaRix.Domain.Common;
 using BridaRix.Domain.Consumo;
-using BridaRix.Domain.Corel;
 using BridaRix.Domain.Geometria;
-using BridaRix.Domain.Produzir;
 using BridaRix.Domain.Projetos;
 using System;
 using System.Collections.Generic;
@@ -104,7 +100,7 @@ namespace BridaRix {
 						}
 						if (alterado) {
 							var doProjeto = new MapaEncontrado { Arquivo = arquivo, Mapa = encontrado.Mapa };
-							var novoArquivo = _mapas.SalvarMapa(ProjetoDo(doProjeto)?.Pasta, encontrado.Mapa, arquivo, carimbo);
+							var novoArquivo = _mapas.SalvarMapa(ProjetoDo(doProjeto)?.Pasta, encontrado.Mapa, arquivo, carimbo, false);
 							// The new name is kept in the grouped map's Origins, so a later retry
 							// and the saving of the grouped map use the current path.
 							origem.Arquivo = novoArquivo; // o mapa pode ter sido salvo com outro nome
@@ -202,7 +198,7 @@ namespace BridaRix {
 		}
 
 		private void btnEncaixeEmLote_Click(object sender, RoutedEventArgs e) {
-			EncaixarEmLote(Selecionados);
+			EncaixarEmLote(Selecionados, null);
 		}
 	}
 }

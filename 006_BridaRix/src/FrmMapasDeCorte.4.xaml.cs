@@ -1,12 +1,7 @@
 using BridaRix.Application.Interfaces;
-using BridaRix.Application.Mapping;
 using BridaRix.Domain;
 using BridaRix.Domain.Consumo;
 using BridaRix.Domain.Projetos;
-using BridaRix.Infrastructure.Bling;
-using BridaRix.Infrastructure.Consumo;
-using BridaRix.Infrastructure.Corel;
-using BridaRix.Infrastructure.Projetos;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

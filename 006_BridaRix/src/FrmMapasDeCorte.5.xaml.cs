@@ -51,7 +51,7 @@ namespace BridaRix
             {
                 var mudanca = _mapas.Reabrir(ProjetoDo(m)?.Pasta, m.Arquivo);
                 if (MapaAgrupado.Eh(m.Mapa))
-                    mudanca.Avisos.AddRange(AtualizarOrigens(m.Mapa, encaixar: false, negociar: false));
+                    mudanca.Avisos.AddRange(AtualizarOrigens(m.Mapa, remover: false, cortado: false));
                 return mudanca;
             }, "reaberto(s)");
         }
@@ -207,7 +207,7 @@ namespace BridaRix
                 {
                     // Deleting a grouped layout frees its material and runs the layout again in
                     // each source map, unlike reopening.
-                    var avisos = AtualizarOrigens(mapa.Mapa, encaixar: true);
+                    var avisos = AtualizarOrigens(mapa.Mapa, remover: true);
                     if (avisos.Count > 0)
                         Mensagem.Show(this, "Avisos ao liberar os mapas de origem:\n\n"
                             + string.Join("\n", avisos), "Encaixe agrupado",
@@ -223,7 +223,7 @@ namespace BridaRix
                     try
                     {
                         servicoSobras.Alterar(est =>
-                            est.Devolver(mapa.Mapa.Guid, mapa.Mapa.Mapa, Environment.UserName, forcar: true));
+                            est.Devolver(mapa.Mapa.Guid, mapa.Mapa.Mapa, Environment.UserName, registrar: true));
                     }
                     catch (Exception ex)
                     {
@@ -248,7 +248,7 @@ namespace BridaRix
                             + mapa.Numero + ").", "BridaRix");
                     }
                 }
-                Carregar();
+                Carregar(null);
             }
             catch (Exception ex)
             {

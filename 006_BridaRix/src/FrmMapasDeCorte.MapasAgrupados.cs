@@ -189,6 +189,14 @@ namespace BridaRix
                 .GroupBy(x => x.Mapa)
                 .ToDictionary(g => g.Key, g => new HashSet<string>(g.Select(x => x.Codigo), StringComparer.OrdinalIgnoreCase));
 
+            // Os materiais que cada mapa leva ao agrupado: os escolhidos que ele tem, menos os que já
+            // estão em outro agrupado nele.
+            IEnumerable<string> Sobrando(MapaEncontrado mapa, Dictionary<MapaEncontrado, HashSet<string>> fora) =>
+                codigos.Where(c => !(fora.TryGetValue(mapa, out var deForaDoMapa) && deForaDoMapa.Contains(c))
+                                   && MapaAgrupado.FacasDoMaterial(mapa.Mapa, c).Count > 0);
+            // Um material que sobra em menos de dois mapas não tem com quem agrupar.
+            bool QueSobram(string codigo) => escolhidos.Count(m => Sobrando(m, deFora).Contains(codigo, StringComparer.OrdinalIgnoreCase)) < 2;
+
             // Materials that QueSobram accepts are taken out of the grouping and only listed
             // afterwards. Removal compares case-insensitively, so a code picked as "abc" and
             // reported as "ABC" is still removed.
@@ -210,10 +218,15 @@ namespace BridaRix
             try
             {
                 // Maps whose remaining material set is empty are dropped, so MapaAgrupado.Gerar
-                // never receives an entry without materials. Sobrando is evaluated twice per kept
-                // map, once to filter and once to build the entry.
+                // never receives an entry without materials.
                 var entradas = escolhidos.Where(m => Sobrando(m, deFora).Any())
-                    .Select(m => new MapaAgrupado.Entrada(m.Mapa.ItensDeCorte(), Sobrando(m, deFora)))
+                    .Select(m => new MapaAgrupado.Entrada
+                    {
+                        Mapa = m.Mapa, Arquivo = m.Arquivo,
+                        CodigosDeFora = deFora.TryGetValue(m, out var deForaDoMapa) ? deForaDoMapa : new HashSet<string>(StringComparer.OrdinalIgnoreCase),
+                        AgrupamentoTamanho = Domain.Projetos.AgrupamentoDeNumeracao.DoMapa(m.Mapa, ProjetoDo(m)?.Projeto)?.Tamanho ?? 1,
+                        AgrupamentoInicio = Domain.Projetos.AgrupamentoDeNumeracao.DoMapa(m.Mapa, ProjetoDo(m)?.Projeto)?.Inicio ?? 0
+                    })
                     .ToList();
                 // Existing map numbers are passed in so the suggested number can differ from the
                 // ones already listed. When the list has no source, nothing is passed.
@@ -234,7 +247,7 @@ namespace BridaRix
             if (!ConferirDesenhosDoAgrupado(agrupado, out var desenhos)) { return; }
 
             string caminho;
-            try { caminho = _mapas.SalvarMapa(null, agrupado, null, DateTime.MinValue, backup: false); }
+            try { caminho = _mapas.SalvarMapa(null, agrupado, null, DateTime.MinValue, forcar: false); }
             catch (Exception ex)
             {
                 Mensagem.Erro(this, "Não foi possível gravar o mapa agrupado.", ex, null,
@@ -243,7 +256,7 @@ namespace BridaRix
             }
             // This runs only after the save succeeded. If saving throws, the origin maps are never
             // updated.
-            var avisos = AtualizarOrigens(agrupado, manterIntegridade: false, cortadoPreservado: null);
+            var avisos = AtualizarOrigens(agrupado, remover: false, cortado: null);
             if (avisos.Count > 0)
             {
                 Mensagem.Show(this, "Encaixe agrupado criado, com avisos:\n\n" + string.Join("\n", avisos),

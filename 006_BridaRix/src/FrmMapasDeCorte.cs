@@ -12,8 +12,6 @@ namespace BridaRix
 {
     public partial class FrmMapasDeCorte : Window
     {
-        private readonly IPecasDoDesenhoService _pecasDoDesenho;
-
         private void ConferirArquivo(string arquivo)
         {
             if (string.IsNullOrWhiteSpace(arquivo)) return;

@@ -52,13 +52,13 @@ namespace BridaRix
                             s.Numeracao, EstoqueDeSobras.Lados(s.EstoqueDireito, s.EstoqueEsquerdo), s.Precisa),
                         VerticalAlignment = VerticalAlignment.Center, MinWidth = 300
                     };
-                    // disponivel is false and Maximo caps each counter at the stock for that side,
+                    // Small counters; Maximo caps each counter at the stock for that side,
                     // so the operator cannot ask for more pieces than exist.
-                    var contDir = new Contador("Direito", s.UsarDireito, disponivel: false)
+                    var contDir = new Contador("Direito", s.UsarDireito, grande: false)
                     {
                         Maximo = s.EstoqueDireito, Margin = new Thickness(10, 0, 10, 0)
                     };
-                    var contEsq = new Contador("Esquerdo", s.UsarEsquerdo, disponivel: false) { Maximo = s.EstoqueEsquerdo };
+                    var contEsq = new Contador("Esquerdo", s.UsarEsquerdo, grande: false) { Maximo = s.EstoqueEsquerdo };
                     DockPanel.SetDock(ck, Dock.Left); linha.Children.Add(ck);
                     var direita = new StackPanel { Orientation = Orientation.Horizontal };
                     direita.Children.Add(contDir); direita.Children.Add(contEsq);

@@ -68,6 +68,91 @@ namespace BridaRix
         /// </summary>
         private string _modeloEmCache;
 
+        /// <summary>
+        /// Automação do Corel (cores CMYK, diálogo de cor) que a janela de exportação recebe; null sem
+        /// CorelDRAW.
+        /// </summary>
+        private readonly TelveLin.ICorelAutomationService _corelAutomation;
+
+        /// <summary>
+        /// O DockerUI abre esta aba pelo endereço "ModelagemView.xaml", o que pede um construtor sem
+        /// parâmetros: os serviços são criados aqui, sobre o CorelDRAW que o docker recebeu.
+        /// </summary>
+        public ModelagemView() : this(new ServicosDaModelagem(DockerUI.CorelApp))
+        {
+        }
+
+        private ModelagemView(ServicosDaModelagem servicos)
+            : this(servicos.Piques, servicos.MarcaPersonalizada, servicos.Offsets, servicos.PinosDeGabaritacao,
+                servicos.PinoMola, servicos.Vazadores, servicos.PiqueEmNo, servicos.ConfiguracoesDeElementos,
+                servicos.Rebuild, servicos.ConfiguracoesDeNomeacao, servicos.Nomeacao, servicos.AplicacaoAutomaticaDeMarcas,
+                servicos.FiltrosDeExportacao, servicos.Exportacao, servicos.DiretorioDeTrabalho, servicos.Projetos,
+                servicos.ArquivosEmUso, servicos.MapasDeCorte, servicos.PecasDoDesenho, servicos.Materiais,
+                servicos.EncaixeNoCorel, servicos.DocumentosDoCorel)
+        {
+            _corelAutomation = servicos.CorelAutomation;
+        }
+
+        /// <summary>
+        /// Os serviços da aba, montados uma vez. Os que falam com o Corel ficam null quando não há
+        /// CorelDRAW (os botões deles avisam); os de arquivos e configuração existem sempre.
+        /// </summary>
+        private sealed class ServicosDaModelagem
+        {
+            public readonly TelveLin.ICorelAutomationService CorelAutomation;
+            public readonly IPiquesService Piques;
+            public readonly IMarcaPersonalizadaService MarcaPersonalizada;
+            public readonly IOffsetsService Offsets;
+            public readonly IPinosDeGabaritacaoService PinosDeGabaritacao;
+            public readonly IPinoMolaService PinoMola;
+            public readonly IVazadoresService Vazadores;
+            public readonly IPiqueEmNoService PiqueEmNo;
+            public readonly IConfiguracoesDeElementosService ConfiguracoesDeElementos;
+            public readonly IRebuildService Rebuild;
+            public readonly IConfiguracoesDeNomeacaoService ConfiguracoesDeNomeacao;
+            public readonly INomeacaoService Nomeacao;
+            public readonly IAplicacaoAutomaticaDeMarcasService AplicacaoAutomaticaDeMarcas;
+            public readonly IFiltrosDeExportacaoService FiltrosDeExportacao;
+            public readonly IExportacaoService Exportacao;
+            public readonly IDiretorioDeTrabalhoService DiretorioDeTrabalho;
+            public readonly IProjetosService Projetos;
+            public readonly IArquivosEmUsoService ArquivosEmUso;
+            public readonly IMapasDeCorteService MapasDeCorte;
+            public readonly IPecasDoDesenhoService PecasDoDesenho;
+            public readonly IMateriaisService Materiais;
+            public readonly IEncaixeNoCorelService EncaixeNoCorel;
+            public readonly IDocumentosDoCorelService DocumentosDoCorel;
+
+            public ServicosDaModelagem(Corel.Interop.VGCore.Application app)
+            {
+                ConfiguracoesDeElementos = new ConfiguracoesDeElementosService();
+                ConfiguracoesDeNomeacao = new ConfiguracoesDeNomeacaoService();
+                FiltrosDeExportacao = new FiltrosDeExportacaoService();
+                DiretorioDeTrabalho = new DiretorioDeTrabalhoService();
+                Projetos = new ProjetosService(DiretorioDeTrabalho);
+                ArquivosEmUso = new ArquivosEmUsoService();
+                MapasDeCorte = new MapasDeCorteService(Projetos, DiretorioDeTrabalho);
+                Materiais = new MateriaisService(DiretorioDeTrabalho);
+                if (app == null) return;
+
+                CorelAutomation = new TelveLin.CorelAutomationService(app);
+                Piques = new PiquesService(app, ConfiguracoesDeNomeacao, CorelAutomation);
+                MarcaPersonalizada = new MarcaPersonalizadaService(app);
+                Offsets = new OffsetsService(app, CorelAutomation);
+                PinosDeGabaritacao = new PinosDeGabaritacaoService(ConfiguracoesDeElementos, CorelAutomation);
+                PinoMola = new PinoMolaService(ConfiguracoesDeElementos, CorelAutomation);
+                Vazadores = new VazadoresService(CorelAutomation);
+                PiqueEmNo = new PiqueEmNoService(app);
+                Rebuild = new RebuildService(CorelAutomation);
+                Nomeacao = new NomeacaoService(app, ConfiguracoesDeNomeacao, CorelAutomation);
+                AplicacaoAutomaticaDeMarcas = new AplicacaoAutomaticaDeMarcasService(app, Nomeacao, Piques);
+                Exportacao = new ExportacaoService(app, ConfiguracoesDeNomeacao, Nomeacao, CorelAutomation);
+                PecasDoDesenho = new PecasDoDesenhoService(app, Nomeacao);
+                EncaixeNoCorel = new EncaixeNoCorelService(app);
+                DocumentosDoCorel = new DocumentosDoCorelService(app);
+            }
+        }
+
         public ModelagemView(IPiquesService piquesService, IMarcaPersonalizadaService marcaPersonalizadaService,
             IOffsetsService offsetsService, IPinosDeGabaritacaoService pinosDeGabaritacaoService,
             IPinoMolaService pinoMolaService, IVazadoresService vazadoresService,

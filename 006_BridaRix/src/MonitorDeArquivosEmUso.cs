@@ -5,8 +5,6 @@ using System.Windows;
 using System.Windows.Threading;
 using BridaRix.Application.Interfaces;
 using BridaRix.Domain.Projetos;
-using BridaRix.Repositories;
-using BridaRix.Services;
 
 namespace BridaRix
 {

@@ -4,12 +4,10 @@ using System.Linq;
 using System.Text;
 using Corel.Interop.VGCore;
 using BridaRix.Domain;
-using BridaRix.Infrastructure;
 using BridaRix.Domain.Elementos;
 using BridaRix.Application.Interfaces;
 
 
-using IS_Corel;
 
 namespace BridaRix
 {
@@ -179,7 +177,7 @@ namespace BridaRix
 
         public AnaliseDeRenomeacao AnalisarReclassificacao()
         {
-            var analise = AnalisarElementosDaSelecao(permitirAlca: true);
+            var analise = AnalisarElementosDaSelecao(paraReclassificar: true);
             if (!analise.Ok) return analise;
 
             // a classe ATUAL dos elementos da seleção
@@ -209,7 +207,7 @@ namespace BridaRix
             if (classe.Length > 60)
                 return ResultadoNomeacao.Erro("O nome da classe pode ter no máximo 60 caracteres.");
 
-            var analise = AnalisarElementosDaSelecao(permitirAlca: true);
+            var analise = AnalisarElementosDaSelecao(paraReclassificar: true);
             if (!analise.Ok)
                 return ResultadoNomeacao.Erro(analise.Erro ?? "Nada reclassificável na seleção.");
 

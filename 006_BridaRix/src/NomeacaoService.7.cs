@@ -20,7 +20,7 @@ namespace BridaRix
         {
             if (!this.HasDoc()) return ResultadoNomeacao.Erro("Nenhum documento aberto.");
             if (acao == null || itens == null || itens.Count == 0) return ResultadoNomeacao.Erro("Marque na lista os elementos.");
-            if (acao.Tipo == TipoDeAcaoNosRastreados.NomearElemento) return NomearNaPecaQueContem(itens, acao);
+            if (acao.Tipo == TipoDeAcaoNosRastreados.NomearNaPeca) return NomearNaPecaQueContem(itens, acao);
 
             // Rename and model change write the typed value, so a blank value is rejected before
             // anything is selected; reclassify, sense and free rotation do not need it.

@@ -10,7 +10,6 @@ using Corel.Interop.VGCore;
 using BrineZo;
 using BridaRix.Application;
 using BridaRix.Application.Interfaces;
-using BridaRix.Common;
 using BridaRix.Domain;
 
 namespace BridaRix
@@ -19,6 +18,15 @@ namespace BridaRix
     {
         private readonly Corel.Interop.VGCore.Application _corel;
         private readonly IConfiguracoesDeNomeacaoService _configuracoes;
+        private readonly TelveLin.ICorelAutomationService _corelAutomation;
+
+        public NomeacaoService(Corel.Interop.VGCore.Application corel, IConfiguracoesDeNomeacaoService configuracoes,
+            TelveLin.ICorelAutomationService corelAutomation)
+        {
+            _corel = corel ?? throw new ArgumentNullException(nameof(corel));
+            _configuracoes = configuracoes ?? throw new ArgumentNullException(nameof(configuracoes));
+            _corelAutomation = corelAutomation ?? throw new ArgumentNullException(nameof(corelAutomation));
+        }
 
         // --- Tag-texto de âncora da peça ---
         // Tag_<NomePeca>: texto com a ficha da peça (JSON autocontido ou, no formato

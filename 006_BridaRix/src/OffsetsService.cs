@@ -12,6 +12,13 @@ namespace BridaRix
     public partial class OffsetsService : IOffsetsService
     {
         private readonly Corel.Interop.VGCore.Application _corel;
+        private readonly TelveLin.ICorelAutomationService _corelAutomation;
+
+        public OffsetsService(Corel.Interop.VGCore.Application corel, TelveLin.ICorelAutomationService corelAutomation)
+        {
+            _corel = corel ?? throw new ArgumentNullException(nameof(corel));
+            _corelAutomation = corelAutomation ?? throw new ArgumentNullException(nameof(corelAutomation));
+        }
 
         public bool HasDoc()
         {

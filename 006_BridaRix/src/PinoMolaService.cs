@@ -10,6 +10,13 @@ namespace BridaRix
     {
         private readonly Corel.Interop.VGCore.Application _corel = CorelApplicationProvider.Instance;
         private readonly IConfiguracoesDeElementosService _configuracoes;
+        private readonly TelveLin.ICorelAutomationService _corelAutomation;
+
+        public PinoMolaService(IConfiguracoesDeElementosService configuracoes, TelveLin.ICorelAutomationService corelAutomation)
+        {
+            _configuracoes = configuracoes ?? throw new ArgumentNullException(nameof(configuracoes));
+            _corelAutomation = corelAutomation ?? throw new ArgumentNullException(nameof(corelAutomation));
+        }
 
         public bool HasDoc() => _corel.Documents.Count > 0;
         /// <summary>

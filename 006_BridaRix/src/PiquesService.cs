@@ -12,6 +12,17 @@ namespace BridaRix
     {
         private readonly Corel.Interop.VGCore.Application _corel;
         private readonly Application.Interfaces.IConfiguracoesDeNomeacaoService? _configuracoes;
+        private readonly TelveLin.ICorelAutomationService _corelAutomation;
+
+        /// <summary>As configurações de nomeação podem faltar: as marcas usam então as cores padrão.</summary>
+        public PiquesService(Corel.Interop.VGCore.Application corel,
+            Application.Interfaces.IConfiguracoesDeNomeacaoService? configuracoes,
+            TelveLin.ICorelAutomationService corelAutomation)
+        {
+            _corel = corel ?? throw new ArgumentNullException(nameof(corel));
+            _configuracoes = configuracoes;
+            _corelAutomation = corelAutomation ?? throw new ArgumentNullException(nameof(corelAutomation));
+        }
 
         /// <summary>
         /// Diagnóstico da última execução de <see cref="DesenharPique"/>, preenchido em cada
@@ -22,6 +33,12 @@ namespace BridaRix
         // Margem extra (mm) exigida do comprimento do segmento na busca automática do ponto de aplicação.
         private const double MargemAplicacaoAutomatica = 2.0;
         private const double PassoAmostraFracao = 0.1;        // mm (passo de amostragem p/ achar a fração mais próxima do clique)
+
+        /// <summary>
+        /// No "platô como corcova", o platô vira uma corcova com esta fração da altura do pique,
+        /// para continuar distinguível dele na mesma curva.
+        /// </summary>
+        private const double FatorAlturaDoPlato = 0.5;
 
         /// <summary>
         /// Each bit takes 5 mm along the line, so a mark with 7 bits is 35 mm wide. This is the
@@ -47,7 +64,7 @@ namespace BridaRix
             // The hump variant builds the wave from a sampled unit plus the raw bits. The normal
             // variant builds it from the start positions of the 1-bits only.
             var ondaLocal = platoComoCorcova
-                ? ComposicaoDeMarcas.ComporComPlatoComoCorcova(CalculadoraDeOndaDePique.AmostrarUnidadeLocal(6), bits)
+                ? ComposicaoDeMarcas.ComporComPlatoComoCorcova(CalculadoraDeOndaDePique.AmostrarUnidadeLocal(6), bits, FatorAlturaDoPlato)
                 : CalculadoraDeOndaDePique.AmostrarOndaLocal(ObterBumpStartsXDosBits(bits), 6);
             // Height scaling changes only y. It runs before GarantirLarguraTotal so the closing
             // point added there stays on the baseline (y = 0).
@@ -83,7 +100,7 @@ namespace BridaRix
 
             var larguraMarca = LarguraDaMarca(bits);
             var ondaLocal = platoComoCorcova
-                ? ComposicaoDeMarcas.ComporComPlatoComoCorcova(unidadeLocal, bits)
+                ? ComposicaoDeMarcas.ComporComPlatoComoCorcova(unidadeLocal, bits, FatorAlturaDoPlato)
                 : ComposicaoDeMarcas.Compor(unidadeLocal, ObterBumpStartsXDosBits(bits));
             ondaLocal = AplicarAlturaDaOnda(ondaLocal, alturaOndaMm);
             GarantirLarguraTotal(ondaLocal, larguraMarca);
@@ -291,7 +308,7 @@ namespace BridaRix
             // whole wave directly from the bump starts.
             var safeUnidade = unidadeLocal ?? CalculadoraDeOndaDePique.AmostrarUnidadeLocal(6);
             var ondaLocal = platoComoCorcova
-                ? ComposicaoDeMarcas.ComporComPlatoComoCorcova(safeUnidade, bits)
+                ? ComposicaoDeMarcas.ComporComPlatoComoCorcova(safeUnidade, bits, FatorAlturaDoPlato)
                 : (unidadeLocal == null
                     ? CalculadoraDeOndaDePique.AmostrarOndaLocal(ObterBumpStartsXDosBits(bits), 6)
                     : ComposicaoDeMarcas.Compor(unidadeLocal, ObterBumpStartsXDosBits(bits)));

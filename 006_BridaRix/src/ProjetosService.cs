@@ -325,12 +325,12 @@ namespace BridaRix
 
                 // The trailing "\" makes the prefix test match whole folder names, so
                 // "Projetos2\..." is not taken as inside "Projetos".
-                var pasta = Path.GetFullPath(_diretorio.ObterPastaDeProjetos()).TrimEnd('\\') + "\\";
+                var pasta = Path.GetFullPath(_diretorio.ObterPastaDeProjetos()).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 var caminho = Path.GetFullPath(caminhoArquivo);
                 if (!caminho.StartsWith(pasta, StringComparison.OrdinalIgnoreCase)) return null;
 
                 var relativo = caminho.Substring(pasta.Length);
-                var indice = relativo.IndexOf('\\');
+                var indice = relativo.IndexOf(Path.DirectorySeparatorChar);
                 // A file directly in the projects folder (no separator) or an empty first segment
                 // belongs to no project.
                 if (indice <= 0) return null;

@@ -16,6 +16,12 @@ namespace BridaRix
     public partial class RebuildService : IRebuildService
     {
         private readonly Corel.Interop.VGCore.Application _corel = CorelApplicationProvider.Instance;
+        private readonly TelveLin.ICorelAutomationService _corelAutomation;
+
+        public RebuildService(TelveLin.ICorelAutomationService corelAutomation)
+        {
+            _corelAutomation = corelAutomation ?? throw new ArgumentNullException(nameof(corelAutomation));
+        }
         private const double PassoAmostraInterna = 0.1; // mm fixo — só para medir topologia
 
         // Densidade padrão usada para sugerir o numNos (e como fallback).

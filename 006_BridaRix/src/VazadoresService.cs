@@ -15,6 +15,12 @@ namespace BridaRix
     public partial class VazadoresService : IVazadoresService
     {
         private readonly Corel.Interop.VGCore.Application _corel = CorelApplicationProvider.Instance;
+        private readonly TelveLin.ICorelAutomationService _corelAutomation;
+
+        public VazadoresService(TelveLin.ICorelAutomationService corelAutomation)
+        {
+            _corelAutomation = corelAutomation ?? throw new ArgumentNullException(nameof(corelAutomation));
+        }
 
         public bool HasDoc() => _corel.Documents.Count > 0;
 

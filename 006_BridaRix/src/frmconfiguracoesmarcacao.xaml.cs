@@ -12,6 +12,18 @@ namespace BridaRix
     public partial class FrmConfiguracoesMarcacao : Window
     {
         private readonly IConfiguracoesDeNomeacaoService _configuracoes;
+        private readonly TelveLin.ICorelAutomationService _corelAutomation;
+
+        public FrmConfiguracoesMarcacao(Corel.Interop.VGCore.Application app, IConfiguracoesDeNomeacaoService configuracoes)
+        {
+            InitializeComponent();
+            TelveLin.LimitadorDeJanela.PrenderNaAreaDoCorel(this);
+            _configuracoes = configuracoes ?? throw new ArgumentNullException(nameof(configuracoes));
+            // O diálogo de cor nativo do Corel é aberto pela automação do mesmo Corel.
+            _corelAutomation = new TelveLin.CorelAutomationService(app);
+
+            CarregarDe(_configuracoes.Obter());
+        }
 
         private const int TamanhoMaximoDeCampo = 40;
 

@@ -18,6 +18,7 @@ namespace BridaRix
         private readonly IExportacaoService _exportacao;
         private readonly IFiltrosDeExportacaoService _filtros;
         private readonly IConfiguracoesDeNomeacaoService _configuracoesNomeacao;
+        private readonly ICorelAutomationService _corelAutomation;
         private ConfiguracoesDeExportacaoModel _config;
         private PreviaDeExportacao _previa;
         private bool _carregandoFiltros;

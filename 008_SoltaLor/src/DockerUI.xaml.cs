@@ -62,7 +62,7 @@ namespace SoltaLor
                 if (GerenciadorDeLicenca.Liberado(Modulo))
                 {
                     // Licenciado: abre o Studio normalmente na aba Principal.
-                    ContainerAbas.Navigate(new Uri("PrincipalView.xaml", UriKind.Relative), corelApp);
+                    ContainerAbas.Navigate(new Uri("Views/PrincipalView.xaml", UriKind.Relative), corelApp);
                 }
                 else
                 {
@@ -116,19 +116,19 @@ namespace SoltaLor
 
                     if (selectedItem.Header.ToString() == "Principal")
                     {
-                        targetUri = new Uri("PrincipalView.xaml", UriKind.Relative);
+                        targetUri = new Uri("Views/PrincipalView.xaml", UriKind.Relative);
                     }
                     else if (selectedItem.Header.ToString() == "Ajuda")
                     {
-                        targetUri = new Uri("AjudaView.xaml", UriKind.Relative);
+                        targetUri = new Uri("Views/AjudaView.xaml", UriKind.Relative);
                     }
                     else if (selectedItem.Header.ToString() == "Sobre")
                     {
-                        targetUri = new Uri("SobreView.xaml", UriKind.Relative);
+                        targetUri = new Uri("Views/SobreView.xaml", UriKind.Relative);
                     }
                     else if (selectedItem.Header.ToString() == "Config")
                     {
-                        targetUri = new Uri("ConfigView.xaml", UriKind.Relative);
+                        targetUri = new Uri("Views/ConfigView.xaml", UriKind.Relative);
                     }
 
                     if (targetUri != null)

@@ -103,11 +103,11 @@ namespace BridaRix.Application
             if (string.IsNullOrEmpty(nomeBase)) return null;
 
             // Barras normalizadas, para comparar caminhos escritos com uma ou outra.
-            string normalizado = caminho.Replace('/', '\\');
+            string normalizado = caminho.Replace('/', '\\').Replace('\\', Path.DirectorySeparatorChar);
             // The base name must appear as a whole folder between separators. For base D:\Trab,
             // the path X:\a\Trab\Mapas\m.json gives D:\Trab\Mapas\m.json. Only the first
             // occurrence is used.
-            int ponto = normalizado.IndexOf("\\" + nomeBase + "\\", StringComparison.OrdinalIgnoreCase);
+            int ponto = normalizado.IndexOf(Path.DirectorySeparatorChar + nomeBase + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
             if (ponto < 0) return null;
 
             // The + 2 skips the two separators around the folder name.

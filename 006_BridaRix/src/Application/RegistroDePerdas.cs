@@ -45,6 +45,16 @@ namespace BridaRix.Application
             return prazo == null ? (int?)null : (int)Math.Floor((prazo.Value - hoje.Date).TotalDays);
         }
 
+        /// <summary>Uma linha para a lista de perdas: mapa, faca, peça, quantidades e o prazo.</summary>
+        public string Resumo(int dias, DateTime hoje)
+        {
+            var faltam = DiasParaOPrazo(dias, hoje);
+            var prazo = faltam == null ? "" : faltam < 0 ? " - prazo vencido há " + (-faltam) + " dia(s)"
+                : faltam == 0 ? " - prazo vence hoje" : " - faltam " + faltam + " dia(s)";
+            return "  Mapa " + Mapa + " · " + Faca + " · " + TipoDePeca + " nº " + Numeracao
+                + ": " + Direito + " D + " + Esquerdo + " E" + prazo;
+        }
+
         /// <summary>O último dia para repor (registro do dia + prazo em dias).</summary>
         public DateTime? Prazo(int dias)
         {

@@ -163,7 +163,7 @@ namespace BridaRix.Application
             // ---------------- Cabeçalho ----------------
             pagina.Texto(Margem, 50, "LEVANTAMENTO DE MATERIAIS", 15, negrito: true);
             pagina.Texto(Margem, 67, "Conferir a largura de cada material antes de calcular os encaixes",
-                10, negrito: true, corCinza: 0.15);
+                10, negrito: true, cinza: 0.15);
 
             var modelos = mapas.Select(m => (m.Modelo ?? "").Trim())
                                .Where(m => m.Length > 0)
@@ -208,7 +208,7 @@ namespace BridaRix.Application
                     // share a tone.
                     pagina.Retangulo(x, y, w, alt, (i / 2) % 2 == 0 ? 0.965 : 1, 0.3, 0.8);
                     pagina.Texto(x + 4, y + 8, resumo[i + j].Key.ToUpper(PtBr), 5.8,
-                        negrito: true, corCinza: 0.45);
+                        negrito: true, cinza: 0.45);
                     double linhaY = y + AlturaDaLinha;
                     foreach (string trecho in valores[j])
                     {
@@ -316,9 +316,9 @@ namespace BridaRix.Application
                 p.Linha(Margem, 809.89, Margem + Largura, 809.89, 0.4, 0.6);
                 p.Texto(Margem, 819.89,
                     $"BridaRix · levantamento de materiais · {mapas.Count} mapa(s) · gerado em {geradoEm.ToString("dd/MM/yyyy HH:mm", PtBr)} por {geradoPor}",
-                    6.5, corCinza: 0.35);
+                    6.5, cinza: 0.35);
                 p.Texto(Margem + Largura, 819.89, $"página {i + 1} de {doc.Paginas.Count}",
-                    6.5, alinhamento: Alinhamento.Direita, corCinza: 0.35);
+                    6.5, alinhamento: Alinhamento.Direita, cinza: 0.35);
             }
 
             doc.Salvar(caminhoPdf);
@@ -379,7 +379,7 @@ namespace BridaRix.Application
                 NovaPagina();
                 // This must stay in step with the same marker in Tabela, which advances 14 pt
                 // instead of 16 before redrawing the header.
-                Pagina.Texto(Margem, Y + 8, "(continuação)", 7, corCinza: 0.5);
+                Pagina.Texto(Margem, Y + 8, "(continuação)", 7, cinza: 0.5);
                 Y += 16;
             }
 
@@ -402,7 +402,7 @@ namespace BridaRix.Application
                 foreach (string linha in DocumentoPdf.Quebrar(texto, Largura, 6.5))
                 {
                     Garantir(10);
-                    Pagina.Texto(Margem, Y + 7, linha, 6.5, corCinza: 0.4);
+                    Pagina.Texto(Margem, Y + 7, linha, 6.5, cinza: 0.4);
                     Y += 9;
                 }
                 Y += 2;
@@ -452,7 +452,7 @@ namespace BridaRix.Application
                     if (Y + alt > Limite)
                     {
                         NovaPagina();
-                        Pagina.Texto(Margem, Y + 8, "(continuação)", 7, corCinza: 0.5);
+                        Pagina.Texto(Margem, Y + 8, "(continuação)", 7, cinza: 0.5);
                         Y += 14;
                         DesenharCabecalho();
                     }
@@ -518,7 +518,7 @@ namespace BridaRix.Application
                 {
                     double x = Margem + i * largura;
                     Pagina.Linha(x + 6, Y, x + largura - 12, Y, 0.6, 0.2);
-                    Pagina.Texto(x + 6, Y + 10, campos[i], 7, corCinza: 0.35);
+                    Pagina.Texto(x + 6, Y + 10, campos[i], 7, cinza: 0.35);
                 }
                 Y += AlturaDaLinha;
             }

@@ -68,9 +68,9 @@ namespace SoltaLor.Models
             return corEncontrada;
         }
         /// <summary>
-        /// Expects four comma-separated parts, each from 0 to 255. Anything else gives a
-        /// transparent brush. For example, "0,255,255,0" gives pure red (255,0,0), and K at 255
-        /// gives black.
+        /// Expects four comma-separated parts, each from 0 to 100, as every CMYK text in the suite.
+        /// Anything else gives a transparent brush. For example, "0,100,100,0" gives pure red
+        /// (255,0,0), and K at 100 gives black.
         /// </summary>
         public SolidColorBrush ConvertCMYKToBrush(string cmyk)
         {
@@ -83,17 +83,10 @@ namespace SoltaLor.Models
             if (cmykArray.Length != 4)
                 return Brushes.Transparent;
 
-            if (byte.TryParse(cmykArray[0], out byte c) &&
-                byte.TryParse(cmykArray[1], out byte m) &&
-                byte.TryParse(cmykArray[2], out byte y) &&
-                byte.TryParse(cmykArray[3], out byte k))
+            // Each channel is (1 − ink) × (1 − black) × 255, on the 0-100 scale of CmykColorHelper.
+            // For example, C 50 with K 0 gives about 128.
+            if (CmykColorHelper.TryConverterParaRgb(cmyk, out byte r, out byte g, out byte b))
             {
-                // Each channel is (1 − ink) × (1 − black) × 255, truncated to a byte. For example,
-                // C 128 with K 0 gives about 127.
-                byte r = (byte)(255 * (1 - (c / 255.0)) * (1 - (k / 255.0)));
-                byte g = (byte)(255 * (1 - (m / 255.0)) * (1 - (k / 255.0)));
-                byte b = (byte)(255 * (1 - (y / 255.0)) * (1 - (k / 255.0)));
-
                 return new SolidColorBrush(Color.FromRgb(r, g, b));
             }
 

@@ -6,7 +6,6 @@ using Corel.Interop.VGCore;
 using TelveLin;
 using SoltaLor.Helpers;
 using SoltaLor.Models;
-using SoltaLor.Models.Exceptions;
 using SoltaLor.Services.Interfaces;
 using Newtonsoft.Json.Linq;
 
@@ -379,7 +378,7 @@ public class CorelService : ICorelService
                 {
                     // Worked example: a height of 10 and a width of 20 give (10 / 0.25) × 20 =
                     // 800.
-                    totalLength = (sp.SizeHeight / resolution) * sp.SizeWidth;
+                    totalLength += (sp.SizeHeight / resolution) * sp.SizeWidth;
                 }
                 else
                 {

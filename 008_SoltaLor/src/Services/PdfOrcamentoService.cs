@@ -3,7 +3,9 @@ using SoltaLor.Helpers;
 using SoltaLor.Models;
 using SoltaLor.Services.Interfaces;
 using PdfSharp.Drawing;
+using PdfSharp.Fonts;
 using PdfSharp.Pdf;
+using PdfSharp.Snippets.Font;
 using System;
 using System.Linq;
 
@@ -21,6 +23,17 @@ namespace SoltaLor.Services
         /// </summary>
         private readonly INotificador _notificador;
         private const double Margem = 40;
+
+        /// <summary>
+        /// PDFsharp 6 finds no system font by itself: Arial comes from the Windows fonts folder, and
+        /// where there is none (no Windows, or no Arial) the package's own failsafe font is used.
+        /// Set once, before any font is made.
+        /// </summary>
+        static PdfOrcamentoService()
+        {
+            GlobalFontSettings.UseWindowsFontsUnderWindows = true;
+            GlobalFontSettings.FallbackFontResolver = new FailsafeFontResolver();
+        }
 
         public PdfOrcamentoService(INotificador notificador)
         {
@@ -52,12 +65,12 @@ namespace SoltaLor.Services
 
             try
             {
-                XFont fonteTitulo = new XFont("Arial", 20, XFontStyle.Bold);
-                XFont fonteSecao = new XFont("Arial", 13, XFontStyle.Bold);
-                XFont fonteNormal = new XFont("Arial", 11, XFontStyle.Regular);
-                XFont fonteNormalBold = new XFont("Arial", 11, XFontStyle.Bold);
-                XFont fonteItemDetalhe = new XFont("Arial", 9, XFontStyle.Regular);
-                XFont fonteTotal = new XFont("Arial", 16, XFontStyle.Bold);
+                XFont fonteTitulo = new XFont("Arial", 20, XFontStyleEx.Bold);
+                XFont fonteSecao = new XFont("Arial", 13, XFontStyleEx.Bold);
+                XFont fonteNormal = new XFont("Arial", 11, XFontStyleEx.Regular);
+                XFont fonteNormalBold = new XFont("Arial", 11, XFontStyleEx.Bold);
+                XFont fonteItemDetalhe = new XFont("Arial", 9, XFontStyleEx.Regular);
+                XFont fonteTotal = new XFont("Arial", 16, XFontStyleEx.Bold);
 
                 // Everything is drawn on this one page. Long item lists keep moving y down past
                 // the bottom, because no new page is ever added.

@@ -21,6 +21,7 @@ namespace SoltaLor.ViewModels
     public partial class MateriaPrimaViewModel : INotifyPropertyChanged
     {
         private readonly IMaterialService _materialService;
+        private readonly ICorelAutomationService _corelAutomation;
         private ObservableCollection<MateriaPrimaModel> _listaDeMateriasPrimas;
         private MateriaPrimaModel _materiaPrimaSelecionada;
         private MateriaPrimaModel _materiaPrimaOriginal; // Para cancelar edição

@@ -27,6 +27,7 @@ namespace SoltaLor.ViewModels
         private string _novoNomeParaRenomear;
         private string _nomeNovaPaleta;
         private string _statusMessage;
+        private readonly ICorelAutomationService _corelAutomation;
 
         public ObservableCollection<string> ListaDePaletas
         {

@@ -24,6 +24,9 @@ namespace BridaRix.Application.Interfaces
         /// </summary>
         ResultadoAplicacao Aplicar(IReadOnlyList<PosicionamentoDePeca> posicionamentos, RetanguloChapa faixa);
 
+        /// <summary>Peças para o encaixe lidas do documento ativo, pelo nome de cada uma.</summary>
+        Dictionary<string, PecaParaEncaixe> ExtrairPecasPorNome(IEnumerable<string> nomesDasPecas, double toleranciaSimplificacaoMm, List<string> avisos);
+
         /// <summary>
         /// Cria, num documento CorelDRAW atualmente em memória, uma página para cada `PaginaDeCorte`
         /// (mesma página física reposta com a maquina do mapa e seu blueprint na mesa do mapa). O operador

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using BridaRix.Domain.CorelUI;
 using BridaRix.Domain.Projetos;
 
 namespace BridaRix.Domain.Consumo

@@ -57,6 +57,8 @@ namespace BridaRix.Domain.Consumo
 
     public class CopiaPosicionada
     {
+        /// <summary>A peça-mestre (o desenho) de que a cópia saiu.</summary>
+        public BrineZo.Domain.PecaParaEncaixe Mestre { get; set; }
         public bool Espelhada { get; set; }
         public double AnguloGraus { get; set; }
         public double DeltaXMm { get; set; }
@@ -70,6 +72,9 @@ namespace BridaRix.Domain.Consumo
     {
         /// <summary>Cópia em imagem espelho.</summary>
         public bool Espelhada { get; set; }
+
+        /// <summary>A peça-mestre (o desenho) de que a cópia saiu.</summary>
+        public BrineZo.Domain.PecaParaEncaixe Mestre { get; set; }
 
         public ItemDoMapa Item { get; set; }
         public int Numeracao { get; set; }
@@ -140,6 +145,9 @@ namespace BridaRix.Domain.Consumo
         /// unlimited rolls.
         /// </summary>
         public int? RolosDisponiveis { get; set; }
+
+        /// <summary>De qual item, numeração e mestre saiu cada cópia do encaixe.</summary>
+        public Dictionary<BrineZo.Domain.PecaParaEncaixe, OrigemDaCopia> Origens { get; set; }
     }
 
     /// <summary>Resultado final da busca de encaixe.</summary>

@@ -22,5 +22,8 @@ namespace BridaRix.Domain.Consumo
 
         /// <summary>Sem desenho ainda; nada foi medido.</summary>
         NaoAvaliado,
+
+        /// <summary>Todas as peças da faca entraram no encaixe.</summary>
+        Completo,
     }
 }
