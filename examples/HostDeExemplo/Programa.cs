@@ -20,7 +20,8 @@ namespace HostDeExemplo
             {
                 ("IS Caixas", app => new NorbeTra.DockerUI(app)),
                 ("IS Montagens", app => new TelroDor.DockerUI(app)),
-                // SoltaLor ("IS Orçamento") e BridaRix ("IS Modelagem") entram aqui, uma linha cada,
+                ("IS Orçamento", app => new SoltaLor.DockerUI(app)),
+                // BridaRix ("IS Modelagem") entra aqui, uma linha,
                 // com a referência ao projeto no HostDeExemplo.csproj.
             };
 
