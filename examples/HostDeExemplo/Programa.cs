@@ -21,8 +21,7 @@ namespace HostDeExemplo
                 ("IS Caixas", app => new NorbeTra.DockerUI(app)),
                 ("IS Montagens", app => new TelroDor.DockerUI(app)),
                 ("IS Orçamento", app => new SoltaLor.DockerUI(app)),
-                // BridaRix ("IS Modelagem") entra aqui, uma linha,
-                // com a referência ao projeto no HostDeExemplo.csproj.
+                ("IS Modelagem", app => new BridaRix.DockerUI(app)),
             };
 
             var aplicacao = new System.Windows.Application { ShutdownMode = ShutdownMode.OnLastWindowClose };
