@@ -22,6 +22,7 @@ namespace BridaRix
         {
             _corelAutomation = corelAutomation ?? throw new ArgumentNullException(nameof(corelAutomation));
         }
+
         private const double PassoAmostraInterna = 0.1; // mm fixo — só para medir topologia
 
         // Densidade padrão usada para sugerir o numNos (e como fallback).

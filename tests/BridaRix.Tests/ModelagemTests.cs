@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BridaRix.Domain;
+using Corel.Interop.VGCore;
+using Xunit;
+
+namespace BridaRix.Tests
+{
+    // Os serviços da aba Modelagem que não passam pelo WPF (issue 12), sobre o substituto do Corel.
+    // As configurações vão para a pasta de dados temporária. A exportação não roda aqui:
+    // ExportacaoService pede um INomeacaoService, e nenhuma classe que implemente essa interface
+    // carrega no mono (ObterCorPreview devolve System.Windows.Media.Color).
+    [Collection(PastaDeDadosTemporaria.Colecao)]
+    public class ModelagemTests
+    {
+        readonly ApplicationClass _corel = new ApplicationClass();
+        readonly Document _documento;
+        readonly Layer _camada;
+        readonly ConfiguracoesDeNomeacaoService _nomeacaoConfig = new ConfiguracoesDeNomeacaoService();
+
+        public ModelagemTests()
+        {
+            PastaDeDadosTemporaria.NovaPasta("modelagem");
+            _documento = _corel.CreateDocument();
+            _camada = _documento.ActiveLayer;
+        }
+
+        // O docker só abre a aba Modelagem (e a Config) com a licença do módulo; o substituto do
+        // servidor de licenças sempre recusa.
+        [Fact]
+        public void Modelagem_SemLicenca_Recusada()
+        {
+            Assert.False(QuanoLia.GerenciadorDeLicenca.Liberado("Modelagem"));
+        }
+
+        [Fact]
+        public void Configuracoes_PadraoGravadasERelidas()
+        {
+            var nomeacao = _nomeacaoConfig.Obter();
+            Assert.Contains(nomeacao.TiposPeca, t => t.Nome == "Gaspea");
+            Assert.Contains("Sentido", nomeacao.Elementos);
+            nomeacao.TiposPeca.Add(new TipoPecaConfig { Nome = "Taloneira", Camada = "Escala" });
+            nomeacao.AlturaDaOndaMm = 3.5;
+            _nomeacaoConfig.Salvar(nomeacao);
+            var relida = new ConfiguracoesDeNomeacaoService().Obter();
+            Assert.Contains(relida.TiposPeca, t => t.Nome == "Taloneira");
+            Assert.Equal(3.5, relida.AlturaDaOndaMm);
+
+            var elementosService = new ConfiguracoesDeElementosService();
+            var elementos = elementosService.Obter();
+            Assert.Equal(new List<double> { 2, 2.5, 3, 3.5, 4, 4.5, 5 }, elementos.VazadoresDiametrosMm);
+            elementos.PinoMolaDiametroExternoMm = 6;
+            elementos.VazadoresDiametrosMm.Add(8);
+            elementosService.Salvar(elementos);
+            var elementosRelidos = new ConfiguracoesDeElementosService().Obter();
+            Assert.Equal(6, elementosRelidos.PinoMolaDiametroExternoMm);
+            Assert.Contains(8.0, elementosRelidos.VazadoresDiametrosMm);
+
+            var filtrosService = new FiltrosDeExportacaoService();
+            var filtros = filtrosService.Obter();
+            Assert.Equal("Gbos", filtros.FiltroAtivo);
+            var novo = filtrosService.CriarFiltroVazio("Laser");
+            novo.Elementos.Add(new RegraDeElemento { Elemento = "Contorno", Exportar = true });
+            novo.ToleranciaMm = -1;
+            filtros.Filtros.Add(novo);
+            filtros.Filtros.Add(new FiltroDeExportacao { Nome = " " });
+            filtrosService.Salvar(filtros);
+            var relidos = new FiltrosDeExportacaoService().Obter();
+            var laser = relidos.Filtros.Single(x => x.Nome == "Laser");
+            Assert.Equal(new[] { "Cor fixa", "0,0,0,100" }, new[] { laser.Elementos[0].ModoCor, laser.Elementos[0].CorCmyk });
+            Assert.Equal(0.1, laser.ToleranciaMm);
+            Assert.Equal(2, relidos.Filtros.Count);
+        }
+
+        [Fact]
+        public void MarcaPersonalizada_CapturadaEListada()
+        {
+            var marcas = new MarcaPersonalizadaService(_corel);
+            Assert.Throws<InvalidOperationException>(() => marcas.CapturarSelecaoAtual());
+
+            // Um "V" de 10 mm de base e 6 mm de altura: a base vira 5 mm e a altura é limitada à do pique.
+            var curva = _corel.CreateCurve(_documento);
+            var traco = curva.CreateSubPath(0, 0);
+            traco.AppendLineSegment(5, 6);
+            traco.AppendLineSegment(10, 0);
+            var desenho = _camada.CreateCurve(curva);
+            desenho.CreateSelection();
+            var capturada = marcas.CapturarSelecaoAtual();
+            Assert.Equal(101, capturada.Pontos.Count);
+            Assert.Equal(0, capturada.Pontos[0].U, 6);
+            Assert.Equal(5, capturada.Pontos[100].U, 6);
+            Assert.Equal(2.3745, capturada.Pontos.Max(p => Math.Abs(p.V)), 4);
+
+            capturada.Nome = "V";
+            marcas.Salvar(new List<MarcaPersonalizadaPredefinida> { capturada });
+            var lida = Assert.Single(new MarcaPersonalizadaService(_corel).Listar());
+            Assert.Equal("V", lida.Nome);
+            Assert.Equal(101, lida.Pontos.Count);
+
+            _camada.CreateRectangle(0, 10, 10, 0).AddToSelection();
+            Assert.Throws<InvalidOperationException>(() => marcas.CapturarSelecaoAtual());
+        }
+    }
+}
