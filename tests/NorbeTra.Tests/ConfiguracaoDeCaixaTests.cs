@@ -19,6 +19,8 @@ namespace NorbeTra.Tests
         {
             Environment.SetEnvironmentVariable("HOME", _casa);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_casa, ".config"));
+            // A pasta das licenças também fica no HOME temporário (e não em CommonApplicationData).
+            ConfiguracaoLicenciamento.PastaDados = Path.Combine(_casa, "licenca");
         }
 
         public void Dispose()

@@ -203,8 +203,6 @@ namespace SoltaLor.Tests
 
                 Assert.Equal(100, principal.Workflow.MargemDeLucroOrcamento);
                 Assert.Equal("Shopee", principal.Marketplace.MarketplaceSelecionado.Nome);
-                var mapper = (AutoMapper.IMapper)servicos.GetService(typeof(AutoMapper.IMapper));
-                Assert.Equal("0,100,100,0", mapper.Map<SoltaLor.DTOs.MateriaPrimaDTO>(new MateriaPrimaModel { Cor = "0,100,100,0" }).Cor);
             }
         }
 

@@ -12,7 +12,7 @@ namespace SoltaLor.Styles
         /// <summary>
         /// O único tema que o addon traz.
         /// </summary>
-        private static readonly Uri UriDoTemaPadrao = new Uri("/SoltaLor;component/Styles/TemaPadrao.xaml", UriKind.Relative);
+        private static readonly Uri UriDoTemaPadrao = new Uri("/SoltaLor;component/src/Styles/TemaPadrao.xaml", UriKind.Relative);
 
         private readonly ResourceDictionary _recursos;
 
