@@ -21,7 +21,7 @@ namespace BridaRix.Tests
 
         public ModelagemTests()
         {
-            PastaDeDadosTemporaria.NovaPasta("modelagem");
+            PastaDeDadosTemporaria.NovaPasta("modelagem"); // HOME temporário antes das configurações
             _documento = _corel.CreateDocument();
             _camada = _documento.ActiveLayer;
         }

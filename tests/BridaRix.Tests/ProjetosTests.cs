@@ -308,6 +308,8 @@ namespace BridaRix.Tests
             Environment.SetEnvironmentVariable("HOME", raiz);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(raiz, ".config"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(raiz, ".local", "share"));
+            // A pasta das licenças também (e não em CommonApplicationData).
+            QuanoLia.ConfiguracaoLicenciamento.PastaDados = Path.Combine(raiz, "licenca");
             return raiz;
         }
 
