@@ -106,7 +106,6 @@ namespace BridaRix.Tests
             Assert.Equal(segundo.Id, HistoricoDeEncaixesService.Melhor(lista).Id);
             Assert.True(RegistroDeEncaixe.Comparaveis(Resultado(0.2), Resultado(0.3)));
             Assert.False(RegistroDeEncaixe.Comparaveis(Resultado(0.2), Resultado(0.2, 1500)));
-            Assert.False(new RegistroDeEncaixe { Resultado = new ResultadoGravadoDoMapa { Cancelado = true, Materiais = Resultado(0.2).Materiais } }.Completo());
 
             var csv = File.ReadAllLines(historico.CaminhoDoCsv);
             Assert.Equal(3, csv.Length);

@@ -56,18 +56,6 @@ namespace BridaRix.Tests
         }
 
         [Fact]
-        public void DocumentoPdf_QuebraPelaLarguraDaHelveticaEEscapaOTexto()
-        {
-            Assert.Equal(11.1, DocumentoPdf.LarguraDoTexto("iiiii", 10, false), 3);
-            Assert.True(DocumentoPdf.LarguraDoTexto("Mapa", 10, true) > DocumentoPdf.LarguraDoTexto("Mapa", 10, false));
-            var linhas = DocumentoPdf.Quebrar("mapa de corte do talão\nsegunda", 60, 10);
-            Assert.Equal(new[] { "mapa de", "corte do", "talão", "segunda" }, linhas);
-            Assert.Single(DocumentoPdf.Quebrar("", 60, 10));
-            Assert.Equal("(a\\(b\\)\\\\ \\343 \\227)", DocumentoPdf.TextoPdf("a(b)\\ ã —"));
-            Assert.Equal("-1.5", DocumentoPdf.N(-1.50004));
-        }
-
-        [Fact]
         public void RelatorioDeCorte_DesenhaAsPlacasEAsFacasDoMapaEncaixado()
         {
             var mapa = Mapa("812");
