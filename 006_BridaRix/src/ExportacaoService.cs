@@ -75,13 +75,6 @@ namespace BridaRix
         }
 
         /// <summary>
-        /// Os itens que saem no arquivo de corte de uma peça: as formas dela classificadas pelo
-        /// filtro (as sem regra, ou com "Exportar" desligado, ficam de fora).
-        /// </summary>
-        public IList<ItemDeExportacao> ItensParaExportar(IList<Shape> formas, FiltroDeExportacao filtro)
-            => ClassificarFormas(formas, filtro);
-
-        /// <summary>
         /// Opcional: recebe o andamento de cada etapa da exportação.
         /// </summary>
         public Action<string> Registrar { get; set; }

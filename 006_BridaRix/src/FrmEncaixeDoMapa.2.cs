@@ -206,8 +206,8 @@ namespace BridaRix
                 List<string> codigosDoLayout = layout.Paginas.SelectMany(pg => pg.Copias).Select(c => c.P)
                     .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
                 Dictionary<string, GeometriaDaPeca> geometria = _agrupado != null
-                    ? _agrupado.LerGeometria(codigosDoLayout, shapes => _saidas.Exportacao.ItensParaExportar(shapes, filtro), ToleranciaDoArquivoMm, avisos, Registro)
-                    : _corel.LerGeometriaParaCorte(codigosDoLayout, shapes => _saidas.Exportacao.ItensParaExportar(shapes, filtro), ToleranciaDoArquivoMm, avisos, Registro);
+                    ? _agrupado.LerGeometria(codigosDoLayout, shapes => _saidas.Exportacao.ClassificarFormas(shapes, filtro), ToleranciaDoArquivoMm, avisos, Registro)
+                    : _corel.LerGeometriaParaCorte(codigosDoLayout, shapes => _saidas.Exportacao.ClassificarFormas(shapes, filtro), ToleranciaDoArquivoMm, avisos, Registro);
                 Registro.Memoria(string.Format("{0} peça(s) lida(s)", geometria.Count));
 
                 // As miniaturas das peças na pasta de produção. Falha aqui nunca impede o corte.

@@ -90,7 +90,7 @@ namespace BridaRix
             // A machine that doesn't normalize to a known one shows as "Pelo formato".
             cmbMaquina.SelectedItem = MaquinasDeCorte.Normalizar(filtro.Maquina) ?? PeloFormato;
             cmbTextosComo.ItemsSource = ModosDeTexto.Todos;
-            // Any text mode other than ManterComoTexto is shown as ConverterEmCurvas.
+            // Any text mode other than Texto is shown as Curvas.
             cmbTextosComo.SelectedItem = filtro.TextosComo == ModosDeTexto.Texto
                 ? ModosDeTexto.Texto : ModosDeTexto.Curvas;
             // A tolerance of zero or less shows 0.1 instead. It is written in the current culture,

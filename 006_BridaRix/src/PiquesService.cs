@@ -35,12 +35,6 @@ namespace BridaRix
         private const double PassoAmostraFracao = 0.1;        // mm (passo de amostragem p/ achar a fração mais próxima do clique)
 
         /// <summary>
-        /// No "platô como corcova", o platô vira uma corcova com esta fração da altura do pique,
-        /// para continuar distinguível dele na mesma curva.
-        /// </summary>
-        private const double FatorAlturaDoPlato = 0.5;
-
-        /// <summary>
         /// Each bit takes 5 mm along the line, so a mark with 7 bits is 35 mm wide. This is the
         /// width before any size factor is applied.
         /// </summary>
@@ -64,7 +58,7 @@ namespace BridaRix
             // The hump variant builds the wave from a sampled unit plus the raw bits. The normal
             // variant builds it from the start positions of the 1-bits only.
             var ondaLocal = platoComoCorcova
-                ? ComposicaoDeMarcas.ComporComPlatoComoCorcova(CalculadoraDeOndaDePique.AmostrarUnidadeLocal(6), bits, FatorAlturaDoPlato)
+                ? ComposicaoDeMarcas.ComporComPlatoComoCorcova(CalculadoraDeOndaDePique.AmostrarUnidadeLocal(6), bits, ComposicaoDeMarcas.FatorAlturaPadraoDoPlato)
                 : CalculadoraDeOndaDePique.AmostrarOndaLocal(ObterBumpStartsXDosBits(bits), 6);
             // Height scaling changes only y. It runs before GarantirLarguraTotal so the closing
             // point added there stays on the baseline (y = 0).
@@ -100,7 +94,7 @@ namespace BridaRix
 
             var larguraMarca = LarguraDaMarca(bits);
             var ondaLocal = platoComoCorcova
-                ? ComposicaoDeMarcas.ComporComPlatoComoCorcova(unidadeLocal, bits, FatorAlturaDoPlato)
+                ? ComposicaoDeMarcas.ComporComPlatoComoCorcova(unidadeLocal, bits, ComposicaoDeMarcas.FatorAlturaPadraoDoPlato)
                 : ComposicaoDeMarcas.Compor(unidadeLocal, ObterBumpStartsXDosBits(bits));
             ondaLocal = AplicarAlturaDaOnda(ondaLocal, alturaOndaMm);
             GarantirLarguraTotal(ondaLocal, larguraMarca);
@@ -308,7 +302,7 @@ namespace BridaRix
             // whole wave directly from the bump starts.
             var safeUnidade = unidadeLocal ?? CalculadoraDeOndaDePique.AmostrarUnidadeLocal(6);
             var ondaLocal = platoComoCorcova
-                ? ComposicaoDeMarcas.ComporComPlatoComoCorcova(safeUnidade, bits, FatorAlturaDoPlato)
+                ? ComposicaoDeMarcas.ComporComPlatoComoCorcova(safeUnidade, bits, ComposicaoDeMarcas.FatorAlturaPadraoDoPlato)
                 : (unidadeLocal == null
                     ? CalculadoraDeOndaDePique.AmostrarOndaLocal(ObterBumpStartsXDosBits(bits), 6)
                     : ComposicaoDeMarcas.Compor(unidadeLocal, ObterBumpStartsXDosBits(bits)));

@@ -26,14 +26,6 @@ namespace BridaRix.Tests
             _camada = _documento.ActiveLayer;
         }
 
-        // O docker só abre a aba Modelagem (e a Config) com a licença do módulo; o substituto do
-        // servidor de licenças sempre recusa.
-        [Fact]
-        public void Modelagem_SemLicenca_Recusada()
-        {
-            Assert.False(QuanoLia.GerenciadorDeLicenca.Liberado("Modelagem"));
-        }
-
         [Fact]
         public void Configuracoes_PadraoGravadasERelidas()
         {

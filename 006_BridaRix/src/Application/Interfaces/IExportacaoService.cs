@@ -45,9 +45,6 @@ namespace BridaRix.Application.Interfaces
         /// <summary>Usa o filtro ativo (ou o informado) para decidir peça/detalhe/texto.</summary>
         IList<ItemDeExportacao> ClassificarFormas(IList<Shape> formas, FiltroDeExportacao filtro);
 
-        /// <summary>Os itens do arquivo de corte de uma peça, pela classificação do filtro.</summary>
-        IList<ItemDeExportacao> ItensParaExportar(IList<Shape> formas, FiltroDeExportacao filtro);
-
         /// <summary>
         /// Callback opcional para a ExportacaoWindow exibir cada registro operacional
         /// do service na aba Sistema. null silencia logs.
