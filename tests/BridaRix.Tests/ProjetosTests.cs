@@ -8,6 +8,7 @@ using BridaRix.Application;
 using BridaRix.Domain.Consumo;
 using BridaRix.Domain.Dados;
 using BridaRix.Domain.Projetos;
+using IS.Testes;
 using Xunit;
 
 namespace BridaRix.Tests
@@ -303,11 +304,8 @@ namespace BridaRix.Tests
 
         static string CriarRaiz()
         {
-            var raiz = Path.Combine(Path.GetTempPath(), "BridaRix.Tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(raiz);
-            Environment.SetEnvironmentVariable("HOME", raiz);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(raiz, ".config"));
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(raiz, ".local", "share"));
+            // Uma casa só para a execução inteira: não é devolvida.
+            var raiz = new CasaTemporaria("BridaRix.Tests").Caminho;
             // A pasta das licenças também (e não em CommonApplicationData).
             QuanoLia.ConfiguracaoLicenciamento.PastaDados = Path.Combine(raiz, "licenca");
             return raiz;

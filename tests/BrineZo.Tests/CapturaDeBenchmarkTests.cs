@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using BrineZo.Application;
 using BrineZo.Domain;
+using IS.Testes;
 using Xunit;
 
 namespace BrineZo.Tests
@@ -12,17 +13,9 @@ namespace BrineZo.Tests
         [Fact]
         public void GravaELeUmCasoNaPastaDeBenchmark()
         {
-            string home = Path.Combine(Path.GetTempPath(), "brinezo-home-" + Guid.NewGuid().ToString("N"));
-            string homeAntes = Environment.GetEnvironmentVariable("HOME");
-            string xdgAntes = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-            // Mono reads HOME once at start-up but XDG_DATA_HOME on every call, so both point into
-            // the temporary HOME.
-            Environment.SetEnvironmentVariable("HOME", home);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, ".local", "share"));
-            try
+            using (var casa = new CasaTemporaria("brinezo-home"))
             {
-                Directory.CreateDirectory(home);
-                Assert.StartsWith(home, CapturaDeBenchmark.Pasta);
+                Assert.StartsWith(casa.Caminho, CapturaDeBenchmark.Pasta);
                 Assert.False(CapturaDeBenchmark.Ativa);
 
                 var molde = NestingTests.Peca("a", 30, 20);
@@ -49,12 +42,6 @@ namespace BrineZo.Tests
 
                 File.WriteAllText(arquivos[0], "{\"Versao\":2}");
                 Assert.Throws<InvalidDataException>(() => CapturaDeBenchmark.Ler(arquivos[0]));
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("HOME", homeAntes);
-                Environment.SetEnvironmentVariable("XDG_DATA_HOME", xdgAntes);
-                try { Directory.Delete(home, true); } catch { }
             }
         }
     }

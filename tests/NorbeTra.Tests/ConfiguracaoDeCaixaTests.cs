@@ -2,35 +2,26 @@ using System;
 using System.IO;
 using NorbeTra.Application.Caixas;
 using NorbeTra.Domain.Caixas;
+using IS.Testes;
 using QuanoLia;
 using Xunit;
 
 namespace NorbeTra.Tests
 {
-    // A pasta de dados (ApplicationData\IS Studio\Caixas) sob um HOME temporário: o mono lê HOME
-    // uma vez só, mas XDG_CONFIG_HOME a cada chamada, então os dois apontam pra ele.
+    // A pasta de dados (ApplicationData\IS Studio\Caixas) sob um HOME temporário.
     public class ConfiguracaoDeCaixaTests : IDisposable
     {
-        private readonly string _casa = Path.Combine(Path.GetTempPath(), "norbetra-" + Guid.NewGuid().ToString("N"));
-        private readonly string _homeAntes = Environment.GetEnvironmentVariable("HOME");
-        private readonly string _xdgAntes = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        private readonly CasaTemporaria _casa = new CasaTemporaria("norbetra");
 
         public ConfiguracaoDeCaixaTests()
         {
-            Environment.SetEnvironmentVariable("HOME", _casa);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_casa, ".config"));
             // A pasta das licenças também fica no HOME temporário (e não em CommonApplicationData).
-            ConfiguracaoLicenciamento.PastaDados = Path.Combine(_casa, "licenca");
+            ConfiguracaoLicenciamento.PastaDados = Path.Combine(_casa.Caminho, "licenca");
         }
 
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("HOME", _homeAntes);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _xdgAntes);
-            if (Directory.Exists(_casa)) Directory.Delete(_casa, true);
-        }
+        public void Dispose() => _casa.Dispose();
 
-        private string Arquivo => Path.Combine(_casa, ".config", "IS Studio", "Caixas", "configuracoes_caixas.json");
+        private string Arquivo => Path.Combine(_casa.Caminho, ".config", "IS Studio", "Caixas", "configuracoes_caixas.json");
 
         [Fact]
         public void SalvaELeDeVolta()

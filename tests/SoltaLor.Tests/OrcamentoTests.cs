@@ -5,6 +5,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using Corel.Interop.VGCore;
+using IS.Testes;
 using QuanoLia;
 using SoltaLor;
 using SoltaLor.Helpers;
@@ -19,27 +20,21 @@ namespace SoltaLor.Tests
     /// <summary>
     /// The services are built as DependencyInjectionConfig builds them, with a notifier that keeps
     /// what it was told (the add-in's own notifier opens WPF message boxes). The data folder lives
-    /// under a temporary HOME: mono reads ApplicationData from XDG_CONFIG_HOME on every call.
+    /// under a temporary HOME.
     /// </summary>
     public class OrcamentoTests : IDisposable
     {
-        private readonly string _casa = Path.Combine(Path.GetTempPath(), "soltalor-" + Guid.NewGuid().ToString("N"));
-        private readonly string _xdgAntes = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        private readonly CasaTemporaria _casa = new CasaTemporaria("soltalor");
         private readonly NotificadorQueGuarda _notificador = new NotificadorQueGuarda();
         private readonly JsonHelper _json;
 
         public OrcamentoTests()
         {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_casa, ".config"));
-            ConfiguracaoLicenciamento.PastaDados = Path.Combine(_casa, "licenca");
+            ConfiguracaoLicenciamento.PastaDados = Path.Combine(_casa.Caminho, "licenca");
             _json = new JsonHelper(_notificador);
         }
 
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _xdgAntes);
-            Directory.Delete(_casa, true);
-        }
+        public void Dispose() => _casa.Dispose();
 
         private string Pasta => Constants.ResolvedAssetsPath;
 
@@ -174,7 +169,7 @@ namespace SoltaLor.Tests
         public void Backup_e_restauracao_da_pasta_de_dados_com_copia_de_seguranca()
         {
             var backup = new BackupService(_notificador);
-            string destino = Directory.CreateDirectory(Path.Combine(_casa, "backups")).FullName;
+            string destino = Directory.CreateDirectory(Path.Combine(_casa.Caminho, "backups")).FullName;
             Gravar("clientes.json", "[{\"Id\":1,\"Nome\":\"Ana\"}]");
             string zip = backup.CriarBackup(destino);
             Gravar("clientes.json", "[]");

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BrineZo.Domain;
+using IS.Testes;
 using QuanoLia;
 using TelroDor.Application.Nesting;
 using Xunit;
@@ -10,31 +11,22 @@ using Xunit;
 namespace TelroDor.Tests
 {
     // Os serviços de configuração da aba Montagem, com a pasta de dados (ApplicationData\IS Studio\Montagens)
-    // sob um HOME temporário: o mono lê HOME uma vez só, mas XDG_CONFIG_HOME a cada chamada.
+    // sob um HOME temporário.
     public class ConfiguracoesDeNestingTests : IDisposable
     {
-        private readonly string _casa = Path.Combine(Path.GetTempPath(), "telrodor-" + Guid.NewGuid().ToString("N"));
-        private readonly string _homeAntes = Environment.GetEnvironmentVariable("HOME");
-        private readonly string _xdgAntes = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        private readonly CasaTemporaria _casa = new CasaTemporaria("telrodor");
 
         public ConfiguracoesDeNestingTests()
         {
-            Environment.SetEnvironmentVariable("HOME", _casa);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_casa, ".config"));
             // A pasta das licenças também fica no HOME temporário (e não em CommonApplicationData).
-            ConfiguracaoLicenciamento.PastaDados = Path.Combine(_casa, "licenca");
+            ConfiguracaoLicenciamento.PastaDados = Path.Combine(_casa.Caminho, "licenca");
         }
 
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("HOME", _homeAntes);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _xdgAntes);
-            if (Directory.Exists(_casa)) Directory.Delete(_casa, true);
-        }
+        public void Dispose() => _casa.Dispose();
 
         private string Arquivo(string nome)
         {
-            string pasta = Path.Combine(_casa, ".config", "IS Studio", "Montagens");
+            string pasta = Path.Combine(_casa.Caminho, ".config", "IS Studio", "Montagens");
             Directory.CreateDirectory(pasta);
             return Path.Combine(pasta, nome);
         }

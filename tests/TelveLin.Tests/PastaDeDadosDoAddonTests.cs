@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using IS.Testes;
 using TelveLin;
 using Xunit;
 
@@ -10,12 +11,9 @@ namespace TelveLin.Tests
         [Fact]
         public void Preparar_copia_da_pasta_antiga_so_o_que_falta()
         {
-            string casa = Path.Combine(Path.GetTempPath(), "telvelin-casa-" + Guid.NewGuid().ToString("N"));
-            // mono lê ApplicationData de XDG_CONFIG_HOME (o HOME ele guarda ao iniciar)
-            string xdgAntes = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(casa, ".config"));
-            try
+            using (var temporaria = new CasaTemporaria("telvelin-casa"))
             {
+                string casa = temporaria.Caminho;
                 string assets = Path.Combine(casa, "addin", "Assets");
                 Directory.CreateDirectory(Path.Combine(assets, "Modelos"));
                 File.WriteAllText(Path.Combine(assets, "config.json"), "antigo");
@@ -30,11 +28,6 @@ namespace TelveLin.Tests
 
                 Assert.Equal("do usuário", File.ReadAllText(Path.Combine(pasta, "config.json")));
                 Assert.Equal("modelo", File.ReadAllText(Path.Combine(pasta, "Modelos", "caixa.json")));
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", xdgAntes);
-                if (Directory.Exists(casa)) Directory.Delete(casa, true);
             }
         }
     }
