@@ -20,20 +20,6 @@ namespace BridaRix
         private readonly DataGrid _grade = new DataGrid { IsReadOnly = true, AutoGenerateColumns = false, Margin = new Thickness(8) };
         private readonly TextBlock _rodape = new TextBlock { Margin = new Thickness(8) };
 
-        /// <summary>Uma linha da lista.</summary>
-        public class LinhaDaSobra
-        {
-            public string Faca { get; set; }
-            public string Codigo { get; set; }
-            public string Material { get; set; }
-            public string TipoDePeca { get; set; }
-            public int Numeracao { get; set; }
-            public int Direito { get; set; }
-            public int Esquerdo { get; set; }
-            public string Local { get; set; }
-            public string AtualizadoEm { get; set; }
-        }
-
         public static void Abrir(Window dona, PastasDaProducao producao, MapaDeCorte mapa)
         {
             new FrmEstoqueDeSobras(producao, mapa) { Owner = dona }.ShowDialog();
@@ -93,11 +79,7 @@ namespace BridaRix
                 var linhas = estoque.Sobras
                     .Where(s => !filtrar || _codigosDoMapa.Contains((s.Codigo ?? "").Trim()))
                     .OrderBy(s => s.Codigo, StringComparer.OrdinalIgnoreCase).ThenBy(s => s.Faca, StringComparer.OrdinalIgnoreCase).ThenBy(s => s.Numeracao)
-                    .Select(s => new LinhaDaSobra
-                    {
-                        Faca = s.Faca, Codigo = s.Codigo, Material = s.Material, TipoDePeca = s.TipoDePeca, Numeracao = s.Numeracao,
-                        Direito = s.Direito, Esquerdo = s.Esquerdo, Local = s.Local, AtualizadoEm = s.AtualizadoEm
-                    }).ToList();
+                    .ToList();
                 _grade.ItemsSource = linhas;
                 _rodape.Text = linhas.Count + " sobra(s), " + linhas.Sum(l => l.Direito + l.Esquerdo) + " peça(s) no estoque"
                     + (estoque.Usos.Count > 0 ? " · " + estoque.Usos.Sum(u => u.Direito + u.Esquerdo) + " peça(s) reservadas em encaixes" : "") + ".";

@@ -220,12 +220,16 @@ namespace BridaRix
                 // Maps whose remaining material set is empty are dropped, so MapaAgrupado.Gerar
                 // never receives an entry without materials.
                 var entradas = escolhidos.Where(m => Sobrando(m, deFora).Any())
-                    .Select(m => new MapaAgrupado.Entrada
+                    .Select(m =>
                     {
-                        Mapa = m.Mapa, Arquivo = m.Arquivo,
-                        CodigosDeFora = deFora.TryGetValue(m, out var deForaDoMapa) ? deForaDoMapa : new HashSet<string>(StringComparer.OrdinalIgnoreCase),
-                        AgrupamentoTamanho = Domain.Projetos.AgrupamentoDeNumeracao.DoMapa(m.Mapa, ProjetoDo(m)?.Projeto)?.Tamanho ?? 1,
-                        AgrupamentoInicio = Domain.Projetos.AgrupamentoDeNumeracao.DoMapa(m.Mapa, ProjetoDo(m)?.Projeto)?.Inicio ?? 0
+                        var agrupamento = Domain.Projetos.AgrupamentoDeNumeracao.DoMapa(m.Mapa, ProjetoDo(m)?.Projeto);
+                        return new MapaAgrupado.Entrada
+                        {
+                            Mapa = m.Mapa, Arquivo = m.Arquivo,
+                            CodigosDeFora = deFora.TryGetValue(m, out var deForaDoMapa) ? deForaDoMapa : new HashSet<string>(StringComparer.OrdinalIgnoreCase),
+                            AgrupamentoTamanho = agrupamento?.Tamanho ?? 1,
+                            AgrupamentoInicio = agrupamento?.Inicio ?? 0
+                        };
                     })
                     .ToList();
                 // Existing map numbers are passed in so the suggested number can differ from the

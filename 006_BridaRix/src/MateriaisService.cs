@@ -16,7 +16,7 @@ namespace BridaRix
     {
         private const string NomeDoArquivo = "materiais.json";
 
-        private const double LarguraPadraoMm = 1380;
+        internal const double LarguraPadraoMm = 1380;
 
         private readonly IDiretorioDeTrabalhoService _diretorio;
 

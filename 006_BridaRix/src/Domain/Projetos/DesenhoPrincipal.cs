@@ -26,7 +26,6 @@ namespace BridaRix.Domain.Projetos
         };
 
         private static readonly Regex Marcador = new Regex(@"\{[^{}]*\}");
-        private static readonly char[] CaracteresProibidos = { '<', '>', ':', '"', '/', '\\', '|', '?', '*' };
 
         public static bool ValidarRegra(string regra, out string erro)
         {
@@ -51,7 +50,7 @@ namespace BridaRix.Domain.Projetos
                 erro = "Desenho principal: chave { ou } sem par na regra.";
                 return false;
             }
-            char proibido = fixo.FirstOrDefault(c => CaracteresProibidos.Contains(c) || char.IsControl(c));
+            char proibido = fixo.FirstOrDefault(ValidacaoDeNomes.Proibido);
             if (proibido != default(char))
             {
                 erro = "Desenho principal: a regra não pode ter o caractere \"" + proibido + "\".";
@@ -66,7 +65,7 @@ namespace BridaRix.Domain.Projetos
             string usada = ValidarRegra(regra, out _) ? regra.Trim() : RegraPadrao;
             string nome = Marcador.Replace(usada, m => ValorDoCampo(m.Value, modelo, projeto));
             // Um campo vazio ou com caractere proibido não pode estragar o nome do arquivo.
-            nome = new string(nome.Select(c => CaracteresProibidos.Contains(c) || char.IsControl(c) ? '_' : c).ToArray()).Trim();
+            nome = new string(nome.Select(c => ValidacaoDeNomes.Proibido(c) ? '_' : c).ToArray()).Trim();
             return nome + Extensao;
         }
 
