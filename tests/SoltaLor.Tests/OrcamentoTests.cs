@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -39,13 +38,6 @@ namespace SoltaLor.Tests
         private string Pasta => Constants.ResolvedAssetsPath;
 
         private void Gravar(string arquivo, string json) => File.WriteAllText(Path.Combine(Pasta, arquivo), json);
-
-        private ConfiguracoesDeCustoService Custos(out DespesaFixaService despesas, out EquipamentoService equipamentos)
-        {
-            despesas = new DespesaFixaService(_json, _notificador);
-            equipamentos = new EquipamentoService(_json, _notificador);
-            return new ConfiguracoesDeCustoService(_json, _notificador, despesas, equipamentos);
-        }
 
         [Fact]
         public void Cadastros_gravados_voltam_ao_ler_de_novo()
@@ -132,7 +124,7 @@ namespace SoltaLor.Tests
             doc.ActiveLayer.CreateRectangle(400, 4, 410, 0).Outline.Color = automacao.StringToCMYKColor("100,0,0,0");
             Gravar("materiasPrimas.json", "[{\"Id\":1,\"Nome\":\"Acrílico\",\"Cor\":\"0,100,100,0\",\"MedidaX\":1000,\"MedidaY\":500,\"Peso\":1000,\"ValorMateriaPrima\":50,\"VelocidaDeCorte\":10}," +
                                           "{\"Id\":2,\"Nome\":\"MDF\",\"Cor\":\"0,0,100,0\",\"MedidaX\":100,\"MedidaY\":100,\"Peso\":100,\"ValorMateriaPrima\":10,\"VelocidaDeCorte\":20}]");
-            var custos = Custos(out _, out _);
+            var custos = new ConfiguracoesDeCustoService(_json, _notificador, new DespesaFixaService(_json, _notificador), new EquipamentoService(_json, _notificador));
             var corel = new CorelService(app, _notificador, automacao);
             var orcamento = new OrcamentoService(new MaterialService(_json, _notificador), corel, custos);
 

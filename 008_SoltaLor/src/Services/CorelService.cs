@@ -350,7 +350,7 @@ public class CorelService : ICorelService
         var doc = _corelApp.ActiveDocument;
         // The document is configured before selecting, so that lengths are measured under the
         // settings the helper applies.
-        DocumentHelper.ConfigureDocument(doc);
+        ConfigureDocument(doc);
         // The selection is cleared first, so only shapes outlined in this color are measured.
         ClearSelection();
         SelectShapesByOutlineColor(cor);
