@@ -32,8 +32,6 @@ namespace Corel.Interop.VGCore
         public Document ActiveDocument => DocAtivo;
         public Shape ActiveSelection => DocAtivo?.Selection();
         public ShapeRange ActiveSelectionRange => DocAtivo?.SelectionRange;
-        public Layer ActiveLayer => DocAtivo?.ActiveLayer;
-        public Page ActivePage => DocAtivo?.ActivePage;
         public cdrTools ActiveTool { get; set; } = cdrTools.cdrToolPick;
         public Window ActiveWindow => DocAtivo == null ? null : new WindowClass();
         public Curve CreateCurve(Document Document) => new CurveClass((DocumentClass)Document);
@@ -58,13 +56,11 @@ namespace Corel.Interop.VGCore
 
         public Color CreateRGBColor(int Red, int Green, int Blue) { var c = new ColorClass(this); c.RGBAssign(Red, Green, Blue); return c; }
         public Color CreateCMYKColor(int Cyan, int Magenta, int Yellow, int Black) { var c = new ColorClass(this); c.CMYKAssign(Cyan, Magenta, Yellow, Black); return c; }
-        public Color CreateColor(string ColorString = "") => new ColorClass(this);
         public Documents Documents => new DocumentsClass(Docs);
         public bool EventsEnabled { get; set; } = true;
         public bool Optimization { get; set; }
         public void Refresh() { }
         public string Version => "24.0";
-        public int VersionMajor => 24;
         public GMSManager GMSManager { get; } = new GMSManagerClass();
         public PaletteManager PaletteManager { get; }
     }
@@ -278,10 +274,7 @@ namespace Corel.Interop.VGCore
         }
 
         public void SetSize(double Width, double Height) { Largura = Width * F; Altura = Height * F; }
-        public double SizeWidth { get => Largura / F; set => Largura = value * F; }
-        public double SizeHeight { get => Altura / F; set => Altura = value * F; }
         public Shapes Shapes => new ShapesClass(Camadas.SelectMany(c => c.Formas));
-        public Document Parent => Doc;
     }
 
     public class LayersClass : ColecaoDoSubstituto<Layer>, Layers
@@ -324,9 +317,7 @@ namespace Corel.Interop.VGCore
         public string Name { get => Nome; set => Nome = value; }
         public bool Printable { get; set; } = true;
         public bool Visible { get => Visivel; set => Visivel = value; }
-        public bool Editable { get; set; } = true;
         public Shapes Shapes => new ShapesClass(Formas);
-        public Page Page => Pagina;
 
         public ShapeRange Paste()
         {
@@ -404,8 +395,6 @@ namespace Corel.Interop.VGCore
         public ShapeRange All() => new ShapeRangeClass(Itens.Cast<ShapeClass>());
         public ShapeRange FindShapes(string Name = null, cdrShapeType Type = cdrShapeType.cdrNoShape, bool Recursive = true) =>
             new ShapeRangeClass(Filtrar(Itens.Cast<ShapeClass>(), Name, Type, Recursive));
-        public Shape FindShape(string Name = null, cdrShapeType Type = cdrShapeType.cdrNoShape, int StaticID = 0, bool Recursive = true) =>
-            Filtrar(Itens.Cast<ShapeClass>(), Name, Type, Recursive).FirstOrDefault(f => StaticID == 0 || f.Id == StaticID);
     }
 
     public class ShapeRangeClass : ColecaoDoSubstituto<Shape>, ShapeRange
@@ -413,12 +402,8 @@ namespace Corel.Interop.VGCore
         internal ShapeRangeClass(IEnumerable<ShapeClass> i) : base(i) { }
         private IEnumerable<ShapeClass> Formas => Itens.Cast<ShapeClass>();
         private DocumentClass Doc => Formas.FirstOrDefault()?.Doc;
-        private double F => Doc?.MmPorUnidade ?? 1;
 
         public void Add(Shape Shape) { if (!Itens.Contains(Shape)) Itens.Add(Shape); }
-        public void AddRange(ShapeRange ShapeRange) { foreach (Shape s in ShapeRange) Add(s); }
-        public void Remove(int Index) => Itens.RemoveAt(Index - 1);
-        public void RemoveAll() => Itens.Clear();
 
         /// <summary>Joins the shapes' subpaths into one curve shape, which takes the first shape's place and style.</summary>
         public Shape Combine()
@@ -446,7 +431,6 @@ namespace Corel.Interop.VGCore
             doc.Selecionadas.AddRange(Formas);
         }
 
-        public void AddToSelection() { foreach (var f in Formas) f.AddToSelection(); }
         public ShapeRange Duplicate(double OffsetX = 0, double OffsetY = 0) => new ShapeRangeClass(Formas.Select(f => (ShapeClass)f.Duplicate(OffsetX, OffsetY)).ToList());
 
         public Shape Group()
@@ -469,18 +453,6 @@ namespace Corel.Interop.VGCore
         }
 
         public void MoveToLayer(Layer Layer) { foreach (var f in Formas.ToList()) f.MoveToLayer(Layer); }
-        public void Delete() { foreach (var f in Formas.ToList()) f.Delete(); }
-        public void Move(double DeltaX, double DeltaY) { foreach (var f in Formas) f.Move(DeltaX, DeltaY); }
-
-        private (double x0, double y0, double x1, double y1) Caixa() => ShapeClass.Uniao(Formas.Select(f => f.CaixaMm()));
-        public double LeftX => Caixa().x0 / F;
-        public double RightX => Caixa().x1 / F;
-        public double TopY => Caixa().y1 / F;
-        public double BottomY => Caixa().y0 / F;
-        public double SizeWidth => (Caixa().x1 - Caixa().x0) / F;
-        public double SizeHeight => (Caixa().y1 - Caixa().y0) / F;
-        public double CenterX => (Caixa().x0 + Caixa().x1) / 2 / F;
-        public double CenterY => (Caixa().y0 + Caixa().y1) / 2 / F;
     }
 
     public class WindowClass : Window

@@ -22,8 +22,6 @@ namespace Corel.Interop.VGCore
                 return Itens[Index - 1];
             }
         }
-        public T First => Itens.Count > 0 ? Itens[0] : default(T);
-        public T Last => Itens.Count > 0 ? Itens[Itens.Count - 1] : default(T);
         public IEnumerator GetEnumerator() => Itens.GetEnumerator();
     }
 
@@ -110,7 +108,6 @@ namespace Corel.Interop.VGCore
 
         public double Area => AreaMm() / (F * F);
         public double Length => Subs.Sum(s => s.ComprimentoMm()) / F;
-        public int SubPathCount => Subs.Count;
 
         public SubPath CreateSubPath(double x, double y)
         {
@@ -164,7 +161,6 @@ namespace Corel.Interop.VGCore
         public Segments Segments => new SegmentsClass(Subs.SelectMany(s => s.Segs));
         public SubPaths SubPaths => new SubPathsClass(Subs);
         public NodeRange Selection() => new NodeRangeClass(Subs.SelectMany(s => s.Nos).Where(n => n.Selected));
-        public Curve GetCopy() => Clonar();
     }
 
     public class SubPathClass : SubPath
@@ -353,10 +349,8 @@ namespace Corel.Interop.VGCore
         }
 
         public double Length => ComprimentoMm() / F;
-        public double Area => Fechado && Nos.Count > 2 ? Math.Abs(Geo.AreaComSinal(Poligono(64))) / (F * F) : 0;
         public Nodes Nodes => new NodesClass(Nos);
         public Segments Segments => new SegmentsClass(Segs);
-        public int Index => Curva.Subs.IndexOf(this) + 1;
 
         public void ReverseDirection()
         {
@@ -545,7 +539,6 @@ namespace Corel.Interop.VGCore
         }
         public Node StartNode => Sub.InicioDo(this);
         public Node EndNode => Sub.FimDo(this);
-        public int Index => Sub.IndiceDo(this) + 1;
         public double StartingControlPointX => C1.X / F;
         public double StartingControlPointY => C1.Y / F;
         public double EndingControlPointX => C2.X / F;
@@ -561,12 +554,10 @@ namespace Corel.Interop.VGCore
         internal double F => Sub.F;
 
         public int Index => Sub.Nos.IndexOf(this) + 1;
-        public int AbsoluteIndex => Sub.Curva.Subs.TakeWhile(s => s != Sub).Sum(s => s.Nos.Count) + Index;
         public double PositionX { get => P.X / F; set => MoverPara(new Pt(value * F, P.Y)); }
         public double PositionY { get => P.Y / F; set => MoverPara(new Pt(P.X, value * F)); }
         public cdrNodeType Type { get => Tipo; set => Tipo = value; }
         public bool Selected { get; set; }
-        public SubPath SubPath => Sub;
         public Segment NextSegment { get { int i = Sub.Nos.IndexOf(this); return i < Sub.Segs.Count ? Sub.Segs[i] : null; } }
         public Segment PrevSegment
         {
@@ -611,7 +602,6 @@ namespace Corel.Interop.VGCore
     public class NodeRangeClass : ColecaoDoSubstituto<Node>, NodeRange
     {
         internal NodeRangeClass(IEnumerable<Node> i) : base(i) { }
-        public void Add(Node Node) => Itens.Add(Node);
         public void SetType(cdrNodeType NewType) { foreach (var n in Itens) n.Type = NewType; }
 
         /// <summary>Segments that start at the nodes of the range.</summary>

@@ -1,6 +1,6 @@
 // Stand-in for the host's (CorelDRAW's) interop assembly Corel.Interop.VGCore: not the real
 // assembly. Each type X is an interface X : IVGX, as in the host's assembly; the classes behind
-// them (Classes*.cs) keep an in-memory drawing. Only members the suite calls are here.
+// them (the other files here) keep an in-memory drawing. Only members the suite calls are here.
 using System.Collections;
 
 namespace Corel.Interop.VGCore
@@ -11,8 +11,6 @@ namespace Corel.Interop.VGCore
         Document ActiveDocument { get; }
         Shape ActiveSelection { get; }
         ShapeRange ActiveSelectionRange { get; }
-        Layer ActiveLayer { get; }
-        Page ActivePage { get; }
         cdrTools ActiveTool { get; set; }
         Window ActiveWindow { get; }
         Curve CreateCurve(Document Document);
@@ -21,13 +19,11 @@ namespace Corel.Interop.VGCore
         Document OpenDocument(string FileName, int CodePage = 0);
         Color CreateRGBColor(int Red, int Green, int Blue);
         Color CreateCMYKColor(int Cyan, int Magenta, int Yellow, int Black);
-        Color CreateColor(string ColorString = "");
         Documents Documents { get; }
         bool EventsEnabled { get; set; }
         bool Optimization { get; set; }
         void Refresh();
         string Version { get; }
-        int VersionMajor { get; }
         GMSManager GMSManager { get; }
         PaletteManager PaletteManager { get; }
     }
@@ -42,7 +38,6 @@ namespace Corel.Interop.VGCore
     public interface IVGDocuments : IEnumerable
     {
         int Count { get; }
-        Document this[int Index] { get; }
     }
 
     public interface Document : IVGDocument { }
@@ -93,8 +88,6 @@ namespace Corel.Interop.VGCore
     {
         int Count { get; }
         Page this[int Index] { get; }
-        Page First { get; }
-        Page Last { get; }
     }
 
     public interface Page : IVGPage { }
@@ -110,17 +103,12 @@ namespace Corel.Interop.VGCore
         string Name { get; set; }
         Shape SelectShapesAtPoint(double x, double y, bool SelectUnfilled, double HotArea = -1);
         void SetSize(double Width, double Height);
-        double SizeWidth { get; set; }
-        double SizeHeight { get; set; }
         Shapes Shapes { get; }
-        Document Parent { get; }
     }
 
     public interface Layers : IVGLayers { }
     public interface IVGLayers : IEnumerable
     {
-        int Count { get; }
-        Layer this[int Index] { get; }
         Layer Find(string LayerName);
     }
 
@@ -133,9 +121,7 @@ namespace Corel.Interop.VGCore
         string Name { get; set; }
         bool Printable { get; set; }
         bool Visible { get; set; }
-        bool Editable { get; set; }
         Shapes Shapes { get; }
-        Page Page { get; }
         ShapeRange Paste();
         Shape CreateArtisticText(double Left, double Bottom, string Text, cdrTextLanguage LanguageID = cdrTextLanguage.cdrLanguageNone, cdrTextCharSet CharSet = cdrTextCharSet.cdrCharSetMixed, string Font = "", float Size = 0, cdrTriState Bold = cdrTriState.cdrUndefined, cdrTriState Italic = cdrTriState.cdrUndefined, cdrFontLine Underline = cdrFontLine.cdrMixedFontLine, cdrAlignment Alignment = cdrAlignment.cdrMixedAlignment);
         Shape CreateParagraphText(double Left, double Top, double Right, double Bottom, string Text = "", cdrTextLanguage LanguageID = cdrTextLanguage.cdrLanguageNone, cdrTextCharSet CharSet = cdrTextCharSet.cdrCharSetMixed, string Font = "", float Size = 0, cdrTriState Bold = cdrTriState.cdrUndefined, cdrTriState Italic = cdrTriState.cdrUndefined, cdrFontLine Underline = cdrFontLine.cdrMixedFontLine, cdrAlignment Alignment = cdrAlignment.cdrMixedAlignment);
@@ -155,7 +141,6 @@ namespace Corel.Interop.VGCore
         Shape this[int Index] { get; }
         ShapeRange All();
         ShapeRange FindShapes(string Name = null, cdrShapeType Type = cdrShapeType.cdrNoShape, bool Recursive = true);
-        Shape FindShape(string Name = null, cdrShapeType Type = cdrShapeType.cdrNoShape, int StaticID = 0, bool Recursive = true);
     }
 
     public interface ShapeRange : IVGShapeRange { }
@@ -164,25 +149,11 @@ namespace Corel.Interop.VGCore
         int Count { get; }
         Shape this[int Index] { get; }
         void Add(Shape Shape);
-        void AddRange(ShapeRange ShapeRange);
-        void Remove(int Index);
-        void RemoveAll();
         Shape Combine();
         void CreateSelection();
-        void AddToSelection();
         ShapeRange Duplicate(double OffsetX = 0, double OffsetY = 0);
         Shape Group();
         void MoveToLayer(Layer Layer);
-        void Delete();
-        void Move(double DeltaX, double DeltaY);
-        double LeftX { get; }
-        double RightX { get; }
-        double TopY { get; }
-        double BottomY { get; }
-        double SizeWidth { get; }
-        double SizeHeight { get; }
-        double CenterX { get; }
-        double CenterY { get; }
     }
 
     public interface Shape : IVGShape { }
@@ -208,8 +179,6 @@ namespace Corel.Interop.VGCore
         void Move(double DeltaX, double DeltaY);
         void Flip(cdrFlipAxes Axes);
         void SetSize(double Width = 0, double Height = 0);
-        void SetPosition(double PositionX, double PositionY);
-        void GetBoundingBox(out double x, out double y, out double Width, out double Height, bool UseOutline = false);
         void ConvertToCurves();
         void Copy();
         Shape CopyToLayer(Layer Layer);
@@ -217,7 +186,6 @@ namespace Corel.Interop.VGCore
         void Delete();
         void MoveToLayer(Layer Layer);
         void OrderToBack();
-        void OrderToFront();
         void OrderFrontOf(Shape Shape);
         Curve Curve { get; }
         Curve DisplayCurve { get; }
@@ -231,11 +199,9 @@ namespace Corel.Interop.VGCore
         Shapes Shapes { get; }
         cdrPositionOfPointOverShape IsOnShape(double x, double y, double HotArea = -1);
         Layer Layer { get; set; }
-        Page Page { get; }
         string Name { get; set; }
         int StaticID { get; }
         cdrShapeType Type { get; }
-        bool Selected { get; set; }
     }
 
     public interface Curve : IVGCurve { }
@@ -249,9 +215,7 @@ namespace Corel.Interop.VGCore
         Nodes Nodes { get; }
         Segments Segments { get; }
         SubPaths SubPaths { get; }
-        int SubPathCount { get; }
         NodeRange Selection();
-        Curve GetCopy();
     }
 
     public interface SubPaths : IVGSubPaths { }
@@ -280,10 +244,8 @@ namespace Corel.Interop.VGCore
         /// </summary>
         Curve GetPolyline(int CurvePrecision = 0);
         double Length { get; }
-        double Area { get; }
         Nodes Nodes { get; }
         Segments Segments { get; }
-        int Index { get; }
         void ReverseDirection();
     }
 
@@ -299,8 +261,6 @@ namespace Corel.Interop.VGCore
     {
         int Count { get; }
         Segment this[int Index] { get; }
-        Segment First { get; }
-        Segment Last { get; }
     }
 
     public interface Segment : IVGSegment { }
@@ -313,7 +273,6 @@ namespace Corel.Interop.VGCore
         cdrSegmentType Type { get; set; }
         Node StartNode { get; }
         Node EndNode { get; }
-        int Index { get; }
         double StartingControlPointX { get; }
         double StartingControlPointY { get; }
         double EndingControlPointX { get; }
@@ -323,8 +282,6 @@ namespace Corel.Interop.VGCore
     public interface SegmentRange : IVGSegmentRange { }
     public interface IVGSegmentRange : IEnumerable
     {
-        int Count { get; }
-        Segment this[int Index] { get; }
         void SetType(cdrSegmentType NewType);
     }
 
@@ -334,31 +291,25 @@ namespace Corel.Interop.VGCore
         int Count { get; }
         Node this[int Index] { get; }
         NodeRange All();
-        Node First { get; }
-        Node Last { get; }
     }
 
     public interface NodeRange : IVGNodeRange { }
     public interface IVGNodeRange : IEnumerable
     {
         int Count { get; }
-        Node this[int Index] { get; }
         void AutoReduce(double PrecisionMargin = 0.1);
         SegmentRange SegmentRange { get; }
         void SetType(cdrNodeType NewType);
-        void Add(Node Node);
     }
 
     public interface Node : IVGNode { }
     public interface IVGNode
     {
         int Index { get; }
-        int AbsoluteIndex { get; }
         double PositionX { get; set; }
         double PositionY { get; set; }
         cdrNodeType Type { get; set; }
         bool Selected { get; set; }
-        SubPath SubPath { get; }
         Segment NextSegment { get; }
         Segment PrevSegment { get; }
     }
@@ -388,7 +339,6 @@ namespace Corel.Interop.VGCore
     public interface Color : IVGColor { }
     public interface IVGColor
     {
-        cdrColorType Type { get; }
         string Name { get; set; }
         void RGBAssign(int Red, int Green, int Blue);
         void CMYKAssign(int Cyan, int Magenta, int Yellow, int Black);
@@ -402,7 +352,6 @@ namespace Corel.Interop.VGCore
         int CMYKMagenta { get; set; }
         int CMYKYellow { get; set; }
         int CMYKBlack { get; set; }
-        bool IsSame(Color Color);
         /// <summary>Opens the host's colour dialog; false when it is cancelled.</summary>
         bool UserAssign(int ParentWindowHandle = 0);
     }
@@ -437,7 +386,7 @@ namespace Corel.Interop.VGCore
     public interface PaletteManager : IVGPaletteManager { }
     public interface IVGPaletteManager
     {
-        /// <summary>Open palettes, 1-based.</summary>
+        /// <summary>Open palettes.</summary>
         Palettes OpenPalettes { get; }
         Palette OpenPalette(string FileName);
         Palette CreatePalette(string Name, string FileName, bool Overwrite = false);
@@ -446,26 +395,18 @@ namespace Corel.Interop.VGCore
     }
 
     public interface Palettes : IVGPalettes { }
-    public interface IVGPalettes : IEnumerable
-    {
-        int Count { get; }
-        Palette this[int Index] { get; }
-    }
+    public interface IVGPalettes : IEnumerable { }
 
     public interface Palette : IVGPalette { }
     public interface IVGPalette
     {
         string Name { get; set; }
-        string FileName { get; }
         int ColorCount { get; }
         /// <summary>The colour at a 1-based position.</summary>
         Color Color(int Index);
         void AddColor(Color Color);
         void RemoveColor(int Index);
-        /// <summary>1-based position of the colour, 0 when it is not in the palette.</summary>
-        int FindColor(Color Color);
         void NameColor(int Index, string Name);
         void Save();
-        void Close();
     }
 }

@@ -24,7 +24,7 @@ namespace Corel.Interop.VGCore
             var aberta = Abertas.FirstOrDefault(p => string.Equals(p.Arquivo, caminho, StringComparison.OrdinalIgnoreCase));
             if (aberta != null) return aberta;
             var raiz = XElement.Load(caminho);
-            var paleta = new PaletteClass(this, caminho) { Name = (string)raiz.Attribute("nome") ?? Path.GetFileNameWithoutExtension(caminho) };
+            var paleta = new PaletteClass(caminho) { Name = (string)raiz.Attribute("nome") ?? Path.GetFileNameWithoutExtension(caminho) };
             foreach (var e in raiz.Elements("cor"))
             {
                 var cor = ArquivosDoSubstituto.CorDoTexto(_app, (string)e.Attribute("valor"));
@@ -41,7 +41,7 @@ namespace Corel.Interop.VGCore
             string caminho = Path.GetFullPath(FileName);
             if (File.Exists(caminho) && !Overwrite) throw new IOException("O arquivo de paleta já existe: " + caminho);
             Abertas.RemoveAll(p => string.Equals(p.Arquivo, caminho, StringComparison.OrdinalIgnoreCase));
-            var paleta = new PaletteClass(this, caminho) { Name = Name };
+            var paleta = new PaletteClass(caminho) { Name = Name };
             paleta.Save();
             Abertas.Add(paleta);
             return paleta;
@@ -50,25 +50,17 @@ namespace Corel.Interop.VGCore
         public Palette GetPalette(string Name) => Abertas.FirstOrDefault(p => p.Name == Name);
 
         public Palette DefaultPalette { get; set; }
-
-        internal void Fechar(PaletteClass paleta)
-        {
-            Abertas.Remove(paleta);
-            if (DefaultPalette == paleta) DefaultPalette = null;
-        }
     }
 
     public class PalettesClass : ColecaoDoSubstituto<Palette>, Palettes { internal PalettesClass(IEnumerable<Palette> i) : base(i) { } }
 
     public class PaletteClass : Palette
     {
-        private readonly PaletteManagerClass _gerente;
         internal readonly string Arquivo;
         internal readonly List<ColorClass> Cores = new List<ColorClass>();
-        internal PaletteClass(PaletteManagerClass gerente, string arquivo) { _gerente = gerente; Arquivo = arquivo; }
+        internal PaletteClass(string arquivo) { Arquivo = arquivo; }
 
         public string Name { get; set; }
-        public string FileName => Arquivo;
         public int ColorCount => Cores.Count;
 
         public Color Color(int Index)
@@ -79,7 +71,6 @@ namespace Corel.Interop.VGCore
 
         public void AddColor(Color Color) => Cores.Add(((ColorClass)Color).Clonar());
         public void RemoveColor(int Index) => Cores.RemoveAt(Index - 1);
-        public int FindColor(Color Color) => Cores.FindIndex(c => c.IsSame(Color)) + 1;
         public void NameColor(int Index, string Name) => Cores[Index - 1].Name = Name ?? "";
 
         public void Save()
@@ -88,7 +79,5 @@ namespace Corel.Interop.VGCore
                 Cores.Select(c => new XElement("cor", new XAttribute("nome", c.Name ?? ""), new XAttribute("valor", ArquivosDoSubstituto.TextoDaCor(c)))))
                 .Save(Arquivo);
         }
-
-        public void Close() => _gerente.Fechar(this);
     }
 }
