@@ -143,7 +143,7 @@ namespace TelveLin
         public ObservableCollection<CorInfo> BuscarCoresDaPaleta(string nomeDaPaleta)
         {
             var cores = new ObservableCollection<CorInfo>();
-            var paleta = string.IsNullOrEmpty(nomeDaPaleta) ? null : _app.PaletteManager.GetPalette(nomeDaPaleta);
+            var paleta = PaletaPeloNome(nomeDaPaleta);
             if (paleta == null) return cores;
             for (int i = 1; i <= paleta.ColorCount; i++)
             {
@@ -160,7 +160,7 @@ namespace TelveLin
         /// </summary>
         public string MapColorToPalette(string cmykComponents, string paletteName)
         {
-            var paleta = string.IsNullOrEmpty(paletteName) ? null : _app.PaletteManager.GetPalette(paletteName);
+            var paleta = PaletaPeloNome(paletteName);
             if (paleta == null || paleta.ColorCount == 0) return "";
 
             int[] alvo = LerCmyk(cmykComponents);
@@ -204,9 +204,15 @@ namespace TelveLin
             paleta.Save();
         }
 
+        /// <summary>A paleta aberta com esse nome; null quando o nome é vazio ou ela não está aberta.</summary>
+        private Palette PaletaPeloNome(string nomeDaPaleta)
+        {
+            return string.IsNullOrEmpty(nomeDaPaleta) ? null : _app.PaletteManager.GetPalette(nomeDaPaleta);
+        }
+
         private Palette PaletaAberta(string nomeDaPaleta)
         {
-            var paleta = string.IsNullOrEmpty(nomeDaPaleta) ? null : _app.PaletteManager.GetPalette(nomeDaPaleta);
+            var paleta = PaletaPeloNome(nomeDaPaleta);
             if (paleta == null) throw new InvalidOperationException($"A paleta '{nomeDaPaleta}' não está aberta no Corel.");
             return paleta;
         }
@@ -349,8 +355,8 @@ namespace TelveLin
             double total = 0;
             foreach (Shape s in FormasVisiveis(doc))
                 foreach (Shape folha in Folhas(s))
-                    if (CorDoContorno(folha) == cmyk && folha.DisplayCurve != null)
-                        total += folha.DisplayCurve.Length;
+                    if (CorDoContorno(folha) == cmyk)
+                        total += folha.DisplayCurve?.Length ?? 0;
             return total;
         }
 
