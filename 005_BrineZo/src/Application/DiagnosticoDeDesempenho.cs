@@ -114,12 +114,7 @@ namespace BrineZo.Application
         {
             public long NfpsCalculados;
             public long NfpsDoCache;
-            public long TicksNfp;
             public long Subtracoes;
-            public long TicksSubtrair;
-            public long ErosoesDeChapa;
-            public long ErosoesDeFuro;
-            public long TicksErosao;
             public long DescartadasPelaCaixa;
         }
 
@@ -129,12 +124,7 @@ namespace BrineZo.Application
             {
                 NfpsCalculados = Interlocked.Read(ref _cacheNfpFalhas),
                 NfpsDoCache = Interlocked.Read(ref _cacheNfpAcertos),
-                TicksNfp = Interlocked.Read(ref _ticksNfpPecaPeca),
                 Subtracoes = Interlocked.Read(ref _subtracoes),
-                TicksSubtrair = Interlocked.Read(ref _ticksSubtrair),
-                ErosoesDeChapa = Interlocked.Read(ref _cacheChapaFalhas),
-                ErosoesDeFuro = Interlocked.Read(ref _cacheFuroFalhas),
-                TicksErosao = Interlocked.Read(ref _ticksErosaoChapa) + Interlocked.Read(ref _ticksErosaoFuro),
                 DescartadasPelaCaixa = Interlocked.Read(ref _filtroDeCaixaDescartadas),
             };
         }
@@ -255,11 +245,7 @@ namespace BrineZo.Application
             lock (_trava)
             {
                 _sobreposicoesNoAceite++;
-                if (area > _maiorSobreposicaoNoAceite)
-                {
-                    _maiorSobreposicaoNoAceite = area;
-                    _paresDaMaiorSobreposicaoNoAceite = nomeNovo + " × " + nomeExistente;
-                }
+                GuardarMaior(area, nomeNovo, nomeExistente, ref _maiorSobreposicaoNoAceite, ref _paresDaMaiorSobreposicaoNoAceite);
             }
         }
 
@@ -272,11 +258,7 @@ namespace BrineZo.Application
             {
                 _verificacoesPosEncaixe++;
                 _sobreposicoesPosEncaixe += totalSobreposicoes;
-                if (maiorArea > _maiorSobreposicaoPosEncaixe)
-                {
-                    _maiorSobreposicaoPosEncaixe = maiorArea;
-                    _parDaMaiorSobreposicaoPosEncaixe = nomeA + " × " + nomeB;
-                }
+                GuardarMaior(maiorArea, nomeA, nomeB, ref _maiorSobreposicaoPosEncaixe, ref _parDaMaiorSobreposicaoPosEncaixe);
                 _posEncaixeAmbasEmFuro += ambasEmFuro;
                 _posEncaixeUmaEmFuro += umaEmFuro;
                 _posEncaixeNenhumaEmFuro += nenhumaEmFuro;
@@ -294,15 +276,21 @@ namespace BrineZo.Application
             {
                 _verificacoesDeFuros++;
                 _sobreposicoesDeFuros += totalSobreposicoes;
-                if (maiorArea > _maiorSobreposicaoDeFuros)
-                {
-                    _maiorSobreposicaoDeFuros = maiorArea;
-                    _parDaMaiorSobreposicaoDeFuros = nomeA + " × " + nomeB;
-                }
+                GuardarMaior(maiorArea, nomeA, nomeB, ref _maiorSobreposicaoDeFuros, ref _parDaMaiorSobreposicaoDeFuros);
                 _furosMesmoDono += mesmoDono;
                 _furosDonosDiferentes += donosDiferentes;
                 if (maiorSobreposicaoDonos > _maiorSobreposicaoDeDonos) _maiorSobreposicaoDeDonos = maiorSobreposicaoDonos;
                 _donosSobrepostosAlemDoFuro += donosSobrepostosAlemDoFuro;
+            }
+        }
+
+        /// <summary>Sob a trava: guarda a área e o par quando ela passa da maior já vista.</summary>
+        private static void GuardarMaior(double area, string nomeA, string nomeB, ref double maior, ref string par)
+        {
+            if (area > maior)
+            {
+                maior = area;
+                par = nomeA + " × " + nomeB;
             }
         }
 

@@ -118,12 +118,12 @@ namespace BrineZo.Application
             }
 
             // Só os subcaminhos fechados contam: o de maior área é o contorno, os demais são furos.
-            var aneis = new List<List<Ponto2D>>();
+            var aneis = new List<AnelPoligonal>();
             foreach (SubPath sub in curva.SubPaths)
             {
                 if (!sub.Closed) continue;
                 List<Ponto2D> pontos = AchatarSubcaminho(sub, toleranciaMm);
-                if (pontos.Count >= 3) aneis.Add(pontos);
+                if (pontos.Count >= 3) aneis.Add(new AnelPoligonal(pontos));
             }
             if (aneis.Count == 0)
             {
@@ -131,19 +131,19 @@ namespace BrineZo.Application
                 return null;
             }
 
-            List<Ponto2D> externo = aneis.OrderByDescending(a => new AnelPoligonal(a).AreaAbsoluta()).First();
-            List<List<Ponto2D>> internos = aneis.Where(a => !ReferenceEquals(a, externo)).ToList();
+            AnelPoligonal externo = aneis.OrderByDescending(a => a.AreaAbsoluta()).First();
+            List<AnelPoligonal> internos = aneis.Where(a => !ReferenceEquals(a, externo)).ToList();
 
             var peca = new PecaParaEncaixe(
                 grupo,
                 contorno,
-                ClipperConversao.Simplificar(new AnelPoligonal(externo), toleranciaMm),
-                internos.Select(f => ClipperConversao.Simplificar(new AnelPoligonal(f), toleranciaMm)).ToList(),
+                ClipperConversao.Simplificar(externo, toleranciaMm),
+                internos.Select(f => ClipperConversao.Simplificar(f, toleranciaMm)).ToList(),
                 nome)
             {
                 NosNaCurvaDoCorel = curva.Nodes.Count,
-                PontosAchatadosContorno = externo.Count,
-                PontosAchatadosFuros = internos.Sum(f => f.Count),
+                PontosAchatadosContorno = externo.Pontos.Count,
+                PontosAchatadosFuros = internos.Sum(f => f.Pontos.Count),
                 Regra = LerRegra(formas, nome, avisos),
             };
             return peca;

@@ -1,4 +1,3 @@
-using Clipper2Lib;
 using BrineZo.Domain;
 using BrineZo.Domain.Geometria;
 
