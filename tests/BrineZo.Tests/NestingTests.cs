@@ -75,6 +75,30 @@ namespace BrineZo.Tests
         }
 
         [Fact]
+        public void PecasQueCabemExatasNaChapaENoFuroSaoColocadas()
+        {
+            var otimizador = new OtimizadorDeNestingFfd(new ServicoDeNfp());
+            var r = otimizador.Encaixar(Enumerable.Range(1, 9).Select(i => Peca("q" + i, 100, 100)).ToList(), new RetanguloChapa(300, 300), new ConfiguracaoDeNesting());
+
+            Assert.Equal(9, r.Posicionadas.Count);
+            var caixas = r.Posicionadas.Select(Caixa).ToList();
+            Assert.All(caixas, c => Assert.True(c.MinX >= -1e-6 && c.MinY >= -1e-6 && c.MaxX <= 300.01 && c.MaxY <= 300.01));
+            for (int i = 0; i < caixas.Count; i++)
+                for (int j = i + 1; j < caixas.Count; j++)
+                    Assert.True(Math.Min(caixas[i].MaxX, caixas[j].MaxX) - Math.Max(caixas[i].MinX, caixas[j].MinX) <= 1e-6
+                             || Math.Min(caixas[i].MaxY, caixas[j].MaxY) - Math.Max(caixas[i].MinY, caixas[j].MinY) <= 1e-6, $"{i} e {j} se sobrepõem");
+
+            var moldura = Peca("moldura", 200, 200, Retangulo(25, 25, 150, 150));
+            var noFuro = otimizador.Encaixar(new[] { moldura, Peca("miolo", 150, 150) }, new RetanguloChapa(210, 210), new ConfiguracaoDeNesting { EncaixarEmCavidades = true });
+            Assert.Equal(2, noFuro.Posicionadas.Count);
+            var m = noFuro.Posicionadas.Single(p => p.Peca == moldura);
+            var furo = Caixa(new PosicionamentoDePeca(new PecaParaEncaixe(null, null, moldura.Furos[0], new AnelPoligonal[0], "furo"), m.AnguloGraus, m.DeltaX, m.DeltaY));
+            var miolo = Caixa(noFuro.Posicionadas.Single(p => p.Peca.NomeParaLog == "miolo"));
+            // Placed at the hole's lower-left corner: inside it, no overlap with the frame.
+            Assert.Equal((Math.Round(furo.MinX, 4), Math.Round(furo.MinY, 4)), (Math.Round(miolo.MinX, 4), Math.Round(miolo.MinY, 4)));
+        }
+
+        [Fact]
         public void NfpDeDoisRetangulosConhecidos()
         {
             var servico = new ServicoDeNfp();

@@ -246,7 +246,14 @@ namespace BrineZo.Application
             BrineZo.Domain.Geometria.AnelPoligonal container,
             BrineZo.Domain.Geometria.AnelPoligonal peca)
         {
-            Clipper2Lib.Path64 caminhoContainer = ClipperConversao.ParaPath64(container, refletir: false);
+            Clipper2Lib.Path64 caminhoContainer = ClipperConversao.ParaPath64(NormalizarSentido(container), refletir: false);
+            // An exact fit leaves a region of zero area, which Clipper drops, so the container is made
+            // MargemDeToleranciaCavidadeMm larger towards +X and +Y only (its Minkowski sum with that
+            // square): the part keeps its lower-left place and reaches at most that far past the far walls.
+            double margem = ClipperConversao.MargemDeToleranciaCavidadeMm;
+            Clipper2Lib.Path64 quadradoDaMargem = ClipperConversao.ParaPath64(new BrineZo.Domain.RetanguloChapa(margem, margem).ParaAnel());
+            caminhoContainer = Clipper2Lib.Clipper.Union(Clipper2Lib.Clipper.MinkowskiSum(quadradoDaMargem, caminhoContainer, isClosed: true),
+                new Clipper2Lib.Paths64 { caminhoContainer }, Clipper2Lib.FillRule.NonZero).OrderByDescending(c => Math.Abs(Clipper2Lib.Clipper.Area(c))).First();
 
             // An empty part returns the container unchanged.
             if (peca.Pontos.Count == 0)
