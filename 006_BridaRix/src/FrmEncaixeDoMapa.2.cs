@@ -173,7 +173,7 @@ namespace BridaRix
                     caminhos.Count, formato, filtro.Nome, maquina, pasta)
                 + string.Join("\n", caminhos.Select(Path.GetFileName))
                 + (layout.Paginas.Any(pg => pg.Alternativa) ? "\n\nEnfesto: " + string.Join(", ", layout.Paginas.Where(pg => pg.Alternativa).Select(pg => pg.Codigo)) + " - o arquivo tem as peças de UMA placa; a máquina corta todas de uma vez." : "")
-                + (layout.Paginas.Any(pg => pg.Complementar) ? "\n\nRetalhos do almoxarifado: " + string.Join(", ", layout.Paginas.Where(pg => pg.Complementar).Select(pg => pg.Codigo)) + " - separe os retalhos no almoxarifado e corte-os no tamanho das placas (o arquivo tem o tamanho da placa)." : "")
+                + (layout.Paginas.Any(pg => pg.Retalho != null) ? "\n\nRetalhos do almoxarifado: " + string.Join(", ", layout.Paginas.Where(pg => pg.Retalho != null).Select(pg => pg.Codigo)) + " - separe os retalhos no almoxarifado e corte-os no tamanho das placas (o arquivo tem o tamanho da placa)." : "")
                 + (layout.Paginas.Any(pg => pg.Dobra != null) ? "\n\nDuas opções de corte: " + string.Join(", ", layout.Paginas.Where(pg => pg.Dobra != null).Select(pg => pg.Codigo).Distinct(StringComparer.OrdinalIgnoreCase)) + " - \"_completo\" = tudo no rolo; os outros = placas de retalho + rolo do restante. A mesa corta UMA opção." : "")
                 + (layout.Paginas.Any(pg => pg.Complementar) ? "\n\nCorte complementar (1 camada, quantidade exata): " + string.Join(", ", layout.Paginas.Where(pg => pg.Complementar).Select(pg => pg.Codigo)) + " - cortar DEPOIS do enfesto, com uma placa só." : "")
                 + "\n\nEncaixe calculado em " + layout.CalculadoEm + ". "

@@ -199,6 +199,18 @@ namespace BridaRix.Tests
             Assert.True(fila.Baixar(arquivo, "Mapa-820-CV01-b.dxf").MapaCompleto);
             Assert.False(File.Exists(arquivo));
             Assert.Empty(fila.Montar(null, out _));
+
+            // "Começar do mapa" 613689, as the Produção window saves it; the importer writes "613.689".
+            var cfg = _diretorio.ObterConfiguracaoCompartilhada(out var atualizadoEm);
+            (cfg.Producao ?? (cfg.Producao = new ConfiguracaoDaProducao())).MapaInicial = 613689;
+            _diretorio.SalvarConfiguracaoCompartilhada(cfg, atualizadoEm, true);
+            foreach (var numero in new[] { "613.688", "613.689" })
+            {
+                var importado = Mapa(numero);
+                importado.Resultado = new ResultadoGravadoDoMapa { ArquivosDeCorte = { ArquivoDeCorte("Mapa-" + numero + "-CV01.dxf", "Laser") } };
+                _mapas.SalvarMapa(null, importado, null, DateTime.MinValue, false);
+            }
+            Assert.Equal("613.689", Assert.Single(fila.Montar(null, out _)).Mapa);
         }
 
         [Fact]

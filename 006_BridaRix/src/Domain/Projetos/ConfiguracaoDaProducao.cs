@@ -92,11 +92,11 @@ namespace BridaRix.Domain.Projetos
             return !numero.HasValue || numero.Value >= mapaInicial.Value;
         }
 
-        /// <summary>O número do mapa: os primeiros algarismos do texto ("810", "Mapa 810-A" → 810); null sem algarismos.</summary>
+        /// <summary>O número do mapa: os primeiros algarismos do texto, com o ponto de milhar ("810", "Mapa 810-A" → 810; "613.689" → 613689, "000.812" → 812); null sem algarismos.</summary>
         public static int? NumeroDoMapa(string texto)
         {
             if (string.IsNullOrWhiteSpace(texto)) return null;
-            string algarismos = new string(texto.SkipWhile(c => !char.IsDigit(c)).TakeWhile(char.IsDigit).ToArray());
+            string algarismos = new string(texto.SkipWhile(c => !char.IsDigit(c)).TakeWhile(c => char.IsDigit(c) || c == '.').Where(char.IsDigit).ToArray());
             return int.TryParse(algarismos, NumberStyles.None, CultureInfo.InvariantCulture, out int numero) ? numero : (int?)null;
         }
 
