@@ -33,7 +33,8 @@ namespace TelveLin.Tests
             _servico.AdicionarCorNaPaleta("Laser", "100,0,0,0", "Gravação");
             _servico.RenomearCorNaPaleta("Laser", "0,100,100,0", "Corte fino");
             _servico.RemoverCorDaPaleta("Laser", "100,0,0,0");
-            Assert.Equal("Corte fino", _servico.MapColorToPalette("0,90,100,0", "Laser"));
+            Assert.Equal("Corte fino", _servico.MapColorToPalette("0,100,100,0", "Laser"));
+            Assert.Equal("0,90,100,0", _servico.MapColorToPalette("0,90,100,0", "Laser"));
 
             // o arquivo existe: não cria de novo; sem documento aberto também não
             Assert.False(_servico.CriarNovaPaleta(arquivo, "Laser"));

@@ -196,7 +196,7 @@ namespace SoltaLor.Services
                 y += 15;
 
                 // The detail line is indented 14 points so it sits under the bullet text.
-                string linhaQuantidades = $"Área: {item.Area:F2} m²    Peso: {item.Peso:F2} gr    Percurso: {item.Percurso:F2} m    Tempo: {FormatarTempo(item.Tempo)}";
+                string linhaQuantidades = $"Área: {item.Area:F2} mm²    Peso: {item.Peso:F2} gr    Percurso: {item.Percurso:F2} mm    Tempo: {FormatarTempo(item.Tempo)}";
                 gfx.DrawString(linhaQuantidades, fonteItemDetalhe, XBrushes.Gray, new XPoint(Margem + 14, y));
                 y += 18;
             }
@@ -234,9 +234,9 @@ namespace SoltaLor.Services
             // ValorTotal is used as it is.
             double valorFinal = resumo.MargemDeLucro > 0 ? resumo.ValorTotal : resumo.ValorSubtotal * 2;
             gfx.DrawString("Valor Total", fonteTotal, XBrushes.Black, new XPoint(Margem, y));
-            // The rectangle spans the usable width, so the value lines up with the right margin on
-            // the same row as the label.
-            gfx.DrawString($"R$ {valorFinal:F2}", fonteTotal, XBrushes.Black, new XRect(Margem, y, larguraUtil, 22), XStringFormats.TopRight);
+            // Drawn by the same baseline as the label, right-aligned at the right margin, so both
+            // share the row.
+            gfx.DrawString($"R$ {valorFinal:F2}", fonteTotal, XBrushes.Black, new XPoint(Margem + larguraUtil, y), XStringFormats.BaseLineRight);
         }
     }
 }

@@ -154,27 +154,19 @@ namespace TelveLin
         }
 
         /// <summary>
-        /// Nome da cor da paleta mais próxima (em CMYK) da cor dada; a própria cor quando ela está
-        /// na paleta. Vazio quando a paleta não existe ou não tem cores. Uma cor da paleta sem nome
-        /// é devolvida pelos seus componentes.
+        /// Nome da cor quando ela está na paleta (uma cor da paleta sem nome é devolvida pelos seus
+        /// componentes); fora dela, os próprios componentes "C,M,Y,K". Vazio quando a paleta não
+        /// existe ou não tem cores.
         /// </summary>
         public string MapColorToPalette(string cmykComponents, string paletteName)
         {
             var paleta = PaletaPeloNome(paletteName);
             if (paleta == null || paleta.ColorCount == 0) return "";
 
-            int[] alvo = LerCmyk(cmykComponents);
-            Color melhor = null;
-            double melhorDistancia = double.MaxValue;
-            for (int i = 1; i <= paleta.ColorCount; i++)
-            {
-                Color cor = paleta.Color(i);
-                int[] v = LerCmyk(ComponentesCmyk(cor));
-                double d = 0;
-                for (int k = 0; k < 4; k++) d += (v[k] - alvo[k]) * (v[k] - alvo[k]);
-                if (d < melhorDistancia) { melhorDistancia = d; melhor = cor; }
-            }
-            return string.IsNullOrEmpty(melhor.Name) ? ComponentesCmyk(melhor) : melhor.Name;
+            int indice = IndiceDaCor(paleta, cmykComponents);
+            if (indice == 0) return NormalizarCmyk(cmykComponents);
+            Color cor = paleta.Color(indice);
+            return string.IsNullOrEmpty(cor.Name) ? ComponentesCmyk(cor) : cor.Name;
         }
 
         public void AdicionarCorNaPaleta(string nomeDaPaleta, string cmykComponents, string nomeDaCor)
