@@ -92,10 +92,11 @@ namespace IS_Corte
             Loaded += (s, e) => { Atualizar(); _txtQr.Focus(); };
         }
 
-        private static Button Botao(string texto, Action acao)
+        private Button Botao(string texto, Action acao)
         {
             Button b = new Button { Content = texto, Padding = new Thickness(16, 8, 16, 8), Margin = new Thickness(0, 0, 8, 6) };
-            b.Click += (s, e) => acao();
+            // The focus goes back to the QR box, so the next scan (and its Enter) is not typed into the button.
+            b.Click += (s, e) => { acao(); _txtQr.Focus(); };
             return b;
         }
 
