@@ -306,7 +306,8 @@ namespace Corel.Interop.VGCore
                 }
                 else
                 {
-                    Segs.RemoveAt(Segs.Count - 1);
+                    // the closing segment stays, now ending at a new last node on top of the first one
+                    Nos.Add(new NodeClass(this, Inicio) { Tipo = Nos[0].Tipo });
                     Fechado = false;
                 }
             }
@@ -616,6 +617,8 @@ namespace Corel.Interop.VGCore
             var nos = Itens.OfType<NodeClass>().ToList();
             if (nos.Count == 0) return;
             double tol = PrecisionMargin * nos[0].F;
+            // the original points each merged segment stands for, so the error does not add up
+            var originais = new Dictionary<SegmentClass, List<Pt>>();
             foreach (var no in nos)
             {
                 var sub = no.Sub;
@@ -625,8 +628,10 @@ namespace Corel.Interop.VGCore
                 var anterior = (SegmentClass)no.PrevSegment;
                 var seguinte = (SegmentClass)no.NextSegment;
                 Pt a = anterior.A, b = seguinte.B;
-                var amostras = anterior.Amostras(16).Concat(seguinte.Amostras(16));
+                var amostras = (originais.TryGetValue(anterior, out var pa) ? pa : anterior.Amostras(16))
+                    .Concat(originais.TryGetValue(seguinte, out var ps) ? ps : seguinte.Amostras(16)).ToList();
                 if (amostras.Any(p => Geo.DistanciaAoSegmento(p, a, b, out _) > tol)) continue;
+                originais[anterior] = amostras;
                 anterior.C2 = seguinte.C2;
                 if (!anterior.Curvo && !seguinte.Curvo) { anterior.C1 = a + (b - a) * (1.0 / 3); anterior.C2 = a + (b - a) * (2.0 / 3); }
                 anterior.Curvo = anterior.Curvo || seguinte.Curvo;

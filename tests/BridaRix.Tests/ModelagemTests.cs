@@ -93,5 +93,26 @@ namespace BridaRix.Tests
             _camada.CreateRectangle(0, 10, 10, 0).AddToSelection();
             Assert.Throws<InvalidOperationException>(() => marcas.CapturarSelecaoAtual());
         }
+
+        [Fact]
+        public void Pique_AutomaticoDeixaOContornoFechadoComAOnda()
+        {
+            _documento.Unit = cdrUnit.cdrMillimeter;
+            var retangulo = _camada.CreateRectangle(0, 60, 100, 0);
+            retangulo.Name = "Gaspea";
+            var piques = new PiquesService(_corel, _nomeacaoConfig, new TelveLin.CorelAutomationService(_corel));
+
+            Assert.Null(piques.AplicarMarcaAutomatica(retangulo, 14));
+
+            var forma = _camada.Shapes.Cast<Shape>().Single(s => s.Name == "Gaspea");
+            SubPath contorno = Assert.Single(forma.Curve.SubPaths.Cast<SubPath>());
+            Assert.True(contorno.Closed);
+            var nos = Enumerable.Range(1, contorno.Nodes.Count).Select(i => (Math.Round(contorno.Nodes[i].PositionX, 6), Math.Round(contorno.Nodes[i].PositionY, 6))).ToList();
+            Assert.Subset(new HashSet<(double, double)>(nos), new HashSet<(double, double)> { (0, 0), (100, 0), (100, 60), (0, 60) });
+            // A marca 14 (30 mm) no meio do lado de cima: a onda, de 2,3745 mm, dentro da tolerância da suavização (0,8 mm).
+            var lado = Enumerable.Range(0, 2000).Select(k => contorno.GetPointAt(k / 2000.0)).Where(p => p.y > 50 && p.x > 1 && p.x < 99).ToList();
+            Assert.InRange(lado.Max(p => 60 - p.y), 2.3745 - 0.8, 2.3745 + 0.8);
+            Assert.All(lado.Where(p => 60 - p.y > 0.01), p => Assert.InRange(p.x, 35 - 1e-6, 65 + 1e-6));
+        }
     }
 }
