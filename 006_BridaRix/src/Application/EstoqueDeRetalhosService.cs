@@ -256,9 +256,9 @@ namespace BridaRix.Application
                         && (baixadosNesta.Contains(chave)
                             || existentes.Any(x => !ReferenceEquals(x, a)
                                 && x.RetalhoBaixadoDoEstoque && ChaveDoRetalho(x) == chave));
-                    // The flag is set even on a repeat, so the file is not offered again for
-                    // deduction.
-                    a.RetalhoBaixadoDoEstoque = true;
+                    // A repeat is flagged at once, so the file is not offered again for
+                    // deduction; otherwise the flag is set once Usar has succeeded.
+                    a.RetalhoBaixadoDoEstoque = repetido;
                     if (chave != null)
                     {
                         baixadosNesta.Add(chave);
@@ -270,6 +270,7 @@ namespace BridaRix.Application
                     // Each call to Usar and EntrarSobra is its own locked transaction; a failure
                     // partway through leaves earlier ones saved.
                     bool achou = estoque.Usar(a.Codigo, a.RetalhoLarguraMm, a.RetalhoComprimentoMm, mapa?.Mapa);
+                    a.RetalhoBaixadoDoEstoque = true;
                     if (a.RetalhoSobraMm > 0)
                     {
                         // The leftover keeps the offcut's width and uses RetalhoSobraMm as its new
@@ -309,6 +310,8 @@ namespace BridaRix.Application
                 return avisos;
             }
 
+            // Files whose offcut did not go back keep their flag if the stock cannot be written.
+            HashSet<ArquivoDeCorteGerado> naoDevolvidos = new HashSet<ArquivoDeCorteGerado>(lista);
             try
             {
                 EstoqueDeRetalhosService estoque = new EstoqueDeRetalhosService(producao);
@@ -332,6 +335,7 @@ namespace BridaRix.Application
                                 && ChaveDoRetalho(x) == chave));
                     if (repetido)
                     {
+                        naoDevolvidos.Remove(arquivo);
                         continue;
                     }
                     if (chave != null)
@@ -339,6 +343,7 @@ namespace BridaRix.Application
                         devolvidosNesta.Add(chave);
                     }
                     estoque.Devolver(arquivo.Codigo, arquivo.RetalhoLarguraMm, arquivo.RetalhoComprimentoMm, mapa?.Mapa);
+                    naoDevolvidos.Remove(arquivo);
                     if (arquivo.RetalhoSobraMm > 0)
                     {
                         // Reverses the leftover booked back by UsarDosArquivos: the offcut returns
@@ -349,6 +354,10 @@ namespace BridaRix.Application
             }
             catch (Exception ex)
             {
+                foreach (ArquivoDeCorteGerado a in naoDevolvidos)
+                {
+                    a.RetalhoBaixadoDoEstoque = true;
+                }
                 avisos.Add("Retalhos não devolvidos ao almoxarifado: " + ex.Message);
             }
             return avisos;
