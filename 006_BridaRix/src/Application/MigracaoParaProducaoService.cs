@@ -131,6 +131,7 @@ namespace BridaRix.Application
             }
 
             var destinosDoPlano = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var nomesDeMapasDoPlano = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             foreach (var projeto in Projetos())
             {
@@ -186,7 +187,7 @@ namespace BridaRix.Application
                         // A map whose Guid is not in Production but whose file name is taken, or
                         // which another project in this plan already claimed, is a different map
                         // with the same number and needs a new number.
-                        if (mapasDaProducaoPorArquivo.ContainsKey(nomeNovo) || destinosDoPlano.Contains(item.Destino))
+                        if (mapasDaProducaoPorArquivo.ContainsKey(nomeNovo) || nomesDeMapasDoPlano.Contains(nomeNovo))
                         {
                             var jaExiste = mapasDaProducaoPorArquivo.TryGetValue(nomeNovo, out var caminho)
                                 ? "já existe um mapa \"" + mapa.Mapa + "\" na Produção (modelo " + (LerMapa(caminho)?.Modelo ?? "?") + ")"
@@ -208,7 +209,7 @@ namespace BridaRix.Application
                                 // The check must cover both the files already in Production and
                                 // the destinations reserved earlier in this plan, otherwise two
                                 // incoming projects could pick the same free number.
-                                if (!mapasDaProducaoPorArquivo.ContainsKey(Path.GetFileName(destino2)) && !destinosDoPlano.Contains(destino2))
+                                if (!mapasDaProducaoPorArquivo.ContainsKey(Path.GetFileName(destino2)) && !nomesDeMapasDoPlano.Contains(Path.GetFileName(destino2)))
                                 {
                                     novoNumero = candidato;
                                     item.Destino = destino2;
@@ -223,6 +224,7 @@ namespace BridaRix.Application
                             }
 
                             destinosDoPlano.Add(item.Destino);
+                            nomesDeMapasDoPlano.Add(Path.GetFileName(item.Destino));
                             item.NumeroNovo = novoNumero;
                             item.Renomeado = true;
                             item.Situacao = "A copiar";
@@ -231,6 +233,7 @@ namespace BridaRix.Application
                         }
 
                         destinosDoPlano.Add(item.Destino);
+                        nomesDeMapasDoPlano.Add(Path.GetFileName(item.Destino));
                         item.Situacao = "A copiar";
                         item.Detalhe = "Vai para a Produção com o modelo " + (string.IsNullOrWhiteSpace(mapa.Modelo) ? modelo : mapa.Modelo)
                                      + (mapa.Resultado?.ArquivosDeCorte?.Count > 0 ? ". Com arquivos de corte gerados: entra como Liberado para corte." : ".");
