@@ -371,12 +371,13 @@ namespace BridaRix.Application
 
         private static void InserirLinhas(ZipArchive zip, Leitura leitura, int antesDe, int quantas, int linhaModelo)
         {
+            string aba = (string)Carregar(zip, "xl/workbook.xml").Descendants(Ns + "sheet").First().Attribute("name");
             // 1) fórmulas: o que aponta para a região deslocada anda junto.
             foreach (var f in leitura.SheetData.Descendants(Ns + "f").ToList())
             {
                 if (!string.IsNullOrEmpty(f.Value))
                 {
-                    var nova = DeslocarFormula(f.Value, antesDe, quantas);
+                    var nova = DeslocarFormulaDaAba(f.Value, aba, antesDe, quantas);
                     if (nova != f.Value)
                     {
                         f.Value = nova;
@@ -405,6 +406,14 @@ namespace BridaRix.Application
             foreach (var e in leitura.Aba.Root.Elements()
                 .Where(e => e.Name.LocalName == "autoFilter" || e.Name.LocalName == "dimension"))
                 e.SetAttributeValue("ref", DeslocarFormula((string)e.Attribute("ref"), antesDe, quantas, false));
+            foreach (var e in leitura.Aba.Root.Descendants(Ns + "mergeCell"))
+                e.SetAttributeValue("ref", DeslocarFormula((string)e.Attribute("ref"), antesDe, quantas, false));
+            foreach (var e in leitura.Aba.Root.Elements(Ns + "conditionalFormatting")
+                .Concat(leitura.Aba.Root.Descendants(Ns + "dataValidation")))
+                e.SetAttributeValue("sqref", DeslocarFormula((string)e.Attribute("sqref"), antesDe, quantas, false));
+            foreach (var e in leitura.Aba.Root.Elements(Ns + "conditionalFormatting").Descendants(Ns + "formula")
+                .Concat(leitura.Aba.Root.Descendants(Ns + "formula1")).Concat(leitura.Aba.Root.Descendants(Ns + "formula2")))
+                e.Value = DeslocarFormulaDaAba(e.Value, aba, antesDe, quantas);
 
             AjustarNomes(zip, antesDe, quantas);
             AjustarComentarios(zip, leitura, antesDe, quantas);
@@ -528,19 +537,21 @@ namespace BridaRix.Application
         /// <summary>
         /// Desloca as referências que apontam para a região que andou (linha <paramref name="antesDe"/>
         /// em diante). Com <paramref name="estenderFaixas"/>, uma faixa que termina logo antes da
-        /// região cresce junto. Os nomes definidos, o autoFilter, a dimensão, os comentários e o ref
+        /// região cresce junto, fora a horizontal de uma linha só. Os nomes definidos, o autoFilter, a dimensão, os comentários e o ref
         /// das fórmulas compartilhadas usam estenderFaixas=false: ali a faixa só anda, não cresce.
         /// </summary>
         private static string DeslocarFormula(string formula, int antesDe, int quantas, bool estenderFaixas = true)
         {
             if (string.IsNullOrEmpty(formula)) return formula;
 
-            // Uma faixa que termina logo antes da região cresce junto. "§" protege a ponta
+            // Uma faixa que termina logo antes da região cresce junto, fora a horizontal de uma linha só. "§" protege a ponta
             // de baixo da passada seguinte, que desloca qualquer referência da região.
             formula = Regex.Replace(formula, @"(\$?[A-Z]{1,3}\$?\d+):(\$?)([A-Z]{1,3})(\$?)(\d+)(?!\d)", m =>
             {
                 int fim = int.Parse(m.Groups[5].Value, CultureInfo.InvariantCulture);
-                if (estenderFaixas && fim == antesDe - 1)
+                int inicio = int.Parse(Regex.Match(m.Groups[1].Value, @"\d+$").Value, CultureInfo.InvariantCulture);
+                bool horizontal = inicio == fim && Regex.Match(m.Groups[1].Value, "[A-Z]+").Value != m.Groups[3].Value;
+                if (estenderFaixas && fim == antesDe - 1 && !horizontal)
                     return m.Groups[1].Value + ":" + m.Groups[2].Value + m.Groups[3].Value + m.Groups[4].Value + "§" + (fim + quantas).ToString(CultureInfo.InvariantCulture);
                 return m.Value;
             });
@@ -558,6 +569,25 @@ namespace BridaRix.Application
             return formula.Replace("§", "");
         }
 
+        /// <summary>Como DeslocarFormula, mas as referências a outras abas ficam como estão.</summary>
+        private static string DeslocarFormulaDaAba(string formula, string aba, int antesDe, int quantas, bool estenderFaixas = true)
+        {
+            if (string.IsNullOrEmpty(formula)) return formula;
+            var guardadas = new List<string>();
+            string protegida = Regex.Replace(formula,
+                @"(?:'(?:[^']|'')+'|[^\W\d][\w\.]*)!\$?[A-Z]{1,3}\$?\d+(?::\$?[A-Z]{1,3}\$?\d+)?", m =>
+                {
+                    string nome = m.Value.Substring(0, m.Value.LastIndexOf('!'));
+                    if (nome.StartsWith("'")) nome = nome.Substring(1, nome.Length - 2).Replace("''", "'");
+                    if (nome == aba) return m.Value;
+                    guardadas.Add(m.Value);
+                    return "¤" + (guardadas.Count - 1).ToString(CultureInfo.InvariantCulture) + "¤";
+                });
+            string deslocada = DeslocarFormula(protegida, antesDe, quantas, estenderFaixas);
+            return Regex.Replace(deslocada, @"¤(\d+)¤",
+                m => guardadas[int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)]);
+        }
+
         /// <summary>Os nomes definidos do workbook guardam as faixas também.</summary>
         private static void AjustarNomes(ZipArchive zip, int antesDe, int quantas)
         {
@@ -565,9 +595,10 @@ namespace BridaRix.Application
             XDocument doc;
             using (var s = entrada.Open()) doc = XDocument.Load(s);
             bool mudou = false;
+            string aba = (string)doc.Descendants(Ns + "sheet").First().Attribute("name");
             foreach (var nome in doc.Descendants(Ns + "definedName"))
             {
-                var novo = DeslocarFormula(nome.Value, antesDe, quantas, false);
+                var novo = DeslocarFormulaDaAba(nome.Value, aba, antesDe, quantas, false);
                 if (novo != nome.Value) { nome.Value = novo; mudou = true; }
             }
             if (mudou) Gravar(zip, "xl/workbook.xml", doc);
