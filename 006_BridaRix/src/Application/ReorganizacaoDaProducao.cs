@@ -93,8 +93,8 @@ namespace BridaRix.Application
                     continue;
 
                 System.Collections.Generic.List<string> protegidos;
-                // Origin and destination are removed from the exclusion list, so neither one stops
-                // the walk, while every other configured folder stays where it is.
+                // Only the origin is removed from the exclusion list, so the destination is never
+                // walked into, and every other configured folder stays where it is.
                 int movidos = ReorganizacaoDaProducao.MoverConteudo(
                     mudanca.De,
                     mudanca.Para,
@@ -102,8 +102,7 @@ namespace BridaRix.Application
                         System.Linq.Enumerable.Where<string>(
                             todos,
                             (string caminho) =>
-                                !ConfiguracaoDaProducao.MesmoCaminho(caminho, mudanca.De)
-                                && !ConfiguracaoDaProducao.MesmoCaminho(caminho, mudanca.Para))),
+                                !ConfiguracaoDaProducao.MesmoCaminho(caminho, mudanca.De))),
                     protegidos = new System.Collections.Generic.List<string>());
 
                 // Removed only when the move left it empty; files that collided or failed to move
