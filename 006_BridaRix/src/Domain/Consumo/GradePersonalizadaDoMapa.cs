@@ -230,8 +230,8 @@ namespace BridaRix.Domain.Consumo
                 if (regra.Agrupado && inicioDaRegra.HasValue && regra.InicioDoGrupo(inicioDaRegra.Value) != inicioDaRegra.Value)
                 {
                     string texto = $"a grade do PCP começa no {inicioDaRegra.Value} - os grupos são " +
-                        $"{new AgrupamentoDeNumeracao(regra.Tamanho, inicioDaRegra.Value).DescreverFaixa(inicioDaRegra, gradeDoTamanhoPedido.Where(g => g.Pares > 0).Max(g => g.Numeracao))}, " +
-                        $"mas o mapa está com {regra.DescreverFaixa(inicioDaRegra, gradeDoTamanhoPedido.Where(g => g.Pares > 0).Max(g => g.Numeracao))}. " +
+                        $"{new AgrupamentoDeNumeracao(regra.Tamanho, inicioDaRegra.Value).DescreverFaixa(inicioDaRegra, gradeDoTamanhoPedido.Where(g => g.Pares > 0).Select(g => g.Numeracao).DefaultIfEmpty(inicioDaRegra.Value).Max())}, " +
+                        $"mas o mapa está com {regra.DescreverFaixa(inicioDaRegra, gradeDoTamanhoPedido.Where(g => g.Pares > 0).Select(g => g.Numeracao).DefaultIfEmpty(inicioDaRegra.Value).Max())}. " +
                         $"Corrija o início do agrupamento do mapa (ou deixe em branco: o add-in segue a grade).";
                     // The same start mismatch would otherwise be reported once per knife.
                     // Identical texts are added only once.
