@@ -250,12 +250,16 @@ namespace BridaRix.Domain.Consumo
                 && itens.All(p => colunaDoTamanho.ContainsKey(p.Coluna + 1)))
             {
                 deslocamento = 1;
-                // These are read before the loop so the note can show both ranges. Their keys are
-                // guaranteed by the conditions above.
-                int tamanhoLido = colunaDoTamanho[itens[0].Coluna];
+                // These are read before the loop so the note can show both ranges. The corrected
+                // range is guaranteed by the conditions above; the read range may start or end in
+                // a column with no size, which shows as "?".
+                string tamanhoLido = colunaDoTamanho.TryGetValue(itens[0].Coluna, out int lidoInicio)
+                    ? lidoInicio.ToString(CultureInfo.InvariantCulture) : "?";
+                string tamanhoLidoFim = colunaDoTamanho.TryGetValue(itens[itens.Count - 1].Coluna, out int lidoFim)
+                    ? lidoFim.ToString(CultureInfo.InvariantCulture) : "?";
                 int tamanhoCerto = colunaDoTamanho[itens[0].Coluna + 1];
                 string nota = $"Grade corrigida na importação: o Excel do PCP trouxe os pares deslocados uma coluna " +
-                              $"(vinham como {tamanhoLido}-{colunaDoTamanho[itens[itens.Count - 1].Coluna]}); " +
+                              $"(vinham como {tamanhoLido}-{tamanhoLidoFim}); " +
                               $"foram lidos como {tamanhoCerto}-{colunaDoTamanho[itens[itens.Count - 1].Coluna + 1]}. Confira com o mapa impresso.";
                 atual.Mapa.AjusteDaGradeNaImportacao = nota;
                 atual.Avisos.Add(nota);
