@@ -435,7 +435,9 @@ namespace BridaRix.Domain.Consumo {
 
         string texto = EstimativaDeCorte.Formatar(SegundosReais);
         if (ComEstimativa > 0) {
-          texto += " (est. " + EstimativaDeCorte.Formatar(SegundosEstimados) + ")";
+          texto += ComEstimativa == Medidos
+              ? " (est. " + EstimativaDeCorte.Formatar(SegundosEstimados) + ")"
+              : " (" + EstimativaDeCorte.Formatar(SegundosReaisComEstimativa) + " vs est. " + EstimativaDeCorte.Formatar(SegundosEstimados) + ")";
         }
 
         return texto + (EmCorte > 0 ? " + em corte" : "");
