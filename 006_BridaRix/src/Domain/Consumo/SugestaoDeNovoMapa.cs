@@ -195,8 +195,9 @@ namespace BridaRix.Domain.Consumo
                 // the pasted line has no code. The first match wins.
                 var lembrado = lembrados.FirstOrDefault(x =>
                     Igual(x.Faca, c.Faca)
-                    && (Igual(x.Codigo, c.Codigo)
-                        || (string.IsNullOrWhiteSpace(c.Codigo) && Igual(x.Material, c.Material))));
+                    && (!string.IsNullOrWhiteSpace(c.Codigo)
+                        ? Igual(x.Codigo, c.Codigo)
+                        : Igual(x.Material, c.Material)));
                 if (lembrado == null) continue;
 
                 bool mexeu = false;
