@@ -123,7 +123,7 @@ namespace BridaRix.Domain.Geometria
 
             // 3) descruza localmente (varre adjacentes próximos) — usado mesmo com raio, pra cantos
             // agudos não gerarem offset interno/enrolado antes do fillet.
-            v = DescruzarLocal(v);
+            v = DescruzarLocal(v, fechado);
 
             // 4) fillet: arredonda cada canto com um arco de raio fixo (ou recalculado).
             if (raio > 0)
@@ -353,7 +353,7 @@ namespace BridaRix.Domain.Geometria
         // -------------------- DescruzarLocal --------------------
         // Corta laços curtos do offset: procura cruzamento com as arestas seguintes (até 250 à
         // frente) e pula o laço; repete até não mudar, no máximo 100 passadas.
-        public static List<Ponto> DescruzarLocal(List<Ponto> poly)
+        public static List<Ponto> DescruzarLocal(List<Ponto> poly, bool fechado = false)
         {
             List<Ponto> cur = poly;
             bool mudou = true;
@@ -365,6 +365,9 @@ namespace BridaRix.Domain.Geometria
                 int nn = cur.Count;
                 // Fewer than four points cannot hold two non-adjacent segments.
                 if (nn < 4) break;
+                double[] acum = new double[nn];
+                for (int k = 1; k < nn; k++) acum[k] = acum[k - 1] + Dist(cur[k - 1], cur[k]);
+                double perimetro = acum[nn - 1] + Dist(cur[nn - 1], cur[0]);
                 List<Ponto> nv = new List<Ponto>();
                 int i = 0;
                 while (i < nn)
@@ -374,13 +377,16 @@ namespace BridaRix.Domain.Geometria
                     {
                         // Only up to 250 edges ahead are checked, so a loop longer than that
                         // stays. Starting at j = i+2 skips the neighbouring edge, which always
-                        // shares a point.
+                        // shares a point. On a closed outline a "loop" longer than half the
+                        // perimeter is the outline itself, cut off by a small loop across the
+                        // first vertex, so it is not cut.
                         int lim = Math.Min(i + 250, nn - 1);
                         for (int j = i + 2; j < lim; j++)
                         {
                             Ponto ix;
                             if (InterSeg(cur[i], cur[i + 1], cur[j], cur[j + 1], out ix))
                             {
+                                if (fechado && 2 * (Dist(ix, cur[i + 1]) + acum[j] - acum[i + 1] + Dist(cur[j], ix)) > perimetro) continue;
                                 nv.Add(cur[i]);
                                 nv.Add(ix);
                                 // Every point between the two crossing edges is dropped. Going on
