@@ -88,7 +88,7 @@ namespace BridaRix
 			{
 				// Regrava o arquivo inteiro: tira o que for deste mapa (troca, não soma) e põe o
 				// novo no lugar, na ordem do histórico.
-				var linhas = Ler(pastaDoSistema).Where(l =>
+				var linhas = Ler(pastaDoSistema, true).Where(l =>
 					!string.Equals(l.MapaChave, chave, StringComparison.OrdinalIgnoreCase)).ToList();
 				linhas.AddRange(novas);
 				Gravar(caminho, linhas);
@@ -99,6 +99,11 @@ namespace BridaRix
 		/// <summary>Lê todo o histórico. Tolera linhas corrompidas (uma linha quebrada não esconde as outras).</summary>
 		public IList<LinhaDeEconomia> Ler(string pastaDoSistema)
 		{
+			return Ler(pastaDoSistema, false);
+		}
+
+		private IList<LinhaDeEconomia> Ler(string pastaDoSistema, bool falharSeIlegivel)
+		{
 			var lista = new List<LinhaDeEconomia>();
 			var caminho = Caminho(pastaDoSistema);
 			if (caminho == null || !File.Exists(caminho)) return lista;
@@ -106,7 +111,7 @@ namespace BridaRix
 			var ser = new JavaScriptSerializer();
 			string[] linhas;
 			try { linhas = File.ReadAllLines(caminho); }
-			catch (Exception) { return lista; }
+			catch (Exception) { if (falharSeIlegivel) throw; return lista; }
 
 			foreach (var l in linhas)
 			{
