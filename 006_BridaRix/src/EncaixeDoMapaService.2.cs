@@ -251,7 +251,7 @@ namespace BridaRix
                 // 1000 = 0.02 ML per plate.
                 double ancoragemPorPlacaMl = 2.0 * ancoragemMm / 1000.0;
                 // Teto do encaixe: PCP + tolerância, quando pedido.
-                double? tetoDeMetrosDoMaterial = pedido.PararAcimaDoPcp && relatorio.MlPcp > 0 ? relatorio.MlPcp * (1.0 + Math.Abs(pedido.ToleranciaPercentual) / SobraMinimaDoRetalhoMm) : (double?)null;
+                double? tetoDeMetrosDoMaterial = pedido.PararAcimaDoPcp && relatorio.MlPcp > 0 ? relatorio.MlPcp * (1.0 + Math.Abs(pedido.ToleranciaPercentual) / 100.0) : (double?)null;
                 double? tetoDoMaterial = tetoDeMetrosDoMaterial.HasValue ? LimiteEmMm(tetoDeMetrosDoMaterial.Value / camadas - ancoragemPorPlacaMl) : (double?)null;
                 List<Domain.Consumo.EncaixeEmRetalho> encaixesEmRetalhos = new List<Domain.Consumo.EncaixeEmRetalho>();
 
