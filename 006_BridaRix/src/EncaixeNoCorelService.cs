@@ -1044,7 +1044,10 @@ namespace BridaRix
             // Without the copied outline, neither the mold position nor the texts can be placed,
             // so this is thrown as an exception, and ObterMolde then falls back to the clipboard.
             if (referenciaNova == null)
+            {
+                foreach (Shape c in curvasCopiadas) { try { c.Delete(); } catch { } }
                 throw new InvalidOperationException("o contorno da peça não foi encontrado dentro do grupo");
+            }
 
             // Segunda passada: os textos artísticos, posicionados pelo contorno copiado.
             int textosRecriados = 0;
