@@ -73,7 +73,7 @@ namespace BridaRix
 
             // Caso o usuario troque o valor e depois feche a janela sem confirmar,
             // a alteracao digitada ainda e salva.
-            Closing += (s, e) => SalvarAlturaPique();
+            Closing += (s, e) => ConfirmarAlturaPique();
         }
 
         private void btnPinoDeGabaritacao_Click(object sender, RoutedEventArgs e)
