@@ -61,6 +61,8 @@ namespace BridaRix
                 .Where(m => codigos.Any(c => !CodigosDeForaDe(m).Contains(c)
                     && MapaAgrupado.FacasDoMaterial(m.Mapa, c).Count > 0))
                 .SelectMany(m => codigos
+                    .Where(c => !CodigosDeForaDe(m).Contains(c)
+                        && MapaAgrupado.FacasDoMaterial(m.Mapa, c).Count > 0)
                     .Select(c => new { m, c, Entrada = MapaAgrupado.EmAgrupado(m.Mapa, c) }))
                 .Where(x => poucos.Contains(x.c))
                 .ToList();
