@@ -58,6 +58,7 @@ namespace BridaRix
                 Mensagem.Show(this, ex.Message, "BridaRix", MessageBoxButton.OK, MessageBoxImage.Warning);
                 // A failed load leaves no usable data, so the window closes instead of letting an
                 // empty list be saved over the record.
+                _alterado = false;
                 Close();
             }
         }
