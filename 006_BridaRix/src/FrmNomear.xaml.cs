@@ -1272,6 +1272,8 @@ namespace BridaRix
         {
             Ocupado(() =>
             {
+                try
+                {
                 // This reads again, without using _info, to show what is saved right now.
                 DadosObjeto info = _nomeacaoService.ObterInformacoesObjeto();
                 if (info == null)
@@ -1301,6 +1303,11 @@ namespace BridaRix
 
                 Mensagem.Show(this, sb.ToString(), "Dados gravados na peça",
                     MessageBoxButton.OK, MessageBoxImage.Information);
+                }
+                catch (Exception ex)
+                {
+                    Mensagem.Erro(this, "Não foi possível ler os dados gravados.", ex);
+                }
             });
         }
 
