@@ -147,7 +147,7 @@ namespace BridaRix
                         : filtro == "Descartadas" ? p.Situacao == "Descartada"
                         : p.Situacao == "Pendente" || p.Situacao == "Na carona");   // Pendentes e na carona
 
-                // Null entries in the register are skipped here but not in the summary counts
+                // Null entries in the register are skipped here and in the summary counts
                 // below, which read reg.Perdas directly.
                 linhas = reg.Perdas.Where(p => p != null && passa(p))
                             .Select(p =>
@@ -177,7 +177,7 @@ namespace BridaRix
                             .ToList();
                 grade.ItemsSource = linhas;
 
-                var ativas = reg.Perdas.Where(p => p.Situacao == "Pendente" || p.Situacao == "Na carona").ToList();
+                var ativas = reg.Perdas.Where(p => p != null && (p.Situacao == "Pendente" || p.Situacao == "Na carona")).ToList();
                 int vencidas = ativas.Count(p => p.DiasParaOPrazo(prazo, hoje) < 0);
                 int hojeV = ativas.Count(p => p.DiasParaOPrazo(prazo, hoje) == 0);
                 int cobertas = 0;
