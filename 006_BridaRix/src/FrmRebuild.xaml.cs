@@ -22,6 +22,11 @@ namespace BridaRix
         /// sync and Reconstruir depend on it.
         /// </summary>
         private bool _analisado;
+        /// <summary>
+        /// True while an analysis or preview is running, so handlers reached from the nested
+        /// message loop return without calling the service.
+        /// </summary>
+        private bool _processando;
 
         public FrmRebuild(IRebuildService rebuildService)
         {
@@ -115,6 +120,7 @@ namespace BridaRix
         {
             progressBarAnalise.Value = 0;
             progressBarAnalise.Visibility = Visibility.Visible;
+            _processando = true;
         }
 
         /// <summary>
@@ -124,6 +130,7 @@ namespace BridaRix
         {
             progressBarAnalise.Value = 0;
             progressBarAnalise.Visibility = Visibility.Hidden;
+            _processando = false;
         }
 
         // ===================== handlers =====================
@@ -134,6 +141,7 @@ namespace BridaRix
         /// </summary>
         private void btnAnalisar_Click(object sender, RoutedEventArgs e)
         {
+            if (_processando) return;
             double densidadeMm = DensidadeDoSlider();
             string nome;
             int nosAtuais, countAntes, segmentsAntes, novosNos;
@@ -219,7 +227,7 @@ namespace BridaRix
             // The guard is checked first; during a reset even the label is left to the reset code.
             if (_atualizando) return;
             lblDensidade.Text = TextoDensidade();
-            if (!_analisado) return;
+            if (!_analisado || _processando) return;
 
             double densidadeMm = DensidadeDoSlider();
             int novosNos = _rebuildService.NosParaDensidade(densidadeMm);
@@ -257,7 +265,7 @@ namespace BridaRix
         private void txtNumNos_TextChanged(object sender, TextChangedEventArgs e)
         {
             if (_atualizando) return;
-            if (!_analisado) return;
+            if (!_analisado || _processando) return;
 
             int n;
             // Text that does not parse, and any value below 2, is ignored and the last preview is
@@ -270,9 +278,12 @@ namespace BridaRix
             if (n > 100000) n = 100000;
 
             // Anima a barra enquanto o preview e atualizado.
+            string pedido = txtNumNos.Text;
             MostrarProgresso();
             _rebuildService.AtualizarPreview(n, AtualizarProgresso);
             EsconderProgresso();
+            // Text typed during the preview was not previewed, so the preview runs again for it.
+            if (txtNumNos.Text != pedido) txtNumNos_TextChanged(sender, e);
         }
 
         /// <summary>
@@ -281,6 +292,7 @@ namespace BridaRix
         /// </summary>
         private void btnReconstruir_Click(object sender, RoutedEventArgs e)
         {
+            if (_processando) return;
             if (!_analisado)
             {
                 Mensagem.Show("Clique em Analisar primeiro.", "Rebuild", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -297,6 +309,7 @@ namespace BridaRix
         /// </summary>
         private void btnSair_Click(object sender, RoutedEventArgs e)
         {
+            if (_processando) return;
             // A preview is cleared only after a successful analysis, because before that there is
             // none to clear.
             if (_analisado)
