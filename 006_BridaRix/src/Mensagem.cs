@@ -167,8 +167,8 @@ namespace BridaRix
             string texto2 = texto ?? "";
             if (!string.IsNullOrWhiteSpace(oQueFazer)) texto2 = texto2 + "\n\n" + oQueFazer;
             if (!string.IsNullOrWhiteSpace(detalhes)) texto2 = texto2 + "\n\nDetalhes: " + detalhes;
-            // A null owner uses the overload without owner; an owner is passed even if hidden.
-            return dono == null
+            // A null owner, or one owned by another thread, uses the overload without owner; an owner is passed even if hidden.
+            return dono == null || !dono.CheckAccess()
                 ? MessageBox.Show(texto2, titulo, botoes, icone, resultadoPadrao)
                 : MessageBox.Show(dono, texto2, titulo, botoes, icone, resultadoPadrao);
         }
