@@ -36,6 +36,11 @@ namespace BridaRix
             // "PIC_{nomePeca}_3".
             int existentes = membrosAntigos.Count(m => ExtrairElementoConhecendoSufixo(m.Name, nomePeca) == elemento);
             int totalMesmoElemento = existentes + novasFormas.Count;
+            int maiorIndice = membrosAntigos
+                .Where(m => ExtrairElementoConhecendoSufixo(m.Name, nomePeca) == elemento)
+                .Select(m => m.Name.EndsWith("_" + nomePeca) ? 1 : int.Parse(m.Name.Substring(m.Name.LastIndexOf('_') + 1)))
+                .DefaultIfEmpty(0)
+                .Max();
 
             for (int i = 0; i < novasFormas.Count; i++)
             {
@@ -46,7 +51,7 @@ namespace BridaRix
                 if (totalMesmoElemento == 1)
                     nomeForma = $"{elemento}_{nomePeca}";
                 else
-                    nomeForma = $"{elemento}_{nomePeca}_{existentes + i + 1}";
+                    nomeForma = $"{elemento}_{nomePeca}_{maiorIndice + i + 1}";
 
                 nova.Name = nomeForma;
                 // Antes de reagrupar, pra Ungroup posterior preservar essa posição.
