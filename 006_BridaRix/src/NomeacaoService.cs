@@ -346,13 +346,13 @@ namespace BridaRix
             // "Classe:<t>|Versao:<n>|GUID:<g>[|Marca:sim|Agrupamento:<n>|Simetria:<Reto|Espelhado>]".
             string classeTxt, versaoTxt, guidTxt;
             bool marcaTxt;
-            ParsearTextoDaTag(bruto, out classeTxt, out versaoTxt, out guidTxt, out marcaTxt);
+            ParsearTextoDaTag(texto, out classeTxt, out versaoTxt, out guidTxt, out marcaTxt);
             var fichaLegada = new FichaDaPeca
             {
                 Guid = guidTxt,
                 Versao = versaoTxt,
-                Agrupamento = ExtrairAgrupamentoDaTag(bruto),
-                Simetria = SimetriaDaPeca.ParaTag(ExtrairSimetriaDaTag(bruto)),
+                Agrupamento = ExtrairAgrupamentoDaTag(texto),
+                Simetria = SimetriaDaPeca.ParaTag(ExtrairSimetriaDaTag(texto)),
                 MarcaAplicada = marcaTxt
             };
             // In the legacy text the single class belongs to the piece's Contorno element.
