@@ -126,9 +126,9 @@ namespace BridaRix
 
             double clickX, clickY;
             int ctrl;
-            // A return code of 1 ends without drawing. The same check applies to the side click.
+            // Any return code other than 0 (a click) ends without drawing. The same check applies to the side click.
             int rcClick = doc.GetUserClick(out clickX, out clickY, out ctrl, 10, true, cdrCursorShape.cdrCursorPickOvertarget);
-            if (rcClick == 1)
+            if (rcClick != 0)
                 return;
 
             double dist;
@@ -155,7 +155,7 @@ namespace BridaRix
             double clickLadoX, clickLadoY;
             int ctrlLado;
             int rcLado = doc.GetUserClick(out clickLadoX, out clickLadoY, out ctrlLado, 10, true, cdrCursorShape.cdrCursorPickOvertarget);
-            if (rcLado == 1)
+            if (rcLado != 0)
                 return;
 
             // Both offsets and the regrouping form one undo step; EndCommandGroup runs even if
