@@ -52,9 +52,12 @@ namespace BridaRix
                             true, 
                             cdrCursorShape.cdrCursorPickOvertarget);
                         
-                        // Status 1 is a cancelled click and ends the loop.
+                        // Status 1 is a cancelled click and ends the loop; any other status but 0 (a
+                        // click) waits for the next click.
                         if (status == 1) 
                             break;
+                        if (status != 0)
+                            continue;
 
                         // Each spring pin is its own undo step.
                         doc.BeginCommandGroup("Pino-Mola");
