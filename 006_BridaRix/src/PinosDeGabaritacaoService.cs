@@ -53,10 +53,12 @@ namespace BridaRix
                             true,
                             cdrCursorShape.cdrCursorPickOvertarget);
 
-                        // Status 1 means the user cancelled, which ends the loop. Any other status
-                        // places a pin.
+                        // Status 1 means the user cancelled, which ends the loop. Only status 0 (a
+                        // click) places a pin; any other status waits for the next click.
                         if (status == 1)
                             break;
+                        if (status != 0)
+                            continue;
 
                         // One undo group per pin, so undo removes a single pin and not the whole
                         // session.
