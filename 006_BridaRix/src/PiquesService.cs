@@ -230,6 +230,8 @@ namespace BridaRix
                         trace.Add("Cancelado pelo usuário (Esc).");
                         return;
                     }
+                    if (codigo != 0)
+                        continue;
 
                     trace.Add($"Clique em ({cliqueX:0.##}, {cliqueY:0.##}).");
                     var selecao = doc.ActivePage.SelectShapesAtPoint(cliqueX, cliqueY, true, 1.0);
@@ -599,6 +601,7 @@ namespace BridaRix
                 int teclaPressionada = 0;
                 int codigo = doc.GetUserClick(out cliqueX, out cliqueY, out teclaPressionada, 30, true, cdrCursorShape.cdrCursorPickOvertarget);
                 if (codigo == 1) { logar?.Invoke("cancelado pelo usuário (Esc)"); return false; }
+                if (codigo != 0) { logar?.Invoke("tempo de espera esgotado sem clique"); return false; }
 
                 var selecao = doc.ActivePage.SelectShapesAtPoint(cliqueX, cliqueY, true, 1.0);
                 if (selecao == null || selecao.Shapes.Count == 0)
