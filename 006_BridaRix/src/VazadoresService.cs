@@ -57,6 +57,8 @@ namespace BridaRix
 
                         if (status == 1)
                             break;
+                        if (status != 0)
+                            continue;
 
                         // Each hole is a separate undo step.
                         doc.BeginCommandGroup("Vazador");
