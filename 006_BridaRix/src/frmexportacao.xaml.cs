@@ -386,6 +386,9 @@ namespace BridaRix
             }
             catch (Exception ex)
             {
+                _previa = null;
+                dgPrevia.ItemsSource = null;
+                lblResumo.Text = string.Empty;
                 Mensagem.Erro(this, "Não foi possível montar a prévia.", ex, null, "Exportar Peças");
             }
             finally
