@@ -86,7 +86,7 @@ namespace SoltaLor.Services
                 // 2. FALLBACK: Busca pela mesma COR EXATA
                 // ==========================================
                 var materiaPrimaEncontrada = DbMateriasPrimas.FirstOrDefault(
-                    mp => mp.Cor.Equals(cor.Componentes, StringComparison.OrdinalIgnoreCase));
+                    mp => mp.Cor != null && mp.Cor.Equals(cor.Componentes, StringComparison.OrdinalIgnoreCase));
 
                 if (materiaPrimaEncontrada == null)
                 {
