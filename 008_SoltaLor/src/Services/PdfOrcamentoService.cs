@@ -72,8 +72,8 @@ namespace SoltaLor.Services
                 XFont fonteItemDetalhe = new XFont("Arial", 9, XFontStyleEx.Regular);
                 XFont fonteTotal = new XFont("Arial", 16, XFontStyleEx.Bold);
 
-                // Everything is drawn on this one page. Long item lists keep moving y down past
-                // the bottom, because no new page is ever added.
+                // Drawing starts on this page. New pages are added when the items or the closing
+                // blocks would pass the bottom margin.
                 PdfDocument documento = new PdfDocument();
                 documento.Info.Title = "Orçamento";
 
@@ -104,7 +104,21 @@ namespace SoltaLor.Services
                     y += 20;
                 }
 
+                int paginasAntes = documento.PageCount;
                 y = DesenharMateriaisEProcessos(gfx, fonteSecao, fonteNormalBold, fonteItemDetalhe, resumo, y);
+                if (documento.PageCount != paginasAntes)
+                {
+                    gfx.Dispose();
+                    pagina = documento.Pages[documento.PageCount - 1];
+                    gfx = XGraphics.FromPdfPage(pagina);
+                }
+                if (y + 110 > gfx.PageSize.Height - Margem)
+                {
+                    gfx.Dispose();
+                    pagina = documento.AddPage();
+                    gfx = XGraphics.FromPdfPage(pagina);
+                    y = Margem;
+                }
                 DesenharLinha(gfx, pagina, y);
                 y += 20;
 
@@ -176,8 +190,18 @@ namespace SoltaLor.Services
                 return y + 20;
             }
 
+            bool graficoProprio = false;
             foreach (ItemDetalheOrcamentoModel item in resumo.Itens)
             {
+                if (y + 33 > gfx.PageSize.Height - Margem)
+                {
+                    PdfPage novaPagina = gfx.PdfPage.Owner.AddPage();
+                    if (graficoProprio) gfx.Dispose();
+                    gfx = XGraphics.FromPdfPage(novaPagina);
+                    graficoProprio = true;
+                    y = Margem;
+                }
+
                 string nomeProduto = string.IsNullOrWhiteSpace(item.NomeMateriaPrima) ? "Matéria-prima não identificada" : item.NomeMateriaPrima;
                 // If Acabamento is null and Tipo is "Fosco", the join gives ", Fosco" and the trim
                 // leaves "Fosco".
@@ -201,6 +225,7 @@ namespace SoltaLor.Services
                 y += 18;
             }
 
+            if (graficoProprio) gfx.Dispose();
             return y;
         }
 
