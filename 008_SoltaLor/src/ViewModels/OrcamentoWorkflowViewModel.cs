@@ -945,14 +945,15 @@ namespace SoltaLor.ViewModels
         }
 
         /// <summary>
-        /// Sums the items from the quote service. PesoSelecao is not reset by
-        /// LimparCamposDeOrcamento, so it accumulates on top of its previous value. The margin
+        /// Sums the items from the quote service. PesoSelecao is restored to the selected
+        /// colour's weight after the items are summed. The margin
         /// setter runs on every item, and the last item's margin overwrites the derived value
         /// before the item values are added.
         /// </summary>
         private void ApresentarOrcamento(ObservableCollection<OrcamentoItemModel> ListaDeItens)
         {
             LimparCamposDeOrcamento();
+            double pesoDaSelecao = PesoSelecao;
 
             foreach (var item in ListaDeItens)
             {
@@ -966,6 +967,8 @@ namespace SoltaLor.ViewModels
                 MargemDeLucroOrcamento = item.MargemDeLucro;
                 ValorDoOrcamentoComMargemDeLucro += item.ValorDoItemDoOrcamento;
             }
+
+            PesoSelecao = pesoDaSelecao;
 
             ValorTotalProcessos = ValorTotalPercursoOrcamento + ValorTotalMateriaPrimaOrcamento;
             ValorTotalCustoParcial = ValorTotalProcessos + ValorTotalCustoOperacionalOrcamento;
@@ -990,6 +993,8 @@ namespace SoltaLor.ViewModels
         private void LimparCamposDeMateriaPrima()
         {
             MateriaPrimaSelecionada = null;
+            MateriaPrimaSelecionadaNaGrid = null;
+            IdMateriaPrimaSelecionadaNaGrid = 0;
         }
 
         private void LimparCamposDeSelecao()
@@ -1012,6 +1017,7 @@ namespace SoltaLor.ViewModels
             ValorTotalProcessos = 0.00;
             ValorTotalCustoOperacionalOrcamento = 0.00;
             ValorTotalCustoParcial = 0.00;
+            ValorTotalOrcamento = 0.00;
             MargemDeLucroOrcamento = 0.00;
             ValorDoOrcamentoComMargemDeLucro = 0.00;
         }
