@@ -67,9 +67,9 @@ namespace BridaRix
             CarregarTipos();
             MontarBotoesDeMarca();
             CarregarAlturaOnda();
-            // The height is saved on close, so a value changed with +/- that was never confirmed
-            // still persists.
-            Closing += (s, e) => SalvarAlturaOnda();
+            // The height is confirmed and saved on close, so a value typed or changed with +/-
+            // that was never confirmed still persists.
+            Closing += (s, e) => ConfirmarAlturaOnda();
             // Activated fires every time the window regains focus. This picks up schemes, types
             // and colors changed in other windows, such as Marcas personalizadas.
             Activated += (s, e) =>
