@@ -408,6 +408,7 @@ namespace BridaRix.Application
             if (string.IsNullOrWhiteSpace(json)) return new RegistroDePerdas();
             var r = Serializador().Deserialize<RegistroDePerdas>(json) ?? new RegistroDePerdas();
             if (r.Perdas == null) r.Perdas = new List<PerdaDePeca>();
+            r.Perdas.RemoveAll(p => p == null);
             // Files saved before the deadline field existed get the default of 3 days; an explicit
             // 0 is kept.
             if (!json.Contains("\"PrazoEmDias\"")) r.PrazoEmDias = PrazoPadraoEmDias;
