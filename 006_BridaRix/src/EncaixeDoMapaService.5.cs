@@ -70,7 +70,7 @@ namespace BridaRix
                 registro.Linha($"    busca otimizada: {busca.Avaliacoes} montagens ({busca.TempoDasOrdensIniciais.TotalSeconds:0} s de partida + " +
                     $"{(busca.Tempo - busca.TempoDasOrdensIniciais).TotalSeconds:0} s de busca), {busca.Melhorias} melhoria(s), " +
                     $"{busca.MelhorInicial:0.0} → {busca.Melhor.ComprimentoUsadoMm:0.0} mm" +
-                    (pecasDoEstudo > 0 ? $", começo reaproveitado em {SobraMinimaDoRetalhoMm * busca.PecasReaproveitadas / pecasDoEstudo:0}% das peças" : "") +
+                    (pecasDoEstudo > 0 ? $", começo reaproveitado em {100.0 * busca.PecasReaproveitadas / pecasDoEstudo:0}% das peças" : "") +
                     (busca.Cancelada ? " - cancelada (fica a melhor até ali)" : ""));
             }
             // On cancellation, this still returns the best layout found up to that point.
