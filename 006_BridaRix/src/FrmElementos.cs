@@ -22,7 +22,7 @@ namespace BridaRix
 
         // Altura do pique em uso na janela. O valor gravado nas configuracoes
         // so e atualizado quando a altura e salva, nunca por ExibirAlturaPique().
-        private double _alturaPiqueMm = 2.3745;
+        private double _alturaPiqueMm = Domain.Geometria.CalculadoraDeOndaDePique.BumpHeight;
 
         public FrmElementos(
             IPinosDeGabaritacaoService pinosDeGabaritacaoService,
@@ -68,7 +68,7 @@ namespace BridaRix
             // clamped, for example 12 becomes 10 and -0.2 becomes -0.5.
             _alturaPiqueMm = config.PiqueAlturaMm != 0
                 ? Grampear(config.PiqueAlturaMm)
-                : 2.3745;
+                : Domain.Geometria.CalculadoraDeOndaDePique.BumpHeight;
             ExibirAlturaPique();
 
             // Caso o usuario troque o valor e depois feche a janela sem confirmar,

@@ -585,7 +585,7 @@ namespace BridaRix.Domain
         public string PinoMolaCorExternaCmyk { get; set; } = "0,100,0,0";
 
         public List<double> VazadoresDiametrosMm { get; set; } = new List<double> { 2, 2.5, 3, 3.5, 4, 4.5, 5 };
-        public double PiqueAlturaMm { get; set; } = 2.3745;
+        public double PiqueAlturaMm { get; set; } = Geometria.CalculadoraDeOndaDePique.BumpHeight;
     }
 
     /// <summary>
