@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BridaRix.Domain;
+using BridaRix.Domain.Geometria;
 using Corel.Interop.VGCore;
 using Xunit;
 
@@ -113,6 +114,23 @@ namespace BridaRix.Tests
             var lado = Enumerable.Range(0, 2000).Select(k => contorno.GetPointAt(k / 2000.0)).Where(p => p.y > 50 && p.x > 1 && p.x < 99).ToList();
             Assert.InRange(lado.Max(p => 60 - p.y), 2.3745 - 0.8, 2.3745 + 0.8);
             Assert.All(lado.Where(p => 60 - p.y > 0.01), p => Assert.InRange(p.x, 35 - 1e-6, 65 + 1e-6));
+        }
+
+        [Fact]
+        public void Offset_FechadoComLacoNoPrimeiroVerticeMantemOContorno()
+        {
+            // Quadrado 40x40 de cantos com raio 1, amostrados como ExtrairVertices (15°, ~0,25 mm),
+            // começando no meio do canto (0,0): o laço do offset interno de 3 cruza o vértice 0.
+            var pts = new List<Ponto>();
+            for (int i = 3; i < 31; i++)
+            {
+                int canto = i / 7 % 4, passo = i % 7;
+                double a = Math.PI * (1 + canto / 2.0 + passo / 12.0);
+                pts.Add(new Ponto((canto == 1 || canto == 2 ? 39 : 1) + Math.Cos(a), (canto >= 2 ? 39 : 1) + Math.Sin(a)));
+            }
+            var offset = CalculadoraDeOffset.OffsetMiter(pts, 3, 0, 20, 20, true).Select(p => (Math.Round(p.x, 6), Math.Round(p.y, 6)));
+            // Os cantos longe do vértice 0 ficam, com os laços do meio da lista cortados no canto exato.
+            Assert.Subset(new HashSet<(double, double)>(offset), new HashSet<(double, double)> { (37, 3), (37, 37), (3, 37) });
         }
     }
 }

@@ -32,7 +32,7 @@ namespace BridaRix.Tests
 
         public void Dispose() => PastaDeDadosTemporaria.Apagar(_trabalho);
 
-        // Uma planilha .xlsx mínima, com as células como texto em linha (números como valor).
+        // Uma planilha .xlsx mínima, com as células como texto em linha (números como valor, "=..." como fórmula).
         static void Planilha(string caminho, params string[][] linhas)
         {
             using (var zip = ZipFile.Open(caminho, ZipArchiveMode.Create))
@@ -53,7 +53,8 @@ namespace BridaRix.Tests
                         var texto = linhas[l][c];
                         if (string.IsNullOrEmpty(texto)) continue;
                         var r = (char)('A' + c) + (l + 1).ToString();
-                        dados.Append(double.TryParse(texto, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _)
+                        dados.Append(texto.StartsWith("=") ? "<c r=\"" + r + "\"><f>" + texto.Substring(1) + "</f></c>"
+                            : double.TryParse(texto, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _)
                             ? "<c r=\"" + r + "\"><v>" + texto + "</v></c>"
                             : "<c r=\"" + r + "\" t=\"inlineStr\"><is><t>" + System.Security.SecurityElement.Escape(texto) + "</t></is></c>");
                     }
@@ -89,6 +90,12 @@ namespace BridaRix.Tests
             Assert.Equal((1.25, "ML"), (mapa.Itens[0].ConsumoPcp, mapa.Itens[0].Unidade));
             Assert.Contains(importado.Avisos, a => a.Contains("NX1"));
 
+            // Pares uma coluna à esquerda dos tamanhos, o primeiro sem tamanho acima: lidos na coluna seguinte.
+            var deslocada = Path.Combine(_trabalho, "deslocada.xlsx");
+            Planilha(deslocada, new[] { "Costura", "Data Corte -", "46000" }, new[] { "Tamanho", "", "36", "37", "38" }, new[] { "Pares", "10", "20", "30", "60" });
+            var corrigido = Assert.Single(ImportacaoDeMapaExcel.Ler(deslocada)).Mapa;
+            Assert.Equal(new[] { "36:10", "37:20", "38:30" }, corrigido.Grade.Select(g => g.Numeracao + ":" + g.Pares));
+
             var xls = Path.Combine(_trabalho, "antigo.xls");
             File.WriteAllText(xls, "");
             Assert.Throws<InvalidOperationException>(() => ImportacaoDeMapaExcel.Ler(xls));
@@ -99,6 +106,41 @@ namespace BridaRix.Tests
             Assert.Single(itens.Ignoradas);
             var grade = LeitorDeTextoDoMapa.LerGrade("34 35 36\n10 12 8 30");
             Assert.Equal(new[] { 10, 12, 8 }, grade.Lidos.Select(g => g.Pares));
+        }
+
+        [Fact]
+        public void Rendimento_LancarInsereLinhasSemMexerNaOutraAba()
+        {
+            var caminho = Path.Combine(_trabalho, "rendimento.xlsx");
+            Planilha(caminho,
+                new[] { "Obs", "Mapa", "Material", "Consumo Mapa", "Real", "Soma" },
+                new[] { "", "1", "Couro", "5", "4", "=SUM(B2:E2)" },
+                new[] { "TOTAL", "", "", "", "=Dados!B5" });
+            // A aba Dados, um nome nela e a mesclagem na linha do TOTAL.
+            using (var zip = ZipFile.Open(caminho, ZipArchiveMode.Update))
+                foreach (var (parte, de, para) in new[] {
+                    ("xl/workbook.xml", "</sheets>", "<sheet name=\"Dados\" sheetId=\"2\" r:id=\"rId2\"/></sheets><definedNames><definedName name=\"Lista\">Dados!$A$5:$A$9</definedName></definedNames>"),
+                    ("xl/worksheets/sheet1.xml", "</sheetData>", "</sheetData><mergeCells count=\"1\"><mergeCell ref=\"A3:B3\"/></mergeCells>") })
+                {
+                    string xml;
+                    using (var r = new StreamReader(zip.GetEntry(parte).Open())) xml = r.ReadToEnd();
+                    zip.GetEntry(parte).Delete();
+                    using (var w = new StreamWriter(zip.CreateEntry(parte).Open())) w.Write(xml.Replace(de, para));
+                }
+
+            var lancamentos = new[] { "2", "3" }.Select(m => new PlanilhaDeRendimento.Lancamento { Mapa = m, Material = "Couro" }).ToList();
+            Assert.Equal(2, PlanilhaDeRendimento.Lancar(caminho, lancamentos).LinhasCriadas);
+
+            string Parte(string nome)
+            {
+                using (var zip = ZipFile.OpenRead(caminho))
+                using (var r = new StreamReader(zip.GetEntry(nome).Open())) return r.ReadToEnd();
+            }
+            var aba = Parte("xl/worksheets/sheet1.xml");
+            Assert.Contains(">SUM(B2:E2)<", aba);
+            Assert.Contains(">Dados!B5<", aba);
+            Assert.Contains("\"A5:B5\"", aba);
+            Assert.Contains(">Dados!$A$5:$A$9<", Parte("xl/workbook.xml"));
         }
 
         MapaDeCorte Mapa(string numero) => new MapaDeCorte
@@ -235,6 +277,15 @@ namespace BridaRix.Tests
             retalhos.EntrarSobra("CV01", 300, 400, "830");
             var placa = Assert.Single(retalhos.Ler().Placas);
             Assert.Equal((300d, 1), (placa.LarguraMm, placa.Quantidade));
+
+            // Estoque de retalhos ilegível: o arquivo não passa a baixado, nem deixa de ser na devolução.
+            File.WriteAllText(retalhos.Caminho, "{ x");
+            var arquivo = new ArquivoDeCorteGerado { Codigo = "CV01", Retalho = "R1", RetalhoLarguraMm = 500, RetalhoComprimentoMm = 800 };
+            Assert.NotEmpty(EstoqueDeRetalhosService.UsarDosArquivos(_producao, new MapaDeCorte { Mapa = "830" }, new[] { arquivo }));
+            Assert.False(arquivo.RetalhoBaixadoDoEstoque);
+            arquivo.RetalhoBaixadoDoEstoque = true;
+            Assert.NotEmpty(EstoqueDeRetalhosService.DevolverDosArquivos(_producao, new MapaDeCorte { Mapa = "830" }, new[] { arquivo }));
+            Assert.True(arquivo.RetalhoBaixadoDoEstoque);
         }
 
         [Fact]
@@ -339,6 +390,11 @@ namespace BridaRix.Tests
             Assert.Equal((2, 14d, 1d, 1.5), (resumo.Mapas, resumo.MlPcp, resumo.EconomiaMl, resumo.M2));
             Assert.Equal(new[] { "2026-04", "2026-03" }, resumo.Meses.Select(m => m.Mes));
             Assert.Equal(1.5, economia.Resumo(sistema, new DateTime(2026, 3, 1), new DateTime(2026, 3, 31)).EconomiaMl);
+
+            // Histórico aberto por outro (ilegível): o registro não apaga o que já havia.
+            using (new FileStream(EconomiaDeChapaService.Caminho(sistema), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                economia.Registrar(sistema, "g-3", "882", "AJ1", "Mesa", new DateTime(2026, 4, 2), new[] { Material(4, 3) });
+            Assert.Contains(economia.Ler(sistema), l => l.MapaChave == "g-1");
         }
     }
 }

@@ -203,6 +203,13 @@ namespace BridaRix.Tests
             var relido = new JavaScriptSerializer().Deserialize<MapaDeCorte>(File.ReadAllText(arquivoDoMapa));
             Assert.Equal(novo, relido.Resultado.ArquivosDeCorte[0].Caminho);
             Assert.Contains("✔ 1 mapa(s) com caminhos atualizados.", linhas);
+
+            // Pasta nova dentro da antiga: o arquivo desce um nível só.
+            var dentro = depois.Copia();
+            dentro.CortesLaser = Path.Combine(depois.CortesLaser, "Novo");
+            ReorganizacaoDaProducao.Aplicar(_trabalho, depois, dentro, ReorganizacaoDaProducao.Comparar(_trabalho, depois, dentro));
+            var velho = new PastasDaProducao(_trabalho, depois).CaminhoCortesLaser;
+            Assert.Equal(Path.Combine(velho, "Novo", "810-A.dxf"), Assert.Single(Directory.GetFiles(velho, "*", SearchOption.AllDirectories)));
         }
 
         [Fact]

@@ -143,6 +143,10 @@ namespace SoltaLor.Tests
             Assert.Equal(2 * (0.5 + 30 * 110 / 3600.0 + 30 * 1450 / 2592000.0), acrilico.ValorDoItemDoOrcamento, 9);
             Assert.Equal((80.0, 320.0, 16.0), (itens[1].AreaSelecao, itens[1].PercursoSelecao, itens[1].TempoSelecao));
             Assert.Equal(acrilico.ValorDoItemDoOrcamento + itens[1].ValorDoItemDoOrcamento, orcamento.CalcularValorTotalOrcamento(itens), 9);
+
+            // Um material sem cor antes do que casa não interrompe a busca pela cor.
+            Gravar("materiasPrimas.json", "[{\"Id\":3,\"Nome\":\"Sem cor\"},{\"Id\":2,\"Nome\":\"MDF\",\"Cor\":\"0,0,100,0\"}]");
+            Assert.Equal("MDF", new MaterialService(_json, _notificador).BuscarMateriaPrimaNoBancoPorCor(new CorModel("0,0,100,0", "Amarelo"))?.Nome);
         }
 
         /// <summary>
@@ -190,6 +194,11 @@ namespace SoltaLor.Tests
 
                 Assert.Equal(100, principal.Workflow.MargemDeLucroOrcamento);
                 Assert.Equal("Shopee", principal.Marketplace.MarketplaceSelecionado.Nome);
+
+                // Uma cor sem matéria-prima depois de outra que tinha: a grade não mostra a anterior.
+                principal.Workflow.ApresentarMateriaPrima(new MateriaPrimaModel { Id = 1, Nome = "Acrílico", MedidaZ = 3 });
+                principal.Workflow.ApresentarMateriaPrima(null);
+                Assert.Equal((null, 0), (principal.Workflow.MateriaPrimaSelecionadaNaGrid, principal.Workflow.IdMateriaPrimaSelecionadaNaGrid));
             }
         }
 
