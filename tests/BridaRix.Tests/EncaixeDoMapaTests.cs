@@ -13,7 +13,7 @@ using Xunit;
 
 namespace BridaRix.Tests
 {
-    // O encaixe de um mapa de corte (issue 15): o serviço de encaixe, o histórico, o
+    // O encaixe de um mapa de corte: o serviço de encaixe, o histórico, o
     // reaproveitamento e a ponte com o Corel, sem WPF.
     [Collection(PastaDeDadosTemporaria.Colecao)]
     public class EncaixeDoMapaTests : IDisposable

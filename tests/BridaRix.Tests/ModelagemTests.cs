@@ -8,7 +8,7 @@ using Xunit;
 
 namespace BridaRix.Tests
 {
-    // Os serviços da aba Modelagem que não passam pelo WPF (issue 12), sobre o substituto do Corel.
+    // Os serviços da aba Modelagem que não passam pelo WPF, sobre o substituto do Corel.
     // As configurações vão para a pasta de dados temporária. A exportação não roda aqui:
     // ExportacaoService pede um INomeacaoService, e nenhuma classe que implemente essa interface
     // carrega no mono (ObterCorPreview devolve System.Windows.Media.Color).

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace BridaRix.Tests
 {
-    // O escritor de PDF, o levantamento de materiais, o relatório de corte e o QR (issue 16).
+    // O escritor de PDF, o levantamento de materiais, o relatório de corte e o QR.
     public class PdfTests : IDisposable
     {
         readonly string _pasta = PastaDeDadosTemporaria.NovaPasta("pdf");

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace BridaRix.Tests
 {
-    // A Produção (issue 14; a sequência do terminal de corte, issue 17): importação do PCP, ciclo do mapa, fila de corte, estoques, perdas e
+    // A Produção (e a sequência do terminal de corte): importação do PCP, ciclo do mapa, fila de corte, estoques, perdas e
     // painel, numa pasta de produção temporária com o config.json do diretório de trabalho.
     [Collection(PastaDeDadosTemporaria.Colecao)]
     public class ProducaoTests : IDisposable

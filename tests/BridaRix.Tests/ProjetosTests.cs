@@ -13,7 +13,7 @@ using Xunit;
 
 namespace BridaRix.Tests
 {
-    // Diretório de trabalho, projetos, Produção, arquivos em uso e backup (issue 13). O caminho do
+    // Diretório de trabalho, projetos, Produção, arquivos em uso e backup. O caminho do
     // diretório de trabalho é um arquivo só por máquina: quem usa DiretorioDeTrabalhoService entra
     // nesta coleção, para os testes não trocarem o caminho uns dos outros.
     [Collection(PastaDeDadosTemporaria.Colecao)]
