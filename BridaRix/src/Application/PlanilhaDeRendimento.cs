@@ -296,6 +296,7 @@ namespace BridaRix.Application
             string alvo = (string)rels.Descendants(NsPkg + "Relationship")
                 .First(r => (string)r.Attribute("Id") == id).Attribute("Target");
             leitura.ParteDaAba = alvo.StartsWith("/") ? alvo.TrimStart('/') : "xl/" + alvo;
+            leitura.NomeDaAba = (string)primeiraAba.Attribute("name");
 
             var compartilhados = zip.GetEntry("xl/sharedStrings.xml");
             if (compartilhados != null)
@@ -371,7 +372,7 @@ namespace BridaRix.Application
 
         private static void InserirLinhas(ZipArchive zip, Leitura leitura, int antesDe, int quantas, int linhaModelo)
         {
-            string aba = (string)Carregar(zip, "xl/workbook.xml").Descendants(Ns + "sheet").First().Attribute("name");
+            string aba = leitura.NomeDaAba;
             // 1) fórmulas: o que aponta para a região deslocada anda junto.
             foreach (var f in leitura.SheetData.Descendants(Ns + "f").ToList())
             {
@@ -415,7 +416,7 @@ namespace BridaRix.Application
                 .Concat(leitura.Aba.Root.Descendants(Ns + "formula1")).Concat(leitura.Aba.Root.Descendants(Ns + "formula2")))
                 e.Value = DeslocarFormulaDaAba(e.Value, aba, antesDe, quantas);
 
-            AjustarNomes(zip, antesDe, quantas);
+            AjustarNomes(zip, aba, antesDe, quantas);
             AjustarComentarios(zip, leitura, antesDe, quantas);
 
             // 4) as linhas novas copiam o desenho da última linha de verdade da tabela
@@ -589,13 +590,12 @@ namespace BridaRix.Application
         }
 
         /// <summary>Os nomes definidos do workbook guardam as faixas também.</summary>
-        private static void AjustarNomes(ZipArchive zip, int antesDe, int quantas)
+        private static void AjustarNomes(ZipArchive zip, string aba, int antesDe, int quantas)
         {
             var entrada = zip.GetEntry("xl/workbook.xml");
             XDocument doc;
             using (var s = entrada.Open()) doc = XDocument.Load(s);
             bool mudou = false;
-            string aba = (string)doc.Descendants(Ns + "sheet").First().Attribute("name");
             foreach (var nome in doc.Descendants(Ns + "definedName"))
             {
                 var novo = DeslocarFormulaDaAba(nome.Value, aba, antesDe, quantas, false);
@@ -863,6 +863,7 @@ namespace BridaRix.Application
         private class Leitura
         {
             public string ParteDaAba;
+            public string NomeDaAba;
             public XDocument Aba;
             public XElement SheetData;
             public int LinhaDoCabecalho;
