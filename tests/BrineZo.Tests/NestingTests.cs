@@ -102,15 +102,37 @@ namespace BrineZo.Tests
         public void NfpDeDoisRetangulosConhecidos()
         {
             var servico = new ServicoDeNfp();
-            // Clipper's Minkowski sum sweeps the outline, so the region may also carry an inner
-            // ring; the subtractions treat every ring as filled. The outer ring is the NFP.
+            // One ring: the inside that the sweep of the outline leaves is filled.
             var nfp = servico.CalcularNfp(Retangulo(10, 20, 100, 50), Retangulo(0, 0, 20, 10));
-            var externo = nfp.Aneis.OrderByDescending(a => a.AreaAbsoluta()).First();
+            var externo = Assert.Single(nfp.Aneis);
             Assert.Equal((-10.0, 10.0, 110.0, 70.0), (externo.Pontos.Min(p => p.X), externo.Pontos.Min(p => p.Y), externo.Pontos.Max(p => p.X), externo.Pontos.Max(p => p.Y)));
             Assert.Equal(120 * 60, externo.AreaAbsoluta(), 6);
 
             var comEspaco = servico.CalcularNfp(Retangulo(10, 20, 100, 50), Retangulo(0, 0, 20, 10), 5);
             Assert.Equal(130 * 70, comEspaco.Aneis.Max(a => a.AreaAbsoluta()), 0);
+
+            // 1200 × 900 and 1100 × 4000 share the sheet signature; the second sheet is not served from the cache.
+            servico.CalcularAreaUtilNaChapa(new RetanguloChapa(1200, 900), Retangulo(0, 0, 20, 10));
+            Assert.Equal(3990, Math.Round(servico.CalcularAreaUtilNaChapa(new RetanguloChapa(1100, 4000), Retangulo(0, 0, 20, 10)).Aneis.Max(a => a.Pontos.Max(p => p.Y))));
+        }
+
+        [Fact]
+        public void PecaPequenaEntraNoBolsoDeUmaPecaEmC()
+        {
+            // 100 × 100 with a 60 × 60 pocket, opened by a 10 mm slot too narrow for the 20 mm square.
+            var c = new AnelPoligonal(new[] { new Ponto2D(0, 0), new Ponto2D(100, 0), new Ponto2D(100, 100), new Ponto2D(55, 100), new Ponto2D(55, 80), new Ponto2D(80, 80),
+                new Ponto2D(80, 20), new Ponto2D(20, 20), new Ponto2D(20, 80), new Ponto2D(45, 80), new Ponto2D(45, 100), new Ponto2D(0, 100) });
+            var r = new OtimizadorDeNestingFfd(new ServicoDeNfp()).Encaixar(new[] { new PecaParaEncaixe(null, null, c, new AnelPoligonal[0], "C"), Peca("q", 20, 20) },
+                new RetanguloChapa(100, 300), new ConfiguracaoDeNesting());
+
+            var q = r.Posicionadas.Single(p => p.Peca.NomeParaLog == "q");
+            Assert.Equal((20.0, 20.0), (Math.Round(q.DeltaX, 4), Math.Round(q.DeltaY, 4)));
+
+            // Both subtractions leave the pocket's 40 × 40 positions free, also where the minuend cuts across it.
+            var servico = new ServicoDeNfp();
+            var nfp = servico.CalcularNfp(c, Retangulo(0, 0, 20, 20));
+            var chapa = new RegiaoNfp(new[] { Retangulo(40, 40, 160, 160) });
+            Assert.Equal((22400.0, 22400.0), (servico.SubtrairVarios(chapa, new[] { nfp }).Aneis.Sum(a => a.AreaComSinal()), servico.Subtrair(chapa, nfp).Aneis.Sum(a => a.AreaComSinal())));
         }
 
         [Fact]

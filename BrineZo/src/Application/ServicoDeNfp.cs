@@ -114,6 +114,14 @@ namespace BrineZo.Application
             Clipper2Lib.Paths64 fragmentos = Clipper2Lib.Clipper.MinkowskiSum(caminhoMovelAuditado, caminhoEstacionaria, isClosed: true);
             medicao.TicksMinkowski = cronometroInterno.ElapsedTicks;
             medicao.FragmentosMinkowski = fragmentos.Count;
+            // The sum sweeps only the outlines, which leaves the inside of the larger part as an
+            // inner ring. A copy of each part moved by a vertex of the other fills it, so an inner
+            // ring that stays is a real pocket where the moving part fits.
+            if (estacionariaAuditada.Pontos.Count > 0 && movelAuditada.Pontos.Count > 0)
+            {
+                fragmentos.Add(ClipperConversao.Transladar(caminhoEstacionaria, -movelAuditada.Pontos[0].X, -movelAuditada.Pontos[0].Y));
+                fragmentos.Add(ClipperConversao.Transladar(caminhoMovelAuditado, estacionariaAuditada.Pontos[0].X, estacionariaAuditada.Pontos[0].Y));
+            }
 
             cronometroInterno.Restart();
             // The Minkowski sum returns overlapping fragments, and NonZero union merges them into
@@ -149,6 +157,7 @@ namespace BrineZo.Application
             double origemPecaX;
             double origemPecaY;
             List<BrineZo.Domain.Geometria.Ponto2D> pontosPecaNormalizados = NormalizarPorOrigem(peca, out origemPecaX, out origemPecaY);
+            List<BrineZo.Domain.Geometria.Ponto2D> pontosDaChapa = chapa.ParaAnel().Pontos.ToList();
 
             CacheChave chave = new CacheChave(
                 CalcularAssinatura(pontosPecaNormalizados),
@@ -157,7 +166,7 @@ namespace BrineZo.Application
 
             BrineZo.Domain.RegiaoNfp regiaoNormalizada;
             CacheEntrada entradaCacheada;
-            if (_cacheAreaUtilNaChapa.TryGetValue(chave, out entradaCacheada) && ConferirCacheBate(entradaCacheada, pontosPecaNormalizados, null))
+            if (_cacheAreaUtilNaChapa.TryGetValue(chave, out entradaCacheada) && ConferirCacheBate(entradaCacheada, pontosPecaNormalizados, pontosDaChapa))
             {
                 Diagnostico.RegistrarCacheChapa(acertou: true);
                 regiaoNormalizada = entradaCacheada.Resultado;
@@ -176,8 +185,8 @@ namespace BrineZo.Application
 
                 Diagnostico.RegistrarErosaoChapa(cronometro.ElapsedTicks);
 
-                // PontosB is null here, and ConferirCacheBate then compares only the part points.
-                _cacheAreaUtilNaChapa[chave] = new CacheEntrada(pontosPecaNormalizados, null, regiaoNormalizada);
+                // PontosB holds the sheet's corners, so a hit is also checked against the sheet's size.
+                _cacheAreaUtilNaChapa[chave] = new CacheEntrada(pontosPecaNormalizados, pontosDaChapa, regiaoNormalizada);
             }
 
             // The sheet rectangle is not normalised, so only the part's origin is undone.
@@ -333,11 +342,8 @@ namespace BrineZo.Application
 
                     if (janela.Contains(boundsDoAnel))
                     {
-                        // Every kept subtrahend is made positive so overlapping rings add up under
-                        // NonZero rather than cancelling out.
-                        if (!Clipper2Lib.Clipper.IsPositive(caminho))
-                            caminho.Reverse();
-
+                        // Rings keep their orientation: outlines are positive and add up under
+                        // NonZero where regions overlap, and a hole cancels its own outline.
                         caminhosSubtraendos.Add(caminho);
                         continue;
                     }
@@ -353,9 +359,6 @@ namespace BrineZo.Application
                     {
                         if (recortado.Count < 3)
                             continue;
-
-                        if (!Clipper2Lib.Clipper.IsPositive(recortado))
-                            recortado.Reverse();
 
                         caminhosSubtraendos.Add(recortado);
                     }
@@ -457,18 +460,16 @@ namespace BrineZo.Application
 
             Clipper2Lib.Paths64 resultado = ClipperConversao.ParaPaths64(minuendo);
 
+            Clipper2Lib.Paths64 caminhosDoSubtraendo = new Clipper2Lib.Paths64();
             foreach (BrineZo.Domain.Geometria.AnelPoligonal anelDoSubtraendo in subtraendo.Aneis)
             {
                 Clipper2Lib.Path64 caminhoDoSubtraendo = ClipperConversao.ParaPath64(anelDoSubtraendo, refletir: false);
-                Clipper2Lib.Paths64 caminhosDoSubtraendo = new Clipper2Lib.Paths64();
                 caminhosDoSubtraendo.Add(caminhoDoSubtraendo);
-
-                // Each subtrahend ring is subtracted separately, which is unlike SubtrairVarios's
-                // single batched Difference. This loop stops as soon as nothing is left.
-                resultado = Clipper2Lib.Clipper.Difference(resultado, caminhosDoSubtraendo, Clipper2Lib.FillRule.NonZero);
-                if (resultado.Count == 0)
-                    break;
             }
+
+            // All subtrahend rings go into one Difference, as in SubtrairVarios, so a hole ring
+            // cancels its outline under NonZero and the hole is not removed.
+            resultado = Clipper2Lib.Clipper.Difference(resultado, caminhosDoSubtraendo, Clipper2Lib.FillRule.NonZero);
 
             cronometroSubtracao.Stop();
             Diagnostico.RegistrarSubtrair(cronometroSubtracao.ElapsedTicks);
@@ -538,8 +539,8 @@ namespace BrineZo.Application
         {
             long larguraEmEscala = (long)Math.Round(chapa.Largura * 1000.0);
             long alturaEmEscala = (long)Math.Round(chapa.Altura * 1000.0);
-            // Different width and height pairs can map to the same value, and the sheet cache does
-            // not compare dimensions on a hit.
+            // Different width and height pairs can map to the same value, so a hit also compares
+            // the sheet's corners.
             return larguraEmEscala * 31 + alturaEmEscala;
         }
 
@@ -620,7 +621,7 @@ namespace BrineZo.Application
 
         /// <summary>
         /// Keeps the normalised points that produced a result so cache hits can be verified.
-        /// PontosB is null for sheet entries.
+        /// PontosB holds the sheet's corners for sheet entries.
         /// </summary>
         private class CacheEntrada
         {
