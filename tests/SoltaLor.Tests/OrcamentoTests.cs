@@ -128,6 +128,10 @@ namespace SoltaLor.Tests
             var corel = new CorelService(app, _notificador, automacao);
             var orcamento = new OrcamentoService(new MaterialService(_json, _notificador), corel, custos);
 
+            // Sem seleção nada é preparado e o desenho continua visível.
+            corel.PrepararDocumento();
+            Assert.True(doc.ActiveLayer.Visible);
+
             // o que Analisar faz depois de conferir a licença
             corel.SelectAllShapes();
             corel.PrepararDocumento();

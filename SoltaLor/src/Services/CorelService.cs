@@ -288,7 +288,8 @@ public class CorelService : ICorelService
     // Prepara o documento para trabalhar na selection feita pelo usuario
     public void PrepararDocumento()
     {
-        PreparTheShapesToWork("Corte Laser", GetSelectedShapes());
+        // With no document or no selection nothing is prepared, and no layer is hidden.
+        if (PreparTheShapesToWork("Corte Laser", GetSelectedShapes()) == null) return;
         ProcessShapes("Objetos Inválidos", GetSelectedShapes());
         // Only the cutting layer stays visible once preparation is done. ReverterDocumento undoes
         // this by showing all layers and deleting the two working layers.

@@ -254,10 +254,10 @@ namespace SoltaLor.Services
 
         private void DesenharValorTotal(XGraphics gfx, double larguraUtil, XFont fonteTotal, ResumoOrcamentoModel resumo, double y)
         {
-            // When the profit margin is zero or less, the price shown is twice the subtotal. For
-            // example, a subtotal of 150.00 prints "R$ 300.00". When the margin is positive,
-            // ValorTotal is used as it is.
-            double valorFinal = resumo.MargemDeLucro > 0 ? resumo.ValorTotal : resumo.ValorSubtotal * 2;
+            // When the profit margin is zero or less, the price shown is the subtotal. For example,
+            // a subtotal of 150.00 prints "R$ 150.00". When the margin is positive, ValorTotal is
+            // used as it is.
+            double valorFinal = resumo.MargemDeLucro > 0 ? resumo.ValorTotal : resumo.ValorSubtotal;
             gfx.DrawString("Valor Total", fonteTotal, XBrushes.Black, new XPoint(Margem, y));
             // Drawn by the same baseline as the label, right-aligned at the right margin, so both
             // share the row.

@@ -745,9 +745,9 @@ namespace SoltaLor.ViewModels
             CorSelecionadaNaGrid = ListaDeCoresDaSelecao.FirstOrDefault(cor => ListaDeCoresDaPaleta.Any(paletaCor =>
                                                     paletaCor.Componentes.Equals(cor.Componentes, StringComparison.OrdinalIgnoreCase)));
 
-            // Per-colour items are built with MargemDeLucro, while the constructor initialises
-            // MargemDeLucroOrcamento from the settings; these are separate fields.
-            ListaDeItensDoOrcamento = _orcamentoService.BuscarItensDeOrcamento(ListaDeCoresDaSelecao, MargemDeLucro);
+            // Per-colour items are built with the quote's margin (from the settings or typed), which
+            // ApresentarOrcamento takes back from them.
+            ListaDeItensDoOrcamento = _orcamentoService.BuscarItensDeOrcamento(ListaDeCoresDaSelecao, MargemDeLucroOrcamento);
 
             ApresentarOrcamento(ListaDeItensDoOrcamento);
         }
@@ -1018,7 +1018,8 @@ namespace SoltaLor.ViewModels
             ValorTotalCustoOperacionalOrcamento = 0.00;
             ValorTotalCustoParcial = 0.00;
             ValorTotalOrcamento = 0.00;
-            MargemDeLucroOrcamento = 0.00;
+            // The margin goes back to the settings' default, as in the constructor.
+            MargemDeLucroOrcamento = _configuracoesDeCustoService.BuscarConfiguracoes()?.MargemDeLucroPadrao ?? 0;
             ValorDoOrcamentoComMargemDeLucro = 0.00;
         }
 
