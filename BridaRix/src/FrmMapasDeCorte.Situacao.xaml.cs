@@ -203,6 +203,9 @@ namespace BridaRix
 
             try
             {
+                // The map file is deleted first. If that delete throws, the source maps are not
+                // freed and leftover pieces are not returned.
+                _mapas.ExcluirMapa(ProjetoDo(mapa)?.Pasta, mapa.Arquivo);
                 if (agrupado)
                 {
                     // Deleting a grouped layout frees its material and runs the layout again in
@@ -213,9 +216,6 @@ namespace BridaRix
                             + string.Join("\n", avisos), "Encaixe agrupado",
                             MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
-                // Source maps are freed before the map file is deleted. If that delete throws, the
-                // sources have already been updated and leftover pieces are not returned.
-                _mapas.ExcluirMapa(ProjetoDo(mapa)?.Pasta, mapa.Arquivo);
                 // Leftover pieces are returned only after the map file is gone. If the return
                 // fails, the deletion stays and the user is told to fix stock by hand.
                 if (sobrasNoEncaixe > 0 && servicoSobras != null)

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Web.Script.Serialization;
 using BridaRix.Application.Interfaces;
 using BridaRix.Domain.Consumo;
+using BridaRix.Domain.Projetos;
 
 namespace BridaRix.Application
 {
@@ -228,7 +229,7 @@ namespace BridaRix.Application
 
             // The map is rewritten before it is marked as cut, so the write-off is kept even when
             // the marking fails below.
-            Regravar(mapa, arquivoDoMapa);
+            Regravar(mapa, arquivoDoMapa, modificadoEm);
 
             if (resultado.CortadosDoMapa >= resultado.ArquivosDoMapa)
             {
@@ -254,14 +255,14 @@ namespace BridaRix.Application
         public bool IniciarCorte(string arquivoDoMapa, string nomeDoArquivo, out string iniciadoEm)
         {
             MapaDeCorte mapa;
-            ArquivoDeCorteGerado arquivo = ArquivoPendente(arquivoDoMapa, nomeDoArquivo, out mapa);
+            ArquivoDeCorteGerado arquivo = ArquivoPendente(arquivoDoMapa, nomeDoArquivo, out mapa, out DateTime modificadoEm);
             // A start that is already recorded and readable is kept, so a second PC cannot
             // overwrite who started the file and when; an unreadable value is overwritten.
             if (TempoRealDeCorte.Data(arquivo.IniciadoEm).HasValue) { iniciadoEm = arquivo.IniciadoEm; return false; }
 
             arquivo.IniciadoEm = iniciadoEm = TempoRealDeCorte.Texto(DateTime.Now);
             arquivo.IniciadoNo = Environment.MachineName;
-            Regravar(mapa, arquivoDoMapa);
+            Regravar(mapa, arquivoDoMapa, modificadoEm);
             return true;
         }
 
@@ -269,12 +270,12 @@ namespace BridaRix.Application
         public void CancelarInicio(string arquivoDoMapa, string nomeDoArquivo)
         {
             MapaDeCorte mapa;
-            ArquivoDeCorteGerado arquivo = ArquivoPendente(arquivoDoMapa, nomeDoArquivo, out mapa);
+            ArquivoDeCorteGerado arquivo = ArquivoPendente(arquivoDoMapa, nomeDoArquivo, out mapa, out DateTime modificadoEm);
             // Skips rewriting the map when there is nothing to clear.
             if (arquivo.IniciadoEm == null && arquivo.IniciadoNo == null) return;
             arquivo.IniciadoEm = null;
             arquivo.IniciadoNo = null;
-            Regravar(mapa, arquivoDoMapa);
+            Regravar(mapa, arquivoDoMapa, modificadoEm);
         }
 
         /// <summary>
@@ -286,7 +287,7 @@ namespace BridaRix.Application
             string destino = MaquinasDeCorte.Normalizar(maquina) ?? throw new ArgumentException("Máquina desconhecida: " + maquina + ".", "maquina");
             PastasDaProducao producao = Producao() ?? throw new InvalidOperationException("A pasta da empresa não está acessível.");
             MapaDeCorte mapa;
-            ArquivoDeCorteGerado arquivo = ArquivoPendente(arquivoDoMapa, nomeDoArquivo, out mapa);
+            ArquivoDeCorteGerado arquivo = ArquivoPendente(arquivoDoMapa, nomeDoArquivo, out mapa, out DateTime modificadoEm);
 
             ResultadoDaBaixa resultado = new ResultadoDaBaixa();
             // Both checks are needed: the effective machine may match through a default while the
@@ -294,7 +295,7 @@ namespace BridaRix.Application
             // written.
             if (MaquinasDeCorte.Do(arquivo) == destino && arquivo.Maquina == destino) return resultado.Avisos;
             MoverParaMaquina(producao, arquivo, destino, resultado);
-            Regravar(mapa, arquivoDoMapa);
+            Regravar(mapa, arquivoDoMapa, modificadoEm);
             return resultado.Avisos;
         }
 
@@ -339,9 +340,8 @@ namespace BridaRix.Application
                 arquivo.QrCode = Mover(producao, arquivo.QrCode ?? qrNoPc, qrNoPc, pendentes, resultado);
         }
 
-        private ArquivoDeCorteGerado ArquivoPendente(string arquivoDoMapa, string nomeDoArquivo, out MapaDeCorte mapa)
+        private ArquivoDeCorteGerado ArquivoPendente(string arquivoDoMapa, string nomeDoArquivo, out MapaDeCorte mapa, out DateTime modificadoEm)
         {
-            DateTime modificadoEm;
             MapaEncontrado encontrado = _mapas.LerMapa(arquivoDoMapa, out modificadoEm);
             if (encontrado.Mapa == null)
                 throw new InvalidOperationException(File.Exists(arquivoDoMapa) ? "Não foi possível ler o mapa: " + encontrado.Erro
@@ -410,7 +410,7 @@ namespace BridaRix.Application
 
             // The map is saved even when there are warnings, and the exception afterwards only
             // shows them; the undo itself already took effect.
-            Regravar(mapa, arquivoDoMapa);
+            Regravar(mapa, arquivoDoMapa, modificadoEm);
             if (resultado.Avisos.Count > 0)
                 throw new InvalidOperationException(string.Join("\n", resultado.Avisos));
         }
@@ -564,7 +564,7 @@ namespace BridaRix.Application
             if (!string.IsNullOrWhiteSpace(encontrado.Mapa.CortadoEm))
                 throw new InvalidOperationException("O mapa " + encontrado.Mapa.Mapa + " já foi cortado - reabra-o antes de descartar o encaixe.");
             ResultadoDoDescarte resultado = DescartarEncaixe(producao, encontrado.Mapa, quem);
-            Regravar(encontrado.Mapa, arquivoDoMapa);
+            Regravar(encontrado.Mapa, arquivoDoMapa, modificadoEm);
             return resultado;
         }
 
@@ -634,8 +634,15 @@ namespace BridaRix.Application
             return resultado;
         }
 
-        private static void Regravar(MapaDeCorte mapa, string arquivoDoMapa)
+        private void Regravar(MapaDeCorte mapa, string arquivoDoMapa, DateTime modificadoEm)
         {
+            // Another terminal may have saved the map since it was read; writing over it would
+            // lose that change, so the save is refused, as MapasDeCorteService.SalvarMapa does.
+            if (File.GetLastWriteTimeUtc(arquivoDoMapa) != modificadoEm)
+            {
+                MapaDeCorte outro = _mapas.LerMapa(arquivoDoMapa, out DateTime carimboDoOutro).Mapa;
+                throw new ConflitoDeGravacaoException(outro?.AlteradoPor, outro?.AlteradoEm);
+            }
             mapa.AlteradoEm = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
             mapa.AlteradoPor = Environment.UserName + " (terminal " + Environment.MachineName + ")";
             // MaxJsonLength is raised because the default limit would make large maps fail to
