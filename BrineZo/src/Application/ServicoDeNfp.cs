@@ -460,16 +460,9 @@ namespace BrineZo.Application
 
             Clipper2Lib.Paths64 resultado = ClipperConversao.ParaPaths64(minuendo);
 
-            Clipper2Lib.Paths64 caminhosDoSubtraendo = new Clipper2Lib.Paths64();
-            foreach (BrineZo.Domain.Geometria.AnelPoligonal anelDoSubtraendo in subtraendo.Aneis)
-            {
-                Clipper2Lib.Path64 caminhoDoSubtraendo = ClipperConversao.ParaPath64(anelDoSubtraendo, refletir: false);
-                caminhosDoSubtraendo.Add(caminhoDoSubtraendo);
-            }
-
             // All subtrahend rings go into one Difference, as in SubtrairVarios, so a hole ring
             // cancels its outline under NonZero and the hole is not removed.
-            resultado = Clipper2Lib.Clipper.Difference(resultado, caminhosDoSubtraendo, Clipper2Lib.FillRule.NonZero);
+            resultado = Clipper2Lib.Clipper.Difference(resultado, ClipperConversao.ParaPaths64(subtraendo), Clipper2Lib.FillRule.NonZero);
 
             cronometroSubtracao.Stop();
             Diagnostico.RegistrarSubtrair(cronometroSubtracao.ElapsedTicks);
@@ -550,7 +543,7 @@ namespace BrineZo.Application
             System.Collections.Generic.List<BrineZo.Domain.Geometria.Ponto2D> normalizadaB)
         {
             return PontosIguais(entrada.PontosA, normalizadaA)
-                && (normalizadaB == null || PontosIguais(entrada.PontosB, normalizadaB));
+                && PontosIguais(entrada.PontosB, normalizadaB);
         }
 
         private static bool PontosIguais(System.Collections.Generic.List<BrineZo.Domain.Geometria.Ponto2D> a,
